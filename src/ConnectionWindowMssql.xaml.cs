@@ -1,0 +1,33 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using Seldanix.GISquirrel.Pro.Configuration;
+using Seldanix.GISquirrel.Pro.Controls;
+using Seldanix.GISquirrel.Pro.DAO;
+using Seldanix.GISquirrel.Pro.Db4Gis.Catalog;
+using Seldanix.GISquirrel.Pro.Db4Gis.Model;
+using Seldanix.GISquirrel.Pro.ModelStorage.Connection;
+using Seldanix.GISquirrel.Pro.Utils;
+using Seldanix.GISquirrel.Pro.ViewModels;
+using Settings;
+using ArcGIS.Core.Data;
+using ArcGIS.Desktop.Core.Geoprocessing;
+using ArcGIS.Desktop.Framework.Dialogs;
+using Microsoft.Data.SqlClient;
+using Microsoft.Win32;
+using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
+
+namespace Seldanix.GISquirrel.Pro
+{
+    /// <summary>
+    /// Interaktionslogik für ConnectionWindowMssql.xaml
+    /// </summary>
+    public partial class ConnectionWindowMssql : GISquirrelWindow
+    {
+        public ConnectionWindowMssql()
+        {
+            InitializeComponent();
+        }
+    }
+}
