@@ -1,0 +1,3 @@
+namespace Seldanix.GISquirrel.Pro.Db
+{
+}
