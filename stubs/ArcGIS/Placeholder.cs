@@ -6,3 +6,10 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
     {
     }
 }
+
+namespace ArcGIS.Desktop.Mapping.Controls
+{
+    public class CoordinateSystemsControl : System.Windows.Controls.UserControl
+    {
+    }
+}

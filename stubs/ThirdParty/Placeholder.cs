@@ -1,7 +1,9 @@
 // Stand-ins for libraries no registry serves here.
-namespace ThirdParty.Stubs
+[assembly: System.Windows.Markup.XmlnsDefinition("http://icsharpcode.net/sharpdevelop/avalonedit", "ICSharpCode.AvalonEdit")]
+namespace ICSharpCode.AvalonEdit
 {
-    internal static class Placeholder
+    public class TextEditor : System.Windows.Controls.Control
     {
+        public bool ShowLineNumbers { get; set; }
     }
 }
