@@ -1,6 +1,4 @@
 using System.Windows;
-using Seldanix.GISquirrel.Pro.Db4Gis;
-using Seldanix.GISquirrel.Pro.Db4Gis.Model;
 using System.Windows.Controls;
 using Seldanix.GISquirrel.Pro.Controls;
 using ArcGIS.Core.Data;

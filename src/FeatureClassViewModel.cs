@@ -25,6 +25,8 @@ using CimGeometryHelper = ArcGIS.Core.Internal.CIM.CIMGeomertyHelper;
 
 namespace Seldanix.GISquirrel.Pro
 {
+    using Settings = Seldanix.GISquirrel.Pro.Db.Properties.Settings;
+
     internal class FeatureClassViewModel : ViewModelBase
     {
         #region Private members

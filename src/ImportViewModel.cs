@@ -7,8 +7,6 @@ using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using Seldanix.GISquirrel.Pro.Db;
 using Seldanix.GISquirrel.Pro.Db.Properties;
-using Seldanix.GISquirrel.Pro.Views;
-using MLib.WPF.Relay_Commands;
 using System;
 using System.Collections.Generic;
 using System.Data;
