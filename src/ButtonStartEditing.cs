@@ -19,7 +19,7 @@ namespace Seldanix.GISquirrel.Pro
 
             foreach (var layer in MapView.Active.Map.GetLayersAsFlattenedList())
             {
-                if (layer is FeatureLayer gsLayer && await GISquirrelHelpers.IsGISquirrelLayer(gsLayer))
+                if (layer is FeatureLayer gsLayer && await Db.GISquirrelHelpers.IsGISquirrelLayer(gsLayer))
                 {
                     Enabled = true;
                     return;

@@ -259,7 +259,7 @@ namespace Seldanix.GISquirrel.Pro
                 var layer_group_count_list = new List<LayerGroupCount>();
                 foreach (var fl in layers)
                 {
-                    var layer_db_feat_class = AsyncHelpers.RunSync(() => GISquirrelHelpers.GetTableInfo(fl,
+                    var layer_db_feat_class = AsyncHelpers.RunSync(() => Db.GISquirrelHelpers.GetTableInfo(fl,
                         null));
 
                     // If there is more than one layer add a group name if it exists.
@@ -349,7 +349,7 @@ namespace Seldanix.GISquirrel.Pro
         /// <returns>List of corresponding feature layer names.</returns>
         internal static List<FeatureLayer> FindEditLayer(List<FeatureLayer> editLayers, FeatureLayer layer)
         {
-            _layerName = EditLayerName(layer, AsyncHelpers.RunSync(() => GISquirrelHelpers.GetTableInfo(layer,
+            _layerName = EditLayerName(layer, AsyncHelpers.RunSync(() => Db.GISquirrelHelpers.GetTableInfo(layer,
                 null)));
             return editLayers.FindAll(MatchLayerName);
         }
@@ -417,7 +417,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 return false;
             }
-            var layer_db_feat_class = AsyncHelpers.RunSync(() => GISquirrelHelpers.GetTableInfo(layer, null));
+            var layer_db_feat_class = AsyncHelpers.RunSync(() => Db.GISquirrelHelpers.GetTableInfo(layer, null));
             return EditLayerName(layer, layer_db_feat_class).Equals(_layerName);
         }
 
@@ -427,7 +427,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 return false;
             }
-            var layer_db_feat_class = AsyncHelpers.RunSync(() => GISquirrelHelpers.GetTableInfo(layer,
+            var layer_db_feat_class = AsyncHelpers.RunSync(() => Db.GISquirrelHelpers.GetTableInfo(layer,
                 null));
 
             var n = EditingGroupName(layer_db_feat_class);

@@ -127,7 +127,7 @@ namespace Seldanix.GISquirrel.Pro
 
                             if (Database == null)
                             {
-                                ConnectionFile connection = await GISquirrelHelpers.GetConnectionFile(fClass);
+                                ConnectionFile connection = await Db.GISquirrelHelpers.GetConnectionFile(fClass);
 
                                 Database = DbFactory.CreateDb(connection);
                                 if (Database != null)
@@ -367,7 +367,7 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     foreach (FeatureLayer sourceLayer in SourceLayers)
                     {
-                        GISquirrelTableInfo geoTable = await GISquirrelHelpers.GetTableInfo(sourceLayer, Database);
+                        GISquirrelTableInfo geoTable = await Db.GISquirrelHelpers.GetTableInfo(sourceLayer, Database);
                         if (geoTable != null)
                         {
                             Database.UnlockUsersFeatures(geoTable);

@@ -121,7 +121,7 @@ namespace Seldanix.GISquirrel.Pro
             }
         }
 
-        internal static async Task<List<string>> StopEditing(bool? save)
+        internal static async Task<List<string>> StopEditing(bool? save = null)
         {
             var errorMessages = new List<string>();
             var initializeDatachanges = !save.HasValue;
@@ -339,7 +339,7 @@ namespace Seldanix.GISquirrel.Pro
                     {
                         var fLayer = EditDetails.Instance.SourceLayers[i];
 
-                        var tableInfo = await GISquirrelHelpers.GetTableInfo(fLayer, EditDetails.Instance.Database);
+                        var tableInfo = await Db.GISquirrelHelpers.GetTableInfo(fLayer, EditDetails.Instance.Database);
 
                         if (tableInfo != null)
                         {

@@ -294,7 +294,7 @@ namespace Seldanix.GISquirrel.Pro
 
                                     foreach (var fl in map.GetLayersAsFlattenedList().OfType<FeatureLayer>())
                                     {
-                                        if (await GISquirrelHelpers.IsGISquirrelLayer(fl))
+                                        if (await Db.GISquirrelHelpers.IsGISquirrelLayer(fl))
                                         {
                                             var fClass = fl.GetFeatureClass();
 
@@ -388,7 +388,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 foreach (var fClass in _selectedFeatureClasses)
                 {
-                    await GISquirrelHelpers.AddLayerToActiveMap(fClass, _connectionFile);
+                    await Db.GISquirrelHelpers.AddLayerToActiveMap(fClass, _connectionFile);
                 }
             }
         }, (param) => _connectionFile != null && _selectedFeatureClasses?.Any() == true && MapView.Active != null);
@@ -406,7 +406,7 @@ namespace Seldanix.GISquirrel.Pro
 
                     foreach (var fClass in fClasses)
                     {
-                        await GISquirrelHelpers.AddLayerToActiveMap(fClass, _connectionFile, group);
+                        await Db.GISquirrelHelpers.AddLayerToActiveMap(fClass, _connectionFile, group);
                     }
 
                     await MapView.Active.ZoomToAsync(group, false);
@@ -626,7 +626,7 @@ namespace Seldanix.GISquirrel.Pro
 
                         foreach(var fl in map.GetLayersAsFlattenedList().OfType<FeatureLayer>())
                         {
-                            if(await GISquirrelHelpers.IsGISquirrelLayer(fl))
+                            if(await Db.GISquirrelHelpers.IsGISquirrelLayer(fl))
                             {
                                 _gisqlMapLayers.Add(fl.GetFeatureClass().GetName());
                             }

@@ -389,7 +389,7 @@ namespace Seldanix.GISquirrel.Pro
 
                         if (addLayerToMap && MapView.Active != null)
                         {
-                            _ = await GISquirrelHelpers.AddLayerToActiveMap(tableInfo, connectionFile);
+                            _ = await Db.GISquirrelHelpers.AddLayerToActiveMap(tableInfo, connectionFile);
                         }
 
                         return true;

@@ -1,3 +1,0 @@
-namespace Seldanix.GISquirrel.Pro.Db
-{
-}
