@@ -82,7 +82,7 @@ namespace Seldanix.GISquirrel.Pro.Db
             {
                 OpenConnection();
             }
-            _transaction = _connection!.BeginTransaction(isolationLevel);
+            _transaction ??= _connection!.BeginTransaction(isolationLevel);
         }
 
         public void CommitTransaction()
@@ -422,5 +422,57 @@ namespace Seldanix.GISquirrel.Pro.Db
         }
 
         #endregion Private Methods
+
+        #region Views
+
+        /// <summary>
+        /// Compiles the query without running it.
+        /// </summary>
+        public bool VerifyQuery(string query, out string message)
+        {
+            try
+            {
+                Execute(query, command => command.ExecuteReader(CommandBehavior.SchemaOnly).FieldCount, []);
+                message = string.Empty;
+                return true;
+            }
+            catch (DbException ex)
+            {
+                message = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Drops the view of that name, if there is one, and creates it, in one transaction.
+        /// </summary>
+        public void CreateView(string schema, string name, string query)
+        {
+            bool close = ConnectionState != ConnectionState.Open;
+            BeginTransaction(IsolationLevel.ReadCommitted);
+            try
+            {
+                if (ObjectExists(ObjectTypes.Table, schema, name))
+                {
+                    NonQuery($"DROP VIEW {QualifyTableName(schema, name, true)}");
+                }
+                NonQuery($"CREATE VIEW {QualifyTableName(schema, name, true)} AS {query}");
+                CommitTransaction();
+            }
+            catch
+            {
+                RollbackTransaction();
+                throw;
+            }
+            finally
+            {
+                if (close)
+                {
+                    CloseConnection();
+                }
+            }
+        }
+
+        #endregion Views
     }
 }

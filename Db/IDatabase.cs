@@ -26,7 +26,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         void CloseConnection();
 
         /// <summary>
-        /// Begins a transaction that every later command joins until it is committed or rolled back.
+        /// Begins a transaction that every later command joins until it is committed or rolled back; joins the open one if there is one.
         /// </summary>
         /// <param name="isolationLevel">The isolation level.</param>
         /// <param name="openConnection">True to open the connection first if it is closed.</param>
@@ -166,5 +166,20 @@ namespace Seldanix.GISquirrel.Pro.Db
         Envelope? Extent(GISquirrelTableInfo tableInfo);
 
         #endregion Report
+
+        #region Views
+
+        /// <summary>
+        /// Whether a query compiles on the database.
+        /// </summary>
+        /// <param name="message">The database's error message, or empty.</param>
+        bool VerifyQuery(string query, out string message);
+
+        /// <summary>
+        /// Creates a view of a query, replacing the view of that name if there is one.
+        /// </summary>
+        void CreateView(string schema, string name, string query);
+
+        #endregion Views
     }
 }

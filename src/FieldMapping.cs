@@ -163,7 +163,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             get
             {
-                return (InputField != null ? _targetFields?.Except(_targetFieldsExclude).Where(fld => fld.CanInsertInto(InputField)) : _targetFields?.Except(_targetFieldsExclude))?.ToList();
+                return (InputField != null ? _targetFields?.Except(_targetFieldsExclude).Where(fld => InputField.CanInsertInto(fld)) : _targetFields?.Except(_targetFieldsExclude))?.ToList();
             }
             set
             {
