@@ -432,7 +432,11 @@ namespace Seldanix.GISquirrel.Pro.Db
         {
             try
             {
-                Execute(query, command => command.ExecuteReader(CommandBehavior.SchemaOnly).FieldCount, []);
+                Execute(query, command =>
+                {
+                    using DbDataReader reader = command.ExecuteReader(CommandBehavior.SchemaOnly);
+                    return reader.FieldCount;
+                }, []);
                 message = string.Empty;
                 return true;
             }
