@@ -50,7 +50,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         public static MessageBoxResult ShowMessageBox(this string message, string? caption = null, MessageBoxButton button = MessageBoxButton.OK,
             MessageBoxImage icon = MessageBoxImage.None, MessageBoxResult defaultResult = MessageBoxResult.None, Window? owner = null)
         {
-            return MessageBox.Show(message, caption ?? Resources.ApplicationName, button, icon, defaultResult, owner!);
+            return MessageBox.Show(message, caption ?? Resources.ApplicationName, button, icon, defaultResult, owner);
         }
 
         #endregion Messages
