@@ -20,5 +20,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             InitializeComponent();
         }
+
+        private void TextBoxPassword_PasswordChanged(object sender, RoutedEventArgs e) => ((ConnectionViewModelMssql)DataContext).Password = TextBoxPassword.Password;
     }
 }

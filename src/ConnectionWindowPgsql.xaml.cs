@@ -18,5 +18,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             InitializeComponent();
         }
+
+        private void TextBoxPassword_PasswordChanged(object sender, RoutedEventArgs e) => ((ConnectionViewModelPgsql)DataContext).Password = TextBoxPassword.Password;
     }
 }

@@ -11,5 +11,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             InitializeComponent();
         }
+
+        private void ListBoxFeatureClasses_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => ((FeatureClassesAdminViewModel)DataContext).SelectedFeatureClasses = ListBoxFeatureClasses.SelectedItems.Cast<Db.GISquirrelTableInfo>().ToList();
     }
 }

@@ -93,6 +93,11 @@ namespace Seldanix.GISquirrel.Pro
         {
             if (!base.Initialize()) return false;
 
+            //The services the metadata editor fetches
+            ServiceLocator.ServiceContainer.Instance.AddService<global::Settings.Interfaces.ISettingsManager>(new global::Settings.SettingsManager());
+            ServiceLocator.ServiceContainer.Instance.AddService<MLib.Interfaces.IAppearanceManager>(new MLib.AppearanceManager());
+            ServiceLocator.ServiceContainer.Instance.AddService<HL.Interfaces.IThemedHighlightingManager>(HL.Manager.ThemedHighlightingManager.Instance);
+
             //Close the Load Features pane if restored on startup
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -2,6 +2,7 @@ using ArcGIS.Core.Data;
 using ArcGIS.Desktop.Core;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Seldanix.GISquirrel.Pro.Db;
+using System.IO;
 using System.Windows;
 using DbResources = Seldanix.GISquirrel.Pro.Db.Properties.Resources;
 
@@ -28,13 +29,14 @@ namespace Seldanix.GISquirrel.Pro
         /// </summary>
         public override void Fetch()
         {
+            ClearChildren();
             try
             {
                 IDatabase? db = DbFactory.CreateDb(new ConnectionFile(Path, false));
                 if (db is not null)
                 {
                     AddRangeToChildren(AsyncHelpers.RunSync(db.GetFeatureClasses)
-                        .Select(info => new GISquirrelSubItem(info.Name, $"{Path}|{info.Name}", "seldanix_GISquirrel_SubItem", info, this)).ToList());
+                        .Select(info => new GISquirrelSubItem(info.Name!, $"{Path}|{info.Name}", "seldanix_GISquirrel_SubItem", info, this)).ToList());
                 }
             }
             catch (Exception ex)
@@ -48,7 +50,6 @@ namespace Seldanix.GISquirrel.Pro
         /// </summary>
         public new void Refresh()
         {
-            ClearChildren();
             Fetch();
         }
 
@@ -157,17 +158,12 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     ImportWindow window = new ImportWindow();
                     ImportViewModel viewModel = new ImportViewModel(db, imports[0].Item1, false);
-                    bool closed = false;
-                    viewModel.CloseWindowEvent += stopped =>
-                    {
-                        closed = true;
-                        window.Close();
-                    };
+                    viewModel.CloseWindowEvent += stopped => window.Close();
                     window.Loaded += async (s, e) =>
                     {
-                        foreach ((GISquirrelTableInfo tableInfo, FeatureClass fc) in imports.TakeWhile(i => !closed))
+                        foreach ((GISquirrelTableInfo tableInfo, FeatureClass fc) in imports.TakeWhile(i => window.IsLoaded))
                         {
-                            imported &= await viewModel.ImportLayer(connectionFile, db, ImportMethod.All, tableInfo, fc, null, false);
+                            imported &= await viewModel.ImportLayer(connectionFile, db, ImportMethod.All, tableInfo, fc, null!, false);
                         }
                     };
                     window.DataContext = viewModel;

@@ -346,6 +346,32 @@ namespace ArcGIS.Desktop.Mapping.Controls
     /// <summary>Coordinate system picker; the stand-in shows nothing.</summary>
     public class CoordinateSystemsControl : System.Windows.Controls.UserControl
     {
+        public static readonly System.Windows.DependencyProperty ConfigureControlProperty = System.Windows.DependencyProperty.Register(
+            nameof(ConfigureControl), typeof(CoordinateSystemsControlProperties), typeof(CoordinateSystemsControl));
+
+        public static readonly System.Windows.DependencyProperty SelectedSpatialReferenceProperty = System.Windows.DependencyProperty.Register(
+            nameof(SelectedSpatialReference), typeof(ArcGIS.Core.Geometry.SpatialReference), typeof(CoordinateSystemsControl));
+
+        /// <summary>The control's configuration; the stand-in selects its spatial reference.</summary>
+        public CoordinateSystemsControlProperties ConfigureControl
+        {
+            get => (CoordinateSystemsControlProperties)GetValue(ConfigureControlProperty);
+            set { SetValue(ConfigureControlProperty, value); SelectedSpatialReference = value?.SpatialReference; }
+        }
+
+        public ArcGIS.Core.Geometry.SpatialReference SelectedSpatialReference
+        {
+            get => (ArcGIS.Core.Geometry.SpatialReference)GetValue(SelectedSpatialReferenceProperty);
+            set => SetValue(SelectedSpatialReferenceProperty, value);
+        }
+    }
+
+    /// <summary>How a CoordinateSystemsControl is set up.</summary>
+    public class CoordinateSystemsControlProperties
+    {
+        public ArcGIS.Core.Geometry.SpatialReference SpatialReference { get; set; }
+
+        public bool ShowVerticalCSPicker { get; set; }
     }
 }
 

@@ -10,7 +10,14 @@ namespace ICSharpCode.AvalonEdit
     /// <summary>The editor control: holds a document and its text area.</summary>
     public class TextEditor : Control
     {
-        private TextDocument _document;
+        public static readonly System.Windows.DependencyProperty DocumentProperty = System.Windows.DependencyProperty.Register(nameof(Document),
+            typeof(TextDocument), typeof(TextEditor), new System.Windows.PropertyMetadata((d, e) => ((TextEditor)d).DocumentChanged?.Invoke(d, EventArgs.Empty)));
+
+        public static readonly System.Windows.DependencyProperty SyntaxHighlightingProperty = System.Windows.DependencyProperty.Register(nameof(SyntaxHighlighting),
+            typeof(Highlighting.IHighlightingDefinition), typeof(TextEditor));
+
+        public static readonly System.Windows.DependencyProperty IsReadOnlyProperty = System.Windows.DependencyProperty.Register(nameof(IsReadOnly),
+            typeof(bool), typeof(TextEditor));
 
         /// <summary>Whether line numbers are shown.</summary>
         public bool ShowLineNumbers { get; set; }
@@ -18,12 +25,22 @@ namespace ICSharpCode.AvalonEdit
         /// <summary>The edited document; setting it raises <see cref="DocumentChanged"/>.</summary>
         public TextDocument Document
         {
-            get => _document;
-            set
-            {
-                _document = value;
-                DocumentChanged?.Invoke(this, EventArgs.Empty);
-            }
+            get => (TextDocument)GetValue(DocumentProperty);
+            set => SetValue(DocumentProperty, value);
+        }
+
+        /// <summary>The highlighting of the document; nothing is drawn.</summary>
+        public Highlighting.IHighlightingDefinition SyntaxHighlighting
+        {
+            get => (Highlighting.IHighlightingDefinition)GetValue(SyntaxHighlightingProperty);
+            set => SetValue(SyntaxHighlightingProperty, value);
+        }
+
+        /// <summary>Whether the text can't be edited.</summary>
+        public bool IsReadOnly
+        {
+            get => (bool)GetValue(IsReadOnlyProperty);
+            set => SetValue(IsReadOnlyProperty, value);
         }
 
         /// <summary>The editing area.</summary>

@@ -1,0 +1,86 @@
+using ArcGIS.Core.Geometry;
+using Seldanix.GISquirrel.Pro.Db;
+
+namespace Seldanix.GISquirrel.Pro
+{
+    /// <summary>
+    /// Checks feature classes against their database: table or view, id and geometry columns, geometry type and SRID.
+    /// </summary>
+    public class IntegrityCheck
+    {
+        #region Public Methods
+
+        /// <summary>
+        /// Checks the feature classes and shows the findings in a message window.
+        /// </summary>
+        public async Task PerformIntegrityCheck(ConnectionFile cf, IEnumerable<GISquirrelTableInfo> featureClasses)
+        {
+            List<GISquirrelTableInfo> list = featureClasses.ToList();
+            List<string> findings = await Task.Run(() => Check(cf, list));
+
+            MessageWindow window = new MessageWindow();
+            MessageViewModel viewModel = new MessageViewModel("Integrity check",
+                findings.Count > 0 ? string.Join(Environment.NewLine, findings) : $"No problems found in {list.Count} feature classes.");
+            viewModel.CloseWindow += (s, e) => window.Close();
+            window.DataContext = viewModel;
+            window.ShowDialog();
+            viewModel.Dispose();
+        }
+
+        /// <summary>
+        /// The problems found, one line each, naming the feature class; empty if there are none.
+        /// </summary>
+        public static List<string> Check(ConnectionFile cf, IEnumerable<GISquirrelTableInfo> featureClasses)
+        {
+            IDatabase db = DbFactory.CreateDb(cf)!;
+            List<string> findings = new List<string>();
+            foreach (GISquirrelTableInfo fc in featureClasses)
+            {
+                string schema = fc.DataSourceSchema!, table = fc.DataSource!, name = db.QualifyTableName(schema, table, false);
+                if (!db.ObjectExists(ObjectTypes.Table, schema, table))
+                {
+                    findings.Add($"{fc.Name}: the table or view {name} doesn't exist.");
+                    continue;
+                }
+
+                List<ColumnInfo> columns = db.GetColumns(schema, table);
+                ColumnInfo? id = columns.FirstOrDefault(c => c.ColumnName == fc.IdColumn);
+                if (id is null)
+                {
+                    findings.Add($"{fc.Name}: {name} has no id column {fc.IdColumn}.");
+                }
+                else if (id.SpecialColumn != SpecialColumn.Identity)
+                {
+                    findings.Add($"{fc.Name}: the id column {fc.IdColumn} of {name} isn't a unique integer column.");
+                }
+
+                // A feature class without geometry column is a table
+                if (string.IsNullOrEmpty(fc.GeometryColumn))
+                {
+                    continue;
+                }
+                if (columns.FirstOrDefault(c => c.ColumnName == fc.GeometryColumn)?.SpecialColumn != SpecialColumn.Geometry)
+                {
+                    findings.Add($"{fc.Name}: {name} has no geometry column {fc.GeometryColumn}.");
+                    continue;
+                }
+
+                // Unknown and 0 (mixed, or no rows to tell) are not compared
+                string column = fc.GeometryColumn;
+                GeometryType type = db.TableGeometryType(table, ref column, schema);
+                if (type != GeometryType.Unknown && type != fc.GeometryType)
+                {
+                    findings.Add($"{fc.Name}: the geometry type of {name} is {type}, not {fc.GeometryType}.");
+                }
+                int? srid = db.TableSrid(table, ref column, schema);
+                if (srid is > 0 && srid != fc.Srid)
+                {
+                    findings.Add($"{fc.Name}: the SRID of {name} is {srid}, not {fc.Srid}.");
+                }
+            }
+            return findings;
+        }
+
+        #endregion Public Methods
+    }
+}
