@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Npgsql;
+using Seldanix.GISquirrel.Pro.Db.Properties;
 
 namespace Seldanix.GISquirrel.Pro.Db
 {
@@ -139,11 +140,11 @@ namespace Seldanix.GISquirrel.Pro.Db
         {
             if (string.IsNullOrEmpty(Server))
             {
-                AddError("A server is required.", nameof(Server));
+                AddError(Resources.ErrorNoServer, nameof(Server));
             }
             if (string.IsNullOrEmpty(Database))
             {
-                AddError("A database is required.", nameof(Database));
+                AddError(Resources.ErrorNoDatabase, nameof(Database));
             }
         }
 

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Xml.Linq;
+using Seldanix.GISquirrel.Pro.Db.Properties;
 
 [assembly: InternalsVisibleTo("GISquirrel.Pro.Tests")]
 
@@ -65,7 +66,7 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         public bool EvaluationTimeElapsed => !IsLicensed && DateTimeOffset.Now - FirstUse > TimeSpan.FromDays(EvaluationDays);
 
-        public string EvaluationTimeExpiredMessage => $"The {EvaluationDays}-day evaluation period of GISquirrel has ended. Please install a licence under Registration.";
+        public string EvaluationTimeExpiredMessage => string.Format(Resources.MessageEvaluationTimeExpired, EvaluationDays);
 
         /// <summary>
         /// The most records an unlicensed import writes.
@@ -109,7 +110,7 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         public void DisplayEvaluationDialog()
         {
-            (EvaluationTimeElapsed ? EvaluationTimeExpiredMessage : "This function needs a GISquirrel licence. Please install one under Registration.")
+            (EvaluationTimeElapsed ? EvaluationTimeExpiredMessage : Resources.MessageLicenceRequired)
                 .ShowMessageBox(null, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 

@@ -1,4 +1,7 @@
+using System.Data;
 using System.Data.Common;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
 using Microsoft.Data.SqlClient;
 
 namespace Seldanix.GISquirrel.Pro.Db
@@ -114,5 +117,181 @@ namespace Seldanix.GISquirrel.Pro.Db
         }
 
         #endregion Protected Methods
+
+        #region Import and DDL
+
+        protected override string StagingTable => "#gisquirrel_import";
+
+        protected override string IdColumnSqlType => "int IDENTITY PRIMARY KEY";
+
+        /// <summary>
+        /// Over the extent of the rows grown by one unit (a geometry index needs a bounding box); none while the table has no geometry.
+        /// </summary>
+        public override Task CreateSpatialIndex(GISquirrelTableInfo tableInfo)
+        {
+            if (Extent(tableInfo) is { } e)
+            {
+                NonQuery(FormattableString.Invariant($"CREATE SPATIAL INDEX {QuoteIdentifier($"sidx_{tableInfo.GeometryColumn}")} ON ") +
+                    $"{QualifyTableName(tableInfo.DataSourceSchema!, tableInfo.DataSource!, true)} ({QuoteIdentifier(tableInfo.GeometryColumn!)}) " +
+                    FormattableString.Invariant($"WITH (BOUNDING_BOX = ({e.XMin - 1}, {e.YMin - 1}, {e.XMax + 1}, {e.YMax + 1}))"));
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Sets IDENTITY_INSERT for the session; SQL Server moves the identity past the given ids itself.
+        /// </summary>
+        public override void AutoIncrementPk(GISquirrelTableInfo tableInfo, bool insertGivenIds)
+        {
+            NonQuery($"SET IDENTITY_INSERT {QualifyTableName(tableInfo.DataSourceSchema!, tableInfo.DataSource!, true)} {(insertGivenIds ? "ON" : "OFF")}");
+        }
+
+        protected override string SqlType(FieldType fieldType, int length)
+        {
+            return fieldType switch
+            {
+                FieldType.SmallInteger => "smallint",
+                FieldType.Integer => "int",
+                FieldType.Single => "real",
+                FieldType.Double => "float",
+                FieldType.String when length is > 0 and <= 4000 => $"nvarchar({length})",
+                FieldType.Date => "datetime2",
+                FieldType.GUID or FieldType.GlobalID => "uniqueidentifier",
+                FieldType.Blob => "varbinary(max)",
+                FieldType.XML => "xml",
+                _ => "nvarchar(max)"
+            };
+        }
+
+        protected override string GeometrySqlType(GISquirrelTableInfo tableInfo)
+        {
+            return "geometry";
+        }
+
+        protected override string GeometryFromWkbSql(GISquirrelTableInfo tableInfo, string wkb)
+        {
+            return $"geometry::STGeomFromWKB({wkb}, {tableInfo.Srid})";
+        }
+
+        /// <summary>
+        /// A temporary table lasts for the session when it is created by a batch without parameters.
+        /// </summary>
+        protected override string CreateStagingTableSql(string selectList, string table)
+        {
+            return $"SELECT TOP (0) {selectList} INTO {StagingTable} FROM {table}";
+        }
+
+        /// <summary>
+        /// By SqlBulkCopy, 10000 rows at a time; the ids are kept.
+        /// </summary>
+        protected override void LoadStagingTable(DbConnection connection, DbTransaction? transaction, IEnumerable<object?[]> rows)
+        {
+            using SqlBulkCopy bulkCopy = new((SqlConnection)connection, SqlBulkCopyOptions.KeepIdentity, (SqlTransaction?)transaction)
+            {
+                DestinationTableName = StagingTable,
+                BulkCopyTimeout = 0
+            };
+            using DataTable table = new();
+            foreach (object?[] row in rows)
+            {
+                while (table.Columns.Count < row.Length)
+                {
+                    table.Columns.Add(null, typeof(object));
+                }
+                table.Rows.Add(row);
+                if (table.Rows.Count == 10000)
+                {
+                    bulkCopy.WriteToServer(table);
+                    table.Clear();
+                }
+            }
+            bulkCopy.WriteToServer(table);
+        }
+
+        /// <summary>
+        /// SQL Server reads two-dimensional WKB only.
+        /// </summary>
+        protected override WkbExportFlags WkbFlags(GISquirrelTableInfo tableInfo)
+        {
+            return WkbExportFlags.WkbExportStripZs | WkbExportFlags.WkbExportStripMs;
+        }
+
+        #endregion Import and DDL
+
+        #region Editing
+
+        protected override string BaseTablesSql => @"SELECT DISTINCT SCHEMA_NAME(o.schema_id), o.name FROM sys.sql_expression_dependencies d
+            JOIN sys.objects o ON o.object_id = d.referenced_id WHERE d.referencing_id = OBJECT_ID(@p0) AND o.type = 'U'";
+
+        protected override string IdGeneratedSql => "SELECT COUNT(*) FROM sys.columns WHERE object_id = OBJECT_ID(@p0) AND name = @p1 AND (is_identity = 1 OR default_object_id <> 0)";
+
+        /// <summary>
+        /// Grows the bounding box of the geometry indexes of the table (of a view's table) to the extent of the edits where it doesn't cover them.
+        /// </summary>
+        public override Task RebuildSpatialIndexAfterEditing(GISquirrelTableInfo tableInfo, Envelope? extent, bool showMsg)
+        {
+            if (extent == null || extent.IsEmpty)
+            {
+                return Task.CompletedTask;
+            }
+            GISquirrelTableInfo baseTableInfo = BaseTableInfo(tableInfo);
+            string table = QualifyTableName(baseTableInfo.DataSourceSchema!, baseTableInfo.DataSource!, true);
+            try
+            {
+                foreach ((string index, string column, double xMin, double yMin, double xMax, double yMax) in Query(@"SELECT i.name, COL_NAME(c.object_id, c.column_id),
+                        t.bounding_box_xmin, t.bounding_box_ymin, t.bounding_box_xmax, t.bounding_box_ymax FROM sys.spatial_indexes i
+                    JOIN sys.spatial_index_tessellations t ON t.object_id = i.object_id AND t.index_id = i.index_id
+                    JOIN sys.index_columns c ON c.object_id = i.object_id AND c.index_id = i.index_id
+                    WHERE i.object_id = OBJECT_ID(@p0) AND (t.bounding_box_xmin > @p1 OR t.bounding_box_ymin > @p2 OR t.bounding_box_xmax < @p3 OR t.bounding_box_ymax < @p4)",
+                    r => (r.GetString(0), r.GetString(1), r.GetDouble(2), r.GetDouble(3), r.GetDouble(4), r.GetDouble(5)), table, extent.XMin, extent.YMin, extent.XMax, extent.YMax))
+                {
+                    NonQuery($"CREATE SPATIAL INDEX {QuoteIdentifier(index)} ON {table} ({QuoteIdentifier(column)}) WITH (BOUNDING_BOX = (" + FormattableString.Invariant(
+                        $"{Math.Min(xMin, extent.XMin)}, {Math.Min(yMin, extent.YMin)}, {Math.Max(xMax, extent.XMax)}, {Math.Max(yMax, extent.YMax)}), DROP_EXISTING = ON)"));
+                }
+            }
+            catch (DbException ex)
+            {
+                if (showMsg)
+                {
+                    ex.ShowErrorMessage();
+                }
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// A name beginning with # makes the table temporary.
+        /// </summary>
+        protected override string CreateTempTableSql(string name, string selectList, string table)
+        {
+            return $"SELECT {selectList} INTO {name} FROM {table} WHERE 1 = 0";
+        }
+
+        protected override string UpdateFromSql(string table, string source, string id, string setList)
+        {
+            return $"UPDATE t SET {setList} FROM {table} AS t JOIN {source} AS u ON t.{id} = u.{id}";
+        }
+
+        #endregion Editing
+
+        #region Plug-in datasource
+
+        /// <summary>
+        /// With Z and M (SQL Server 2012 and later).
+        /// </summary>
+        protected override string WkbSql(string column)
+        {
+            return $"{column}.AsBinaryZM()";
+        }
+
+        /// <summary>
+        /// The envelope of its two corner points.
+        /// </summary>
+        protected override string IntersectsEnvelopeSql(string column, int srid)
+        {
+            return $"{column}.STIntersects(geometry::Point(@p0, @p1, {srid}).STUnion(geometry::Point(@p2, @p3, {srid})).STEnvelope()) = 1";
+        }
+
+        #endregion Plug-in datasource
     }
 }

@@ -9,7 +9,7 @@ namespace Seldanix.GISquirrel.Pro
     {
         #region Members
 
-        private string _displayName = "About " + GISquirrelModule.ProductName;
+        private string _displayName = string.Format(Db.Properties.Resources.WindowTitleAbout, GISquirrelModule.ProductName);
 
         #endregion
 

@@ -23,7 +23,7 @@ namespace Seldanix.GISquirrel.Pro
     {
         #region Private Fields
 
-        private string _displayName = "Bulk import";
+        private string _displayName = Resources.WindowTitleBulkImport;
 
         private ConnectionFile _connectionFile;
 

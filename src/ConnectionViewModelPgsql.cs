@@ -18,7 +18,7 @@ namespace Seldanix.GISquirrel.Pro
 
         private readonly ConnectionFile _connectionFile;
         private bool _browsedFile;
-        private string _displayName = "PostgreSQL Connection";
+        private string _displayName = DbResources.WindowTitlePgsqlConnection;
 
         #endregion
 

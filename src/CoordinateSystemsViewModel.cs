@@ -11,7 +11,7 @@ namespace Seldanix.GISquirrel.Pro
     {
         #region Private Fields
 
-        private string _displayName = "Coordinate systems";
+        private string _displayName = Db.Properties.Resources.WindowTitleCoordinateSystems;
 
         private SpatialReference _spatialReference;
 

@@ -124,7 +124,7 @@ namespace Seldanix.GISquirrel.Pro
         /// </summary>
         public override void Delete()
         {
-            if (MapHelpers.ShowMessageBox($"Delete the connection file '{Path}'?", null, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+            if (MapHelpers.ShowMessageBox(string.Format(DbResources.PromptDeleteConnectionFile, Path), null, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
             {
                 try
                 {

@@ -1,5 +1,6 @@
 using ArcGIS.Core.Geometry;
 using Seldanix.GISquirrel.Pro.Db;
+using Seldanix.GISquirrel.Pro.Db.Properties;
 
 namespace Seldanix.GISquirrel.Pro
 {
@@ -19,8 +20,8 @@ namespace Seldanix.GISquirrel.Pro
             List<string> findings = await Task.Run(() => Check(cf, list));
 
             MessageWindow window = new MessageWindow();
-            MessageViewModel viewModel = new MessageViewModel("Integrity check",
-                findings.Count > 0 ? string.Join(Environment.NewLine, findings) : $"No problems found in {list.Count} feature classes.");
+            MessageViewModel viewModel = new MessageViewModel(Resources.WindowTitleIntegrityCheck,
+                findings.Count > 0 ? string.Join(Environment.NewLine, findings) : string.Format(Resources.IntegrityCheckNoProblems, list.Count));
             viewModel.CloseWindow += (s, e) => window.Close();
             window.DataContext = viewModel;
             window.ShowDialog();
@@ -39,7 +40,7 @@ namespace Seldanix.GISquirrel.Pro
                 string schema = fc.DataSourceSchema!, table = fc.DataSource!, name = db.QualifyTableName(schema, table, false);
                 if (!db.ObjectExists(ObjectTypes.Table, schema, table))
                 {
-                    findings.Add($"{fc.Name}: the table or view {name} doesn't exist.");
+                    findings.Add(string.Format(Resources.IntegrityCheckNoTable, fc.Name, name));
                     continue;
                 }
 
@@ -47,11 +48,11 @@ namespace Seldanix.GISquirrel.Pro
                 ColumnInfo? id = columns.FirstOrDefault(c => c.ColumnName == fc.IdColumn);
                 if (id is null)
                 {
-                    findings.Add($"{fc.Name}: {name} has no id column {fc.IdColumn}.");
+                    findings.Add(string.Format(Resources.IntegrityCheckNoIdColumn, fc.Name, name, fc.IdColumn));
                 }
                 else if (id.SpecialColumn != SpecialColumn.Identity)
                 {
-                    findings.Add($"{fc.Name}: the id column {fc.IdColumn} of {name} isn't a unique integer column.");
+                    findings.Add(string.Format(Resources.IntegrityCheckIdColumnNotUnique, fc.Name, fc.IdColumn, name));
                 }
 
                 // A feature class without geometry column is a table
@@ -61,7 +62,7 @@ namespace Seldanix.GISquirrel.Pro
                 }
                 if (columns.FirstOrDefault(c => c.ColumnName == fc.GeometryColumn)?.SpecialColumn != SpecialColumn.Geometry)
                 {
-                    findings.Add($"{fc.Name}: {name} has no geometry column {fc.GeometryColumn}.");
+                    findings.Add(string.Format(Resources.IntegrityCheckNoGeometryColumn, fc.Name, name, fc.GeometryColumn));
                     continue;
                 }
 
@@ -70,12 +71,12 @@ namespace Seldanix.GISquirrel.Pro
                 GeometryType type = db.TableGeometryType(table, ref column, schema);
                 if (type != GeometryType.Unknown && type != fc.GeometryType)
                 {
-                    findings.Add($"{fc.Name}: the geometry type of {name} is {type}, not {fc.GeometryType}.");
+                    findings.Add(string.Format(Resources.IntegrityCheckGeometryTypeMismatch, fc.Name, name, type, fc.GeometryType));
                 }
                 int? srid = db.TableSrid(table, ref column, schema);
                 if (srid is > 0 && srid != fc.Srid)
                 {
-                    findings.Add($"{fc.Name}: the SRID of {name} is {srid}, not {fc.Srid}.");
+                    findings.Add(string.Format(Resources.IntegrityCheckSridMismatch, fc.Name, name, srid, fc.Srid));
                 }
             }
             return findings;

@@ -19,7 +19,7 @@ namespace Seldanix.GISquirrel.Pro
 
         private readonly GISquirrelTableInfo _tableInfo;
 
-        private string _displayName = "SQL view";
+        private string _displayName = Resources.WindowTitleSqlView;
 
         private List<string> _schemas;
 
@@ -92,7 +92,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             if (Verify())
             {
-                ShowMessage("The query is valid.", false);
+                ShowMessage(Resources.MessageQueryValid, false);
             }
         }, param => _db != null && !string.IsNullOrWhiteSpace(_sql));
 
@@ -126,7 +126,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             if (string.IsNullOrWhiteSpace(_sql))
             {
-                AddError("Enter a query.", nameof(Sql));
+                AddError(Resources.ErrorNoQuery, nameof(Sql));
             }
 
             if (string.IsNullOrEmpty(_schema))

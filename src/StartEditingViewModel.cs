@@ -15,7 +15,7 @@ namespace Seldanix.GISquirrel.Pro
     {
         #region Private Fields
 
-        private string _displayName = "Start editing";
+        private string _displayName = Db.Properties.Resources.WindowTitleStartEditing;
 
         private bool _editSelectedRecords;
 

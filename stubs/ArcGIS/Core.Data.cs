@@ -186,8 +186,11 @@ namespace ArcGIS.Core.Data
 
         public Datastore GetDatastore() => _datastore;
 
-        /// <summary>Rows matching <see cref="QueryFilter.ObjectIDs"/>; a where clause is not evaluated (NotSupportedException).</summary>
-        public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true) => Cursor(Ids(queryFilter));
+        /// <summary>The search of a plug-in datastore's table (see PluginDatastore.OpenTable), or null.</summary>
+        internal Func<QueryFilter, RowCursor> PluginSearch { get; set; }
+
+        /// <summary>Rows matching <see cref="QueryFilter.ObjectIDs"/> (a where clause is not evaluated: NotSupportedException), or the plug-in table's.</summary>
+        public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true) => PluginSearch?.Invoke(queryFilter) ?? Cursor(Ids(queryFilter));
 
         public long GetCount(QueryFilter queryFilter = null) => Ids(queryFilter).Count;
 
@@ -771,34 +774,5 @@ namespace ArcGIS.Core.Data.DDL
             }
             return new FeatureClass(_geodatabase, new FeatureClassDefinition(description.Name, fields, fc.ShapeDescription));
         }
-    }
-}
-
-namespace ArcGIS.Core.Data.PluginDatastore
-{
-    /// <summary>Connection to a plug-in data source.</summary>
-    public sealed class PluginDatasourceConnectionPath
-    {
-        public PluginDatasourceConnectionPath(string pluginIdentifier, Uri datasourcePath)
-        {
-            PluginIdentifier = pluginIdentifier;
-            DatasourcePath = datasourcePath;
-        }
-
-        public string PluginIdentifier { get; }
-
-        public Uri DatasourcePath { get; }
-    }
-
-    /// <summary>A plug-in datastore; the stand-in runs no plug-in, so it has no tables.</summary>
-    public sealed class PluginDatastore : Datastore
-    {
-        public PluginDatastore(PluginDatasourceConnectionPath connectionPath) : base(connectionPath.DatasourcePath.OriginalString)
-        {
-        }
-
-        public IReadOnlyList<string> GetTableNames() => [];
-
-        public Table OpenTable(string name) => throw new ArgumentException($"No table named '{name}'.", nameof(name));
     }
 }
