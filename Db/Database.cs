@@ -806,10 +806,10 @@ namespace Seldanix.GISquirrel.Pro.Db
         public Task<bool> UpdateFeature(GISquirrelTableInfo tableInfo, string? tempTable, long oid, Feature feature, string? lengthField, string? areaField,
             bool setLastEditedBy, bool setLastEditedDate)
         {
-            List<(string Column, object? Value)> values = FeatureValues(tableInfo, tempTable ?? DataSource(tableInfo), feature, lengthField, areaField,
-                setLastEditedBy, setLastEditedDate, false);
+            string table = tempTable ?? DataSource(tableInfo);
+            List<(string Column, object? Value)> values = FeatureValues(tableInfo, table, feature, lengthField, areaField, setLastEditedBy, setLastEditedDate, false);
             (List<string> sql, object?[] parameters) = ValueSql(tableInfo, values);
-            return Task.FromResult(NonQuery($"UPDATE {tempTable ?? DataSource(tableInfo)} SET {string.Join(", ", values.Select((v, i) => $"{QuoteIdentifier(v.Column)} = {sql[i]}"))} " +
+            return Task.FromResult(NonQuery($"UPDATE {table} SET {string.Join(", ", values.Select((v, i) => $"{QuoteIdentifier(v.Column)} = {sql[i]}"))} " +
                 $"WHERE {QuoteIdentifier(tableInfo.IdColumn!)} = @p{values.Count}", [.. parameters, oid]) > 0);
         }
 

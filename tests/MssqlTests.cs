@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Seldanix.GISquirrel.Pro.Tests
 {
+    using Settings = Seldanix.GISquirrel.Pro.Db.Properties.Settings;
+
     /// <summary>
     /// What of the SQL Server side runs without a server: the browser client (against a loopback responder), connection strings and naming.
     /// </summary>

@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Seldanix.GISquirrel.Pro.Tests
 {
+    using Settings = Seldanix.GISquirrel.Pro.Db.Properties.Settings;
+
     public class SupportTests
     {
         private class Probe : ObservableObject

@@ -22,9 +22,9 @@ trap 'runuser -u postgres -- "$pgbin/pg_ctl" -D "$dir/data" -m fast -w stop >/de
 "$pgbin/psql" -q -h 127.0.0.1 -p "$port" -U postgres -d gisquirrel_test -c "CREATE EXTENSION postgis" >/dev/null
 export GISQUIRREL_TEST_PG="Host=127.0.0.1;Port=$port;Database=gisquirrel_test;Username=postgres"
 
-dotnet build stubs/ThirdParty/ThirdParty.Stubs.csproj -nologo -v q
+dotnet build GISquirrel.sln -nologo -v q
 set +e
-dotnet test tests/GISquirrel.Pro.Tests.csproj -nologo 2>&1 | tee "$dir/test.log"
+dotnet test tests/GISquirrel.Pro.Tests.csproj --no-build -nologo 2>&1 | tee "$dir/test.log"
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -Eo 'Failed: *[0-9]+, Passed: *[0-9]+' "$dir/test.log" | tail -n 1 || true)
