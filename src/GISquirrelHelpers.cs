@@ -64,7 +64,7 @@ namespace Seldanix.GISquirrel.Pro
                         return new PluginDatastore(
                             new PluginDatasourceConnectionPath(
                                 "seldanix_GISquirrel_PluginDatasource",
-                                new System.Uri(item.Path.Replace(";", "||"), UriKind.Absolute))
+                                new System.Uri(parts[0].Replace(";", "||"), UriKind.Absolute))
                             );
                     });
                 }
