@@ -18,8 +18,7 @@ XElement component = daml.Descendants(daml.GetDefaultNamespace() + "insertCompon
 Assembly addIn = Assembly.Load(Path.GetFileNameWithoutExtension((string)daml.Attribute("defaultAssembly")!));
 PluginDatastore.Register(PluginDatasourceId, addIn.GetType($"{daml.Attribute("defaultNamespace")!.Value}.{component.Attribute("className")!.Value}", true)!);
 
-string path = $"{Path.GetFullPath(args[0])}|{args.ElementAtOrDefault(1)}";
-using PluginDatastore datastore = new(new PluginDatasourceConnectionPath(PluginDatasourceId, new Uri(path.Replace(";", "||"), UriKind.Absolute)));
+using PluginDatastore datastore = new(new PluginDatasourceConnectionPath(PluginDatasourceId, new Uri(Path.GetFullPath(args[0]).Replace(";", "||"), UriKind.Absolute)));
 IReadOnlyList<string> names = datastore.GetTableNames();
 Console.WriteLine($"Feature classes: {string.Join(", ", names)}");
 
