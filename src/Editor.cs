@@ -1068,7 +1068,7 @@ namespace Seldanix.GISquirrel.Pro
                                         throw new Exception(string.Format(Db.Properties.Resources.ExceptionBulkUpdate, fLayerEdit.Name));
                                     }
 
-                                    if (hasLockedByColumn && origEditFeatures.Count > EditDetails.Instance.ModifiedFeatures.Count + EditDetails.Instance.DeletedFeatures.Count)
+                                    if (hasLockedByColumn)
                                     {
                                         EditDetails.Instance.Database.UnlockUsersFeatures(tableInfo);
                                     }

@@ -210,6 +210,7 @@ namespace ArcGIS.Core.Data
                 }
                 _rows[oid] = (object[])values.Clone();
             }
+            ArcGIS.Desktop.Editing.Events.EditCompletedEvent.Raise(this, oid, 0);
             return NewRow(oid, values);
         }
 
@@ -490,9 +491,17 @@ namespace ArcGIS.Core.Data
         /// <summary>The value as last stored.</summary>
         public object GetOriginalValue(int index) => _table.Stored(_oid)?[index];
 
-        public void Store() => _table.Write(_oid, _values);
+        public void Store()
+        {
+            _table.Write(_oid, _values);
+            ArcGIS.Desktop.Editing.Events.EditCompletedEvent.Raise(_table, _oid, 1);
+        }
 
-        public void Delete() => _table.Remove(_oid);
+        public void Delete()
+        {
+            _table.Remove(_oid);
+            ArcGIS.Desktop.Editing.Events.EditCompletedEvent.Raise(_table, _oid, 2);
+        }
 
         public void Dispose()
         {

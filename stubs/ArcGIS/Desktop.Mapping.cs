@@ -433,11 +433,48 @@ namespace ArcGIS.Desktop.Editing.Events
         public SelectionSet Deletes { get; }
     }
 
-    /// <summary>Raised when edits complete; the stand-in never raises it.</summary>
+    /// <summary>Raised when edits complete; the stand-in raises it for each row created, stored or deleted in a table of a layer of the active map.</summary>
     public static class EditCompletedEvent
     {
-        public static SubscriptionToken Subscribe(Func<EditCompletedEventArgs, Task> action, bool keepSubscriberAlive = false) => new();
+        private static readonly Dictionary<SubscriptionToken, Func<EditCompletedEventArgs, Task>> _subscribers = new();
 
-        public static bool Unsubscribe(SubscriptionToken token) => token != null;
+        public static SubscriptionToken Subscribe(Func<EditCompletedEventArgs, Task> action, bool keepSubscriberAlive = false)
+        {
+            var token = new SubscriptionToken();
+            lock (_subscribers)
+            {
+                _subscribers[token] = action;
+            }
+            return token;
+        }
+
+        public static bool Unsubscribe(SubscriptionToken token)
+        {
+            lock (_subscribers)
+            {
+                return token != null && _subscribers.Remove(token);
+            }
+        }
+
+        /// <summary>Tells the subscribers that the row <paramref name="oid"/> of <paramref name="table"/> was created (0), modified (1) or deleted (2), keyed by the active map's layers of the table.</summary>
+        internal static void Raise(Table table, long oid, int change)
+        {
+            Func<EditCompletedEventArgs, Task>[] actions;
+            lock (_subscribers)
+            {
+                actions = _subscribers.Values.ToArray();
+            }
+            var layers = MapView.Active?.Map?.GetLayersAsFlattenedList().OfType<FeatureLayer>().Where(l => l.GetTable() == table).ToList();
+            if (actions.Length == 0 || layers is not { Count: > 0 })
+            {
+                return;
+            }
+            SelectionSet Set(int c) => new(c == change ? layers.ToDictionary(l => (MapMember)l, _ => new List<long> { oid }) : new());
+            var args = new EditCompletedEventArgs(Set(0), Set(1), Set(2));
+            foreach (var action in actions)
+            {
+                action(args).GetAwaiter().GetResult();
+            }
+        }
     }
 }

@@ -1,0 +1,147 @@
+using System.Reflection;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Data.DDL;
+using ArcGIS.Core.Data.PluginDatastore;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Mapping;
+using Npgsql;
+using Seldanix.GISquirrel.Pro.Db;
+using Xunit;
+
+namespace Seldanix.GISquirrel.Pro.Tests
+{
+    /// <summary>
+    /// The Start editing / Stop editing job on a GISquirrel layer of the server of GISQUIRREL_TEST_PG. Tests that set the stand-in's MapView.Active share a collection.
+    /// </summary>
+    [Collection("MapView.Active")]
+    public sealed class EditingJobTests : IDisposable
+    {
+        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
+            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
+
+        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
+        private readonly ConnectionFile _connectionFile;
+        private readonly GISquirrelTableInfo _tableInfo;
+
+        public EditingJobTests()
+        {
+            Sql($@"CREATE SCHEMA {_schema};
+                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text, locked_by varchar(128), geom geometry(LineString, 28992));
+                INSERT INTO {_schema}.roads (name, geom) VALUES ('a', 'SRID=28992;LINESTRING(0 0, 10 5)'), ('b', 'SRID=28992;LINESTRING(20 20, 30 30)'), ('c', 'SRID=28992;LINESTRING(1 1, 2 2)');");
+            NpgsqlConnectionStringBuilder builder = new(_connectionString);
+            _connectionFile = new ConnectionFile
+            {
+                File = Path.Combine(Path.GetTempPath(), $"{_schema}.asq"), DatabaseType = DatabaseType.Pgsql,
+                Server = $"{builder.Host}:{builder.Port}", Database = builder.Database, Username = builder.Username, Password = builder.Password
+            };
+            _connectionFile.WriteConnectionFile();
+            IDatabase db = DbFactory.CreateDb(_connectionFile)!;
+            db.CheckMetadataTable(false);
+            _tableInfo = new GISquirrelTableInfo
+            {
+                Name = $"{_schema}_roads", DataSourceSchema = _schema, DataSource = "roads", IdColumn = "id", GeometryColumn = "geom",
+                GeometryType = GeometryType.Polyline, Srid = 28992, DataSourceType = DataSourceType.FeatureClass
+            };
+            db.InsertFeatureClass(_tableInfo);
+            PluginDatastore.Register("seldanix_GISquirrel_PluginDatasource", typeof(GISquirrelPluginDatasource));
+        }
+
+        public void Dispose()
+        {
+            File.Delete(_connectionFile.File!);
+            Sql($"DROP SCHEMA {_schema} CASCADE; DELETE FROM public.gisquirrel_feature_classes WHERE data_source_schema = '{_schema}'");
+        }
+
+        /// <summary>
+        /// Editor.StartEditing and StopEditing name WPF types (Application, DispatcherPriority, MessageBoxResult) and can't load here, nor can LockEditFeatures'
+        /// AllFeaturesLocked: the session runs their steps below those (the locks as LockEditFeatures takes them), saving in bulk, row by row, and discarding.
+        /// </summary>
+        [Fact]
+        public async Task EditSession_SavedInBulkRowByRowOrDiscarded_DatabaseHoldsEditsAndNoLocks()
+        {
+            Map map = new();
+            MapView.Active = new MapView(map);
+            FeatureLayer layer = (await Db.GISquirrelHelpers.AddLayerToActiveMap(_tableInfo, _connectionFile))!;
+            EditDetails details = EditDetails.Instance;
+            string[] expected = ["1:a!:-:LINESTRING(0 0,5 5) 3:c:-:LINESTRING(1 1,2 2) 4:SaveFeaturesBulk:-:LINESTRING(7 7,8 8)",
+                "1:a!!:-:LINESTRING(0 0,5 5) 4:SaveFeaturesBulk:-:LINESTRING(7 7,8 8) 5:SaveFeatures:-:LINESTRING(7 7,8 8)"];
+            foreach (string? save in new[] { "SaveFeaturesBulk", "SaveFeatures", null })
+            {
+                await details.Initialize();
+                Assert.True(await details.SetSourceLayers([layer]));
+                // LockEditFeatures locks the rows and notes the layer's columns; then its AllFeaturesLocked (MessageBoxResult) fails to load without WPF
+                try
+                {
+                    await Step<bool>("LockEditFeatures", false);
+                }
+                catch (FileNotFoundException)
+                {
+                }
+                Assert.Equal(3, Rows().Split($":{details.Database.UserName}:").Length - 1);
+                // CreateEditLayers as it goes on Windows: AddEditLayersToMap's new Uri(path.Replace('/', '\\')) throws on Linux
+                Geodatabase gdb = SchemaBuilder.CreateGeodatabase(new FileGeodatabaseConnectionPath(new Uri(Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.gdb"))));
+                string name = (await GeodatabaseUtilityClass.CloneFeatureClass(layer, gdb, ["locked_by"], null))!;
+                details.AddFeatures(layer, await GeodatabaseUtilityClass.ExportAllFeaturesToFgdb(layer, gdb, name, true, true));
+                details.AddEditLayer(layer, LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(gdb.OpenDataset<FeatureClass>(name)), map));
+                details.StartTracking();
+
+                FeatureClass edit = details.EditLayer(layer).GetFeatureClass();
+                using (RowCursor cursor = edit.Search())
+                {
+                    Assert.True(cursor.MoveNext());
+                    Feature first = (Feature)cursor.Current;
+                    first["name"] += "!";
+                    first.SetShape(Line(0, 0, 5, 5));
+                    first.Store();
+                    Assert.True(cursor.MoveNext());
+                    cursor.Current.Delete();
+                }
+                RowBuffer buffer = edit.CreateRowBuffer();
+                buffer["name"] = save;
+                buffer[edit.GetDefinition().GetShapeField()] = Line(7, 7, 8, 8);
+                edit.CreateRow(buffer);
+                Assert.True(details.HasChanges);
+
+                if (save != null)
+                {
+                    Assert.Equal("", await Step<string>(save, false));
+                    Assert.Equal(expected[save == "SaveFeatures" ? 1 : 0], Rows());
+                }
+                else
+                {
+                    // StopEditing(false): the edit layer's edits are dropped, the locks released
+                    await details.UnlockUserFeatures();
+                    Assert.Equal(expected[1], Rows());
+                }
+                details.StopTracking();
+                await details.Initialize();
+                Assert.Equal([layer], map.GetLayersAsFlattenedList());
+            }
+        }
+
+        private static Task<T> Step<T>(string name, params object[] args)
+            => (Task<T>)typeof(Editor).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
+
+        private static Polyline Line(double x0, double y0, double x1, double y1)
+        {
+            SpatialReference sr = SpatialReferenceBuilder.CreateSpatialReference(28992);
+            return PolylineBuilderEx.CreatePolyline([MapPointBuilderEx.CreateMapPoint(x0, y0, sr), MapPointBuilderEx.CreateMapPoint(x1, y1, sr)], sr);
+        }
+
+        private string Rows()
+        {
+            using NpgsqlConnection connection = new(_connectionString);
+            connection.Open();
+            using NpgsqlCommand command = new($"SELECT string_agg(id || ':' || name || ':' || coalesce(locked_by, '-') || ':' || ST_AsText(geom), ' ' ORDER BY id) FROM {_schema}.roads", connection);
+            return (string)command.ExecuteScalar()!;
+        }
+
+        private static void Sql(string sql)
+        {
+            using NpgsqlConnection connection = new(_connectionString);
+            connection.Open();
+            using NpgsqlCommand command = new(sql, connection);
+            command.ExecuteNonQuery();
+        }
+    }
+}
