@@ -22,7 +22,7 @@ trap 'runuser -u postgres -- "$pgbin/pg_ctl" -D "$dir/data" -m fast -w stop >/de
 "$pgbin/psql" -q -h 127.0.0.1 -p "$port" -U postgres -d gisquirrel_test -c "CREATE EXTENSION postgis" >/dev/null
 export GISQUIRREL_TEST_PG="Host=127.0.0.1;Port=$port;Database=gisquirrel_test;Username=postgres"
 
-dotnet build GISquirrel.sln -nologo -v q
+dotnet build GISquirrel.sln -nologo -v q -clp:ErrorsOnly
 set +e
 dotnet test tests/GISquirrel.Pro.Tests.csproj --no-build -nologo 2>&1 | tee "$dir/test.log"
 status=${PIPESTATUS[0]}
