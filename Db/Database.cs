@@ -184,9 +184,9 @@ namespace Seldanix.GISquirrel.Pro.Db
             string name = QualifyTableName(schema, table, true);
             message = UpdatableState(schema, table) switch
             {
-                null => $"{name} doesn't exist.",
-                { Updatable: false } => $"{name} isn't updatable.",
-                { Privileged: false } => $"You may not insert, update and delete rows of {name}.",
+                null => string.Format(Resources.ErrorTableNotFound, name),
+                { Updatable: false } => string.Format(Resources.ErrorTableNotUpdatable, name),
+                { Privileged: false } => string.Format(Resources.ErrorTableNotEditable, name),
                 _ => string.Empty
             };
             return message.Length == 0;
@@ -374,7 +374,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ConfirmCreateMetadataTable()
         {
-            return $"The database {ConnectionFile.Database} has no GISquirrel metadata table. Create it?".ShowMessageBox(null,
+            return string.Format(Resources.PromptCreateMetadataTable, ConnectionFile.Database).ShowMessageBox(null,
                 System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes;
         }
 
@@ -519,12 +519,9 @@ namespace Seldanix.GISquirrel.Pro.Db
                 }
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (showMsg)
             {
-                if (showMsg)
-                {
-                    ex.ShowErrorMessage();
-                }
+                ex.ShowErrorMessage();
                 return false;
             }
         }
@@ -620,22 +617,37 @@ namespace Seldanix.GISquirrel.Pro.Db
                     var fields = ImportFields(tableInfo, source);
                     string columns = string.Concat((hasOid ? [tableInfo.IdColumn!] : Array.Empty<string>()).Concat(fields.Select(f => f.Column)).Select(c => QuoteIdentifier(c) + ", "));
                     NonQuery(CreateStagingTableSql($"{columns}CAST(NULL AS {SqlType(FieldType.Blob, 0)}) AS gisquirrel_wkb", DataSource(tableInfo)));
-                    WkbExportFlags flags = WkbFlags(tableInfo);
-                    using (RowCursor cursor = source.Search(filter, false))
+                    bool inserted = false;
+                    try
                     {
-                        LoadStagingTable(_connection!, _transaction, StagingRows(cursor, hasOid, fields.Select(f => f.Index).ToList(), flags));
+                        WkbExportFlags flags = WkbFlags(tableInfo);
+                        using (RowCursor cursor = source.Search(filter, false))
+                        {
+                            LoadStagingTable(_connection!, _transaction, StagingRows(cursor, hasOid, fields.Select(f => f.Index).ToList(), flags));
+                        }
+                        if (hasOid)
+                        {
+                            AutoIncrementPk(tableInfo, true);
+                        }
+                        NonQuery($"INSERT INTO {DataSource(tableInfo)} ({columns}{QuoteIdentifier(tableInfo.GeometryColumn!)}) " +
+                            $"SELECT {columns}{GeometryFromWkbSql(tableInfo, "gisquirrel_wkb")} FROM {StagingTable}");
+                        inserted = true;
                     }
-                    if (hasOid)
+                    finally
                     {
-                        AutoIncrementPk(tableInfo, true);
+                        try
+                        {
+                            if (hasOid)
+                            {
+                                AutoIncrementPk(tableInfo, false);
+                            }
+                            NonQuery($"DROP TABLE {StagingTable}");
+                        }
+                        catch when (!inserted)
+                        {
+                            // The first error is reported: after it, PostgreSQL refuses every statement until the transaction is rolled back
+                        }
                     }
-                    NonQuery($"INSERT INTO {DataSource(tableInfo)} ({columns}{QuoteIdentifier(tableInfo.GeometryColumn!)}) " +
-                        $"SELECT {columns}{GeometryFromWkbSql(tableInfo, "gisquirrel_wkb")} FROM {StagingTable}");
-                    if (hasOid)
-                    {
-                        AutoIncrementPk(tableInfo, false);
-                    }
-                    NonQuery($"DROP TABLE {StagingTable}");
                     return (true, string.Empty);
                 }
                 catch (Exception ex)
@@ -739,7 +751,7 @@ namespace Seldanix.GISquirrel.Pro.Db
             {
                 using Feature feature = (Feature)cursor.Current;
                 Geometry? shape = feature.GetShape();
-                yield return [.. hasOid ? [(int)feature.GetObjectID()] : Array.Empty<object?>(), .. fields.Select(i => feature[i]),
+                yield return [.. hasOid ? [checked((int)feature.GetObjectID())] : Array.Empty<object?>(), .. fields.Select(i => feature[i]),
                     shape is null || shape.IsEmpty ? null : GeometryEngine.Instance.ExportToWKB(flags, shape)];
             }
         }
@@ -754,11 +766,11 @@ namespace Seldanix.GISquirrel.Pro.Db
         private static readonly (Regex Pattern, string Message)[] _constraintMessages =
         [
             (new(@"(?:foreign key|reference) constraint [""']([^""']+)", RegexOptions.IgnoreCase),
-                "The feature refers to a row that doesn't exist, or other rows refer to it (constraint {0})."),
+                Resources.ErrorConstraintForeignKey),
             (new(@"(?:unique(?: key)?|primary key) (?:constraint|index) [""']([^""']+)", RegexOptions.IgnoreCase),
-                "Another feature has the same value, which must be unique (constraint {0})."),
-            (new(@"(?:null value in|value NULL into) column [""']([^""']+)", RegexOptions.IgnoreCase), "The field {0} must have a value."),
-            (new(@"check constraint [""']([^""']+)", RegexOptions.IgnoreCase), "A value is not allowed by the rule {0}.")
+                Resources.ErrorConstraintUnique),
+            (new(@"(?:null value in|value NULL into) column [""']([^""']+)", RegexOptions.IgnoreCase), Resources.ErrorConstraintNotNull),
+            (new(@"check constraint [""']([^""']+)", RegexOptions.IgnoreCase), Resources.ErrorConstraintCheck)
         ];
 
         public bool CanBulkUpdate => true;

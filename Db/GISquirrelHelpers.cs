@@ -164,13 +164,13 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         private static bool IsGISquirrelDatastore(Datastore? datastore)
         {
-            return datastore is PluginDatastore;
+            return datastore?.GetConnector() is PluginDatasourceConnectionPath { PluginIdentifier: PluginDatasourceId };
         }
 
         private static ConnectionFile? ConnectionFileOf(Table? table)
         {
-            Datastore? datastore = table?.GetDatastore();
-            return IsGISquirrelDatastore(datastore) ? new ConnectionFile(datastore!.GetConnectionString().Split('|')[0]) : null;
+            return table?.GetDatastore()?.GetConnector() is PluginDatasourceConnectionPath { PluginIdentifier: PluginDatasourceId } path
+                ? new ConnectionFile(path.DatasourcePath.LocalPath.Split('|')[0]) : null;
         }
 
         private static int NumberRank(FieldType fieldType)

@@ -190,7 +190,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         /// Creates the table of a feature class: an auto-increment integer id column, a column for each editable attribute field of
         /// <paramref name="source"/> and a geometry column of the feature class's geometry type and SRID.
         /// </summary>
-        /// <returns>False if the table couldn't be created (the error is shown if <paramref name="showMsg"/>).</returns>
+        /// <returns>False if the table couldn't be created and the error was shown (<paramref name="showMsg"/>); else the error is thrown.</returns>
         Task<bool> CreateSpatialTable(GISquirrelTableInfo tableInfo, FeatureClass source, bool createSpatialIndex, bool showMsg);
 
         /// <summary>

@@ -1,13 +1,10 @@
 using System.IO;
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Xml.Linq;
 using Seldanix.GISquirrel.Pro.Db.Properties;
-
-[assembly: InternalsVisibleTo("GISquirrel.Pro.Tests")]
 
 namespace Seldanix.GISquirrel.Pro.Db
 {

@@ -15,7 +15,7 @@ namespace ArcGIS.Core.Data
 namespace ArcGIS.Core.Data.PluginDatastore
 {
     /// <summary>Connection to a plug-in data source.</summary>
-    public sealed class PluginDatasourceConnectionPath
+    public sealed class PluginDatasourceConnectionPath : Connector
     {
         public PluginDatasourceConnectionPath(string pluginIdentifier, Uri datasourcePath)
         {
@@ -35,7 +35,7 @@ namespace ArcGIS.Core.Data.PluginDatastore
         private readonly PluginDatasourceTemplate _datasource;
 
         /// <summary>Its connection string is the datasource path as given.</summary>
-        public PluginDatastore(PluginDatasourceConnectionPath connectionPath) : base(connectionPath.DatasourcePath.OriginalString)
+        public PluginDatastore(PluginDatasourceConnectionPath connectionPath) : base(connectionPath.DatasourcePath.OriginalString, connectionPath)
         {
             _datasource = (PluginDatasourceTemplate)Activator.CreateInstance(_plugins[connectionPath.PluginIdentifier]);
             _datasource.Open(connectionPath.DatasourcePath);

@@ -42,8 +42,6 @@ namespace ArcGIS.Core.Data
             _ => "\""
         };
 
-        public string GetSQLSpecialCharacter(SQLSpecialCharacter character) => GetSpecialCharacter(character);
-
         /// <summary>Splits <c>[database.][owner.]table</c>; missing parts are empty.</summary>
         public Tuple<string, string, string> ParseTableName(string tableName)
         {
@@ -57,17 +55,26 @@ namespace ArcGIS.Core.Data
         public IReadOnlyList<SQLClause> GetSupportedClauses() => [SQLClause.Distinct, SQLClause.OrderBy];
     }
 
+    /// <summary>The path or properties a datastore is opened with.</summary>
+    public abstract class Connector
+    {
+    }
+
     /// <summary>A data source.</summary>
     public abstract class Datastore : IDisposable
     {
         private readonly string _connectionString;
+        private readonly Connector _connector;
 
-        private protected Datastore(string connectionString)
+        private protected Datastore(string connectionString, Connector connector)
         {
             _connectionString = connectionString;
+            _connector = connector;
         }
 
         public string GetConnectionString() => _connectionString;
+
+        public Connector GetConnector() => _connector;
 
         public SQLSyntax GetSQLSyntax() => new SQLSyntax();
 
@@ -77,7 +84,7 @@ namespace ArcGIS.Core.Data
     }
 
     /// <summary>Path of a file geodatabase.</summary>
-    public sealed class FileGeodatabaseConnectionPath
+    public sealed class FileGeodatabaseConnectionPath : Connector
     {
         public FileGeodatabaseConnectionPath(Uri path)
         {
@@ -95,7 +102,7 @@ namespace ArcGIS.Core.Data
         internal readonly Dictionary<string, Domain> Domains;
 
         /// <summary>Opens the geodatabase at <paramref name="path"/>, empty if none was created there.</summary>
-        public Geodatabase(FileGeodatabaseConnectionPath path) : base(path.Path.AbsolutePath)
+        public Geodatabase(FileGeodatabaseConnectionPath path) : base(path.Path.AbsolutePath, path)
         {
             lock (_open)
             {
@@ -393,8 +400,6 @@ namespace ArcGIS.Core.Data
 
         public string GetName() => _description.Name;
 
-        public string GetDescription() => _description.Description;
-
         public FieldType GetFieldType() => _description.FieldType;
     }
 
@@ -676,8 +681,6 @@ namespace ArcGIS.Core.Data.DDL
         public string Name { get; }
 
         public FieldType FieldType { get; }
-
-        public string Description { get; set; }
     }
 
     /// <summary>Describes a coded value domain.</summary>
@@ -717,8 +720,6 @@ namespace ArcGIS.Core.Data.DDL
         {
             _geodatabase = geodatabase;
         }
-
-        public IReadOnlyList<string> ErrorMessages => _errors;
 
         public static Geodatabase CreateGeodatabase(FileGeodatabaseConnectionPath path)
         {

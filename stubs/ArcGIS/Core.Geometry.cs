@@ -37,12 +37,6 @@ namespace ArcGIS.Core.Geometry
         WktExportDefaults = 0, WktExportStripZs = 1, WktExportStripMs = 2
     }
 
-    /// <summary>WKT import options.</summary>
-    public enum WktImportFlags
-    {
-        WktImportDefaults = 0
-    }
-
     /// <summary>A coordinate system, known by its well-known id (0: unknown).</summary>
     public sealed class SpatialReference
     {
@@ -119,10 +113,6 @@ namespace ArcGIS.Core.Geometry
         }
 
         public override GeometryType GeometryType => GeometryType.Point;
-
-        public double X => ((Nts.Point)NtsGeometry).X;
-
-        public double Y => ((Nts.Point)NtsGeometry).Y;
 
         public double Z => ((Nts.Point)NtsGeometry).Z;
     }
@@ -210,13 +200,6 @@ namespace ArcGIS.Core.Geometry
             => new(Nts.GeometryFactory.Default.CreatePoint(new Nts.Coordinate(x, y)), spatialReference);
     }
 
-    /// <summary>Creates multipoints.</summary>
-    public static class MultipointBuilderEx
-    {
-        public static Multipoint CreateMultipoint(IEnumerable<MapPoint> points, SpatialReference spatialReference = null)
-            => new(Nts.GeometryFactory.Default.CreateMultiPoint(points.Select(p => (Nts.Point)p.NtsGeometry).ToArray()), spatialReference);
-    }
-
     /// <summary>Creates polylines.</summary>
     public static class PolylineBuilderEx
     {
@@ -283,9 +266,6 @@ namespace ArcGIS.Core.Geometry
             }
             return new WKTWriter(4) { OutputOrdinates = ordinates }.Write(geometry.NtsGeometry);
         }
-
-        public Geometry ImportFromWKT(WktImportFlags importFlags, string wktString, SpatialReference spatialReference)
-            => Geometry.Wrap(new WKTReader().Read(wktString), spatialReference);
     }
 }
 

@@ -52,16 +52,11 @@ namespace ArcGIS.Desktop.Framework
     /// <summary>The host application.</summary>
     public static class FrameworkApplication
     {
-        private static readonly List<Notification> _notifications = new();
-
         public static ApplicationTheme ApplicationTheme => ApplicationTheme.Default;
 
         public static State State { get; } = new();
 
         public static DockPaneManager DockPaneManager { get; } = new();
-
-        /// <summary>The notifications added so far.</summary>
-        public static IReadOnlyList<Notification> Notifications => _notifications;
 
         /// <summary>Always null: the stand-in loads no modules.</summary>
         public static Module FindModule(string id) => null;
@@ -78,7 +73,9 @@ namespace ArcGIS.Desktop.Framework
         {
         }
 
-        public static void AddNotification(Notification notification) => _notifications.Add(notification);
+        public static void AddNotification(Notification notification)
+        {
+        }
     }
 }
 
