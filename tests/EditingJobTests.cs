@@ -4,7 +4,6 @@ using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Data.PluginDatastore;
 using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Mapping;
-using Npgsql;
 using Seldanix.GISquirrel.Pro.Db;
 using Xunit;
 
@@ -14,42 +13,22 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// The Start editing / Stop editing job on a GISquirrel layer of the server of GISQUIRREL_TEST_PG. Tests that set the stand-in's MapView.Active share a collection.
     /// </summary>
     [Collection("MapView.Active")]
-    public sealed class EditingJobTests : IDisposable
+    public sealed class EditingJobTests : PgsqlTest
     {
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
-        private readonly ConnectionFile _connectionFile;
         private readonly GISquirrelTableInfo _tableInfo;
 
         public EditingJobTests()
         {
-            Sql($@"CREATE SCHEMA {_schema};
-                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text, locked_by varchar(128), geom geometry(LineString, 28992));
+            Sql($@"CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text, locked_by varchar(128), geom geometry(LineString, 28992));
                 INSERT INTO {_schema}.roads (name, geom) VALUES ('a', 'SRID=28992;LINESTRING(0 0, 10 5)'), ('b', 'SRID=28992;LINESTRING(20 20, 30 30)'), ('c', 'SRID=28992;LINESTRING(1 1, 2 2)');");
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            _connectionFile = new ConnectionFile
-            {
-                File = Path.Combine(Path.GetTempPath(), $"{_schema}.asq"), DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}", Database = builder.Database, Username = builder.Username, Password = builder.Password
-            };
-            _connectionFile.WriteConnectionFile();
-            IDatabase db = DbFactory.CreateDb(_connectionFile)!;
-            db.CheckMetadataTable(false);
+            _db.CheckMetadataTable(false);
             _tableInfo = new GISquirrelTableInfo
             {
                 Name = $"{_schema}_roads", DataSourceSchema = _schema, DataSource = "roads", IdColumn = "id", GeometryColumn = "geom",
                 GeometryType = GeometryType.Polyline, Srid = 28992, DataSourceType = DataSourceType.FeatureClass
             };
-            db.InsertFeatureClass(_tableInfo);
+            _db.InsertFeatureClass(_tableInfo);
             PluginDatastore.Register("seldanix_GISquirrel_PluginDatasource", typeof(GISquirrelPluginDatasource));
-        }
-
-        public void Dispose()
-        {
-            File.Delete(_connectionFile.File!);
-            Sql($"DROP SCHEMA {_schema} CASCADE; DELETE FROM public.gisquirrel_feature_classes WHERE data_source_schema = '{_schema}'");
         }
 
         /// <summary>
@@ -130,18 +109,8 @@ namespace Seldanix.GISquirrel.Pro.Tests
 
         private string Rows()
         {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new($"SELECT string_agg(id || ':' || name || ':' || coalesce(locked_by, '-') || ':' || ST_AsText(geom), ' ' ORDER BY id) FROM {_schema}.roads", connection);
-            return (string)command.ExecuteScalar()!;
-        }
-
-        private static void Sql(string sql)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            command.ExecuteNonQuery();
+            return Rows($"SELECT string_agg(id || ':' || name || ':' || coalesce(locked_by, '-') || ':' || ST_AsText(geom), ' ' ORDER BY id) FROM {_schema}.roads",
+                r => r.GetString(0))[0];
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Data;
 using ArcGIS.Core.Geometry;
-using Npgsql;
 using Seldanix.GISquirrel.Pro.Db;
 using Xunit;
 
@@ -9,38 +8,17 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// <summary>
     /// The PostgreSQL data layer against the server of GISQUIRREL_TEST_PG; each test works in a schema of its own.
     /// </summary>
-    public sealed class PgsqlDatabaseTests : IDisposable
+    public sealed class PgsqlDatabaseTests : PgsqlTest
     {
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
-        private readonly IDatabase _db;
-
         public PgsqlDatabaseTests()
         {
-            Sql($@"CREATE SCHEMA {_schema};
-                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, code integer, name text, geom geometry(LineString, 28992));
+            Sql($@"CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, code integer, name text, geom geometry(LineString, 28992));
                 INSERT INTO {_schema}.roads (code, name, geom) VALUES
                     (1, 'a', ST_GeomFromText('LINESTRING(0 0, 10 5)', 28992)), (2, 'b', ST_GeomFromText('LINESTRING(-2 1, 4 8)', 28992));
                 CREATE TABLE {_schema}.mixed (gid integer, geom geometry);
                 INSERT INTO {_schema}.mixed VALUES (1, ST_GeomFromText('POINT(1 1)', 4326)), (2, ST_GeomFromText('MULTIPOINT(1 1, 2 2)', 4326)),
                     (3, ST_GeomFromText('POLYGON((0 0, 1 0, 1 1, 0 0))', 28992)), (4, NULL);");
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            _db = DbFactory.CreateDb(new ConnectionFile
-            {
-                DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}",
-                Database = builder.Database,
-                Username = builder.Username,
-                Password = builder.Password
-            })!;
             Assert.True(_db.CheckMetadataTable(false));
-        }
-
-        public void Dispose()
-        {
-            Sql($"DROP SCHEMA {_schema} CASCADE; DELETE FROM public.gisquirrel_feature_classes WHERE data_source_schema = '{_schema}'");
         }
 
         [Fact]
@@ -137,14 +115,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.Equal((-2d, 0d, 10d, 8d), (extent.XMin, extent.YMin, extent.XMax, extent.YMax));
             Sql($"DELETE FROM {_schema}.roads");
             Assert.Null(_db.Extent(new GISquirrelTableInfo { DataSourceSchema = _schema, DataSource = "roads", GeometryColumn = "geom" }));
-        }
-
-        private static void Sql(string sql)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            command.ExecuteNonQuery();
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Data.Common;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
-using Npgsql;
 using Seldanix.GISquirrel.Pro.Db;
 using Xunit;
 
@@ -12,16 +11,11 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// <summary>
     /// Locks and saving edits on PostgreSQL: features of an in-memory edit geodatabase written row by row and through the bulk-update tables.
     /// </summary>
-    public sealed class PgsqlEditingTests : IDisposable
+    public sealed class PgsqlEditingTests : PgsqlTest
     {
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
         private static readonly SpatialReference _sr = SpatialReferenceBuilder.CreateSpatialReference(28992);
 
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
         private readonly string _role = $"gisq_{Guid.NewGuid():N}";
-        private readonly IDatabase _db;
         private readonly IDatabase _other;
         private readonly GISquirrelTableInfo _roads;
         private readonly FeatureClass _roadsEdit;
@@ -29,16 +23,14 @@ namespace Seldanix.GISquirrel.Pro.Tests
 
         public PgsqlEditingTests()
         {
-            Sql($@"CREATE SCHEMA {_schema};
-                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text NOT NULL, code integer CHECK (code > 0), locked_by varchar(128),
+            Sql($@"CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text NOT NULL, code integer CHECK (code > 0), locked_by varchar(128),
                     last_edited_user varchar(128), last_edited_date timestamp, shape_length double precision, geom geometry(MultiLineString, 28992));
                 INSERT INTO {_schema}.roads (name, code, geom) VALUES ('a', 1, 'SRID=28992;MULTILINESTRING((0 0, 1 1))'), ('b', 2, 'SRID=28992;MULTILINESTRING((1 1, 2 2))');
                 CREATE TABLE {_schema}.parcels (pid integer PRIMARY KEY, name text, shape_area double precision, geom geometry(Polygon, 28992));
                 INSERT INTO {_schema}.parcels VALUES (7, 'p', 1, 'SRID=28992;POLYGON((0 0, 1 0, 1 1, 0 0))');
                 CREATE VIEW {_schema}.parcel_view AS SELECT * FROM {_schema}.parcels WHERE pid > 100;
                 CREATE ROLE {_role} LOGIN; GRANT USAGE ON SCHEMA {_schema} TO {_role}; GRANT SELECT, UPDATE ON {_schema}.roads TO {_role};");
-            _db = Connect(null);
-            _other = Connect(_role);
+            _other = DbFactory.CreateDb(Connection(_role))!;
             _roads = new() { DataSourceSchema = _schema, DataSource = "roads", IdColumn = "id", GeometryColumn = "geom", GeometryType = GeometryType.Polyline, Srid = 28992 };
 
             Geodatabase edit = SchemaBuilder.CreateGeodatabase(new FileGeodatabaseConnectionPath(new Uri(Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.gdb"))));
@@ -50,9 +42,10 @@ namespace Seldanix.GISquirrel.Pro.Tests
             _parcelsEdit = edit.OpenDataset<FeatureClass>("parcels");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Sql($"DROP SCHEMA {_schema} CASCADE; DROP ROLE {_role}");
+            base.Dispose();
+            Sql($"DROP ROLE {_role}");
         }
 
         [Fact]
@@ -148,19 +141,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.Equal("timeout", _db.MakeValidMessage("timeout"));
         }
 
-        private IDatabase Connect(string? userName)
-        {
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            return DbFactory.CreateDb(new ConnectionFile
-            {
-                DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}",
-                Database = builder.Database,
-                Username = userName ?? builder.Username,
-                Password = builder.Password
-            })!;
-        }
-
         private Feature Road(string? name, int code, params double[] xy)
         {
             return NewFeature(_roadsEdit, PolylineBuilderEx.CreatePolyline(xy.Chunk(2).Select(p => MapPointBuilderEx.CreateMapPoint(p[0], p[1], _sr)), _sr),
@@ -189,28 +169,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
         private List<(int, string?)> LockedBy()
         {
             return Rows($"SELECT id, locked_by FROM {_schema}.roads ORDER BY id", r => (r.GetInt32(0), r[1] as string));
-        }
-
-        private static List<T> Rows<T>(string sql, Func<NpgsqlDataReader, T> read)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            using NpgsqlDataReader reader = command.ExecuteReader();
-            List<T> rows = [];
-            while (reader.Read())
-            {
-                rows.Add(read(reader));
-            }
-            return rows;
-        }
-
-        private static void Sql(string sql)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            command.ExecuteNonQuery();
         }
     }
 }

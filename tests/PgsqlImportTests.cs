@@ -11,40 +11,19 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// <summary>
     /// Importing an in-memory feature class into PostgreSQL, restoring its domains and copying it into an edit geodatabase.
     /// </summary>
-    public sealed class PgsqlImportTests : IDisposable
+    public sealed class PgsqlImportTests : PgsqlTest
     {
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
         private static readonly SpatialReference _sr = SpatialReferenceBuilder.CreateSpatialReference(28992);
 
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
-        private readonly IDatabase _db;
         private readonly GISquirrelTableInfo _info;
 
         public PgsqlImportTests()
         {
-            Sql($"CREATE SCHEMA {_schema}");
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            _db = DbFactory.CreateDb(new ConnectionFile
-            {
-                DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}",
-                Database = builder.Database,
-                Username = builder.Username,
-                Password = builder.Password
-            })!;
             _info = new GISquirrelTableInfo
             {
                 Name = $"{_schema}_roads", DataSourceSchema = _schema, DataSource = "roads", IdColumn = "objectid", GeometryColumn = "shape",
                 GeometryType = GeometryType.Polyline, Srid = 28992
             };
-        }
-
-        public void Dispose()
-        {
-            Sql($@"DROP SCHEMA {_schema} CASCADE;
-                DO $$ BEGIN DELETE FROM public.gisquirrel_domains WHERE table_schema = '{_schema}'; EXCEPTION WHEN undefined_table THEN END $$");
         }
 
         [Fact]
@@ -94,7 +73,7 @@ namespace Seldanix.GISquirrel.Pro.Tests
             FeatureClass roads = Roads();
             Assert.False((await _db.BulkImport(_info, roads, null)).ok);
             Assert.True(await _db.CreateSpatialTable(_info, roads, true, false));
-            Assert.False(await _db.CreateSpatialTable(_info, roads, false, false));
+            await Assert.ThrowsAsync<PostgresException>(() => _db.CreateSpatialTable(_info, roads, false, false));
             Assert.True(await _db.CreateDomains(_info, roads, false));
 
             _db.DeleteTable(_schema, "roads", true);
@@ -135,25 +114,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
         private static Geodatabase NewGeodatabase()
         {
             return SchemaBuilder.CreateGeodatabase(new FileGeodatabaseConnectionPath(new Uri($"file:///tmp/{Guid.NewGuid():N}.gdb")));
-        }
-
-        private static List<T> Rows<T>(string sql, Func<NpgsqlDataReader, T> read)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            using NpgsqlDataReader reader = command.ExecuteReader();
-            List<T> rows = [];
-            while (reader.Read())
-            {
-                rows.Add(read(reader));
-            }
-            return rows;
-        }
-
-        private static void Sql(string sql)
-        {
-            Rows(sql, r => 0);
         }
     }
 }

@@ -1,7 +1,6 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.PluginDatastore;
 using ArcGIS.Core.Geometry;
-using Npgsql;
 using Seldanix.GISquirrel.Pro.Db;
 using Xunit;
 
@@ -10,47 +9,22 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// <summary>
     /// The plug-in datasource on the server of GISQUIRREL_TEST_PG, called as ArcGIS Pro calls it: through a PluginDatastore opened with a connection file's path.
     /// </summary>
-    public sealed class PluginDatasourceTests : IDisposable
+    public sealed class PluginDatasourceTests : PgsqlTest
     {
         private const string PluginDatasourceId = "seldanix_GISquirrel_PluginDatasource";
 
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
-        private readonly ConnectionFile _connectionFile;
-
         public PluginDatasourceTests()
         {
-            Sql($@"CREATE SCHEMA {_schema};
-                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, code integer, name text, geom geometry(LineString, 28992));
+            Sql($@"CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, code integer, name text, geom geometry(LineString, 28992));
                 INSERT INTO {_schema}.roads (code, name, geom) VALUES
                     (1, 'a', ST_GeomFromText('LINESTRING(0 0, 10 5)', 28992)), (2, 'b', ST_GeomFromText('LINESTRING(20 20, 30 30)', 28992));");
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            _connectionFile = new ConnectionFile
-            {
-                File = Path.Combine(Path.GetTempPath(), $"{_schema}.asq"),
-                DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}",
-                Database = builder.Database,
-                Username = builder.Username,
-                Password = builder.Password
-            };
-            _connectionFile.WriteConnectionFile();
-            IDatabase db = DbFactory.CreateDb(_connectionFile)!;
-            db.CheckMetadataTable(false);
-            db.InsertFeatureClass(new GISquirrelTableInfo
+            _db.CheckMetadataTable(false);
+            _db.InsertFeatureClass(new GISquirrelTableInfo
             {
                 Name = $"{_schema}_roads", DataSourceSchema = _schema, DataSource = "roads", IdColumn = "id", GeometryColumn = "geom",
                 GeometryType = GeometryType.Polyline, Srid = 28992, DataSourceType = DataSourceType.FeatureClass
             });
             PluginDatastore.Register(PluginDatasourceId, typeof(GISquirrelPluginDatasource));
-        }
-
-        public void Dispose()
-        {
-            File.Delete(_connectionFile.File!);
-            Sql($"DROP SCHEMA {_schema} CASCADE; DELETE FROM public.gisquirrel_feature_classes WHERE data_source_schema = '{_schema}'");
         }
 
         [Fact]
@@ -97,14 +71,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 rows.Add((feature.GetObjectID(), feature["name"], GeometryEngine.Instance.ExportToWKT(WktExportFlags.WktExportDefaults, feature.GetShape())));
             }
             return rows;
-        }
-
-        private static void Sql(string sql)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            command.ExecuteNonQuery();
         }
     }
 }

@@ -1,4 +1,3 @@
-using Npgsql;
 using Seldanix.GISquirrel.Pro.Db;
 using Xunit;
 
@@ -7,33 +6,12 @@ namespace Seldanix.GISquirrel.Pro.Tests
     /// <summary>
     /// The SQL script window's view against the server of GISQUIRREL_TEST_PG, in a schema of its own.
     /// </summary>
-    public sealed class SqlScriptViewModelTests : IDisposable
+    public sealed class SqlScriptViewModelTests : PgsqlTest
     {
-        private static readonly string _connectionString = Environment.GetEnvironmentVariable("GISQUIRREL_TEST_PG")
-            ?? throw new InvalidOperationException("GISQUIRREL_TEST_PG is not set (run tests/run.sh).");
-
-        private readonly string _schema = $"gisq_{Guid.NewGuid():N}";
-        private readonly IDatabase _db;
-
         public SqlScriptViewModelTests()
         {
-            Sql($@"CREATE SCHEMA {_schema};
-                CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text, geom geometry(LineString, 28992));
+            Sql($@"CREATE TABLE {_schema}.roads (id serial PRIMARY KEY, name text, geom geometry(LineString, 28992));
                 INSERT INTO {_schema}.roads (name, geom) VALUES ('a', ST_GeomFromText('LINESTRING(0 0, 10 5)', 28992));");
-            NpgsqlConnectionStringBuilder builder = new(_connectionString);
-            _db = DbFactory.CreateDb(new ConnectionFile
-            {
-                DatabaseType = DatabaseType.Pgsql,
-                Server = $"{builder.Host}:{builder.Port}",
-                Database = builder.Database,
-                Username = builder.Username,
-                Password = builder.Password
-            })!;
-        }
-
-        public void Dispose()
-        {
-            Sql($"DROP SCHEMA {_schema} CASCADE");
         }
 
         [Fact]
@@ -62,14 +40,6 @@ namespace Seldanix.GISquirrel.Pro.Tests
             viewModel.OkCommand.Execute(null);
             Assert.False(viewModel.IsNewView);
             Assert.Equal(["id", "name", "geom"], _db.GetColumns(_schema, "road_view").Select(c => c.ColumnName));
-        }
-
-        private static void Sql(string sql)
-        {
-            using NpgsqlConnection connection = new(_connectionString);
-            connection.Open();
-            using NpgsqlCommand command = new(sql, connection);
-            command.ExecuteNonQuery();
         }
     }
 }
