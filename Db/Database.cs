@@ -260,11 +260,12 @@ namespace Seldanix.GISquirrel.Pro.Db
                 r => (Srid: r.GetInt32(0), Count: Convert.ToInt32(r[1]))).ToDictionary(sc => sc.Srid, sc => sc.Count);
         }
 
-        public Envelope? Extent(GISquirrelTableInfo tableInfo)
+        public Envelope Extent(GISquirrelTableInfo tableInfo)
         {
+            SpatialReference? spatialReference = tableInfo.Srid > 0 ? SpatialReferenceBuilder.CreateSpatialReference(tableInfo.Srid) : null;
             return Query(ExtentSql(QuoteIdentifier(tableInfo.GeometryColumn!), DataSource(tableInfo)),
-                r => r.IsDBNull(0) ? null : EnvelopeBuilderEx.CreateEnvelope(r.GetDouble(0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3),
-                    tableInfo.Srid > 0 ? SpatialReferenceBuilder.CreateSpatialReference(tableInfo.Srid) : null)).Single();
+                r => r.IsDBNull(0) ? new EnvelopeBuilderEx(spatialReference).ToGeometry()
+                    : EnvelopeBuilderEx.CreateEnvelope(r.GetDouble(0), r.GetDouble(1), r.GetDouble(2), r.GetDouble(3), spatialReference)).Single();
         }
 
         #endregion Report

@@ -163,9 +163,9 @@ namespace Seldanix.GISquirrel.Pro.Db
         IDictionary<int, int> FeatureCountBySrid(GISquirrelTableInfo tableInfo);
 
         /// <summary>
-        /// The extent of the feature class's geometries; null if it has none.
+        /// The extent of the feature class's geometries; empty if it has none.
         /// </summary>
-        Envelope? Extent(GISquirrelTableInfo tableInfo);
+        Envelope Extent(GISquirrelTableInfo tableInfo);
 
         #endregion Report
 

@@ -129,7 +129,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         /// </summary>
         public override Task CreateSpatialIndex(GISquirrelTableInfo tableInfo)
         {
-            if (Extent(tableInfo) is { } e)
+            if (Extent(tableInfo) is { IsEmpty: false } e)
             {
                 NonQuery(FormattableString.Invariant($"CREATE SPATIAL INDEX {QuoteIdentifier($"sidx_{tableInfo.GeometryColumn}")} ON ") +
                     $"{QualifyTableName(tableInfo.DataSourceSchema!, tableInfo.DataSource!, true)} ({QuoteIdentifier(tableInfo.GeometryColumn!)}) " +

@@ -63,7 +63,7 @@ namespace Seldanix.GISquirrel.Pro
 
         public override Envelope GetExtent()
         {
-            return db.Extent(tableInfo)!;
+            return db.Extent(tableInfo);
         }
 
         public override GeometryType GetShapeType()

@@ -111,10 +111,10 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 _db.FeatureCountByGeometryType(mixed));
             Assert.Equal(new Dictionary<int, int> { [4326] = 2, [28992] = 1 }, _db.FeatureCountBySrid(mixed));
 
-            Envelope extent = _db.Extent(new GISquirrelTableInfo { DataSourceSchema = _schema, DataSource = "roads", GeometryColumn = "geom", Srid = 28992 })!;
+            Envelope extent = _db.Extent(new GISquirrelTableInfo { DataSourceSchema = _schema, DataSource = "roads", GeometryColumn = "geom", Srid = 28992 });
             Assert.Equal((-2d, 0d, 10d, 8d), (extent.XMin, extent.YMin, extent.XMax, extent.YMax));
             Sql($"DELETE FROM {_schema}.roads");
-            Assert.Null(_db.Extent(new GISquirrelTableInfo { DataSourceSchema = _schema, DataSource = "roads", GeometryColumn = "geom" }));
+            Assert.True(_db.Extent(new GISquirrelTableInfo { DataSourceSchema = _schema, DataSource = "roads", GeometryColumn = "geom" }).IsEmpty);
         }
     }
 }

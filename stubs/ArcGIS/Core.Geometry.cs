@@ -222,8 +222,11 @@ namespace ArcGIS.Core.Geometry
     }
 
     /// <summary>Creates envelopes.</summary>
-    public static class EnvelopeBuilderEx
+    public sealed class EnvelopeBuilderEx(SpatialReference spatialReference)
     {
+        /// <summary>The envelope built: empty, as nothing is added here.</summary>
+        public Envelope ToGeometry() => new(new Nts.Envelope(), spatialReference);
+
         public static Envelope CreateEnvelope(double xMin, double yMin, double xMax, double yMax, SpatialReference spatialReference = null)
             => new(new Nts.Envelope(xMin, xMax, yMin, yMax), spatialReference);
     }
