@@ -242,33 +242,11 @@ namespace Seldanix.GISquirrel.Pro
         }
 
         /// <summary>
-        /// The feature class a dataset becomes: a table of its name in the user's schema, with the layer's geometry type and spatial reference.
+        /// The feature class a dataset becomes, under the name the user gave it.
         /// </summary>
-        private async Task<GISquirrelTableInfo> CreateTableInfo(ImportDataset dataset, string schema)
+        private Task<GISquirrelTableInfo> CreateTableInfo(ImportDataset dataset, string schema)
         {
-            var name = dataset.FeatureClassName.Trim();
-            var tableInfo = new GISquirrelTableInfo()
-            {
-                Name = name,
-                DataSourceCatalog = _connectionFile.Database,
-                DataSourceSchema = schema,
-                DataSource = _db.FormatTableName(name, true),
-                DataSourceType = DataSourceType.Table,
-                GeometryColumn = _db.GeometryColumnName
-            };
-
-            await QueuedTask.Run(() =>
-            {
-                var definition = dataset.Layer.GetFeatureClass().GetDefinition();
-                var oidField = definition.GetObjectIDField();
-                tableInfo.IdColumn = Db.Properties.Settings.Default.IdColumnNameDefaultToDb || string.IsNullOrEmpty(oidField) ? _db.IdColumnName : _db.FormatColumnName(oidField, true);
-                tableInfo.GeometryType = definition.GetShapeType();
-                tableInfo.Srid = definition.GetSpatialReference()?.Wkid ?? 0;
-                tableInfo.HasZ = definition.HasZ();
-                tableInfo.HasM = definition.HasM();
-            });
-
-            return tableInfo;
+            return QueuedTask.Run(() => GISquirrelProjectItem.NewTableInfo(_db, _connectionFile, dataset.Layer.GetFeatureClass(), dataset.FeatureClassName.Trim(), schema));
         }
 
         #endregion Private Methods

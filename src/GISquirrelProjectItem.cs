@@ -153,7 +153,8 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     return false;
                 }
-                List<(GISquirrelTableInfo, FeatureClass)> imports = await QueuedTask.Run(() => featureClasses.Select(fc => (NewTableInfo(db, connectionFile, fc), fc)).ToList());
+                string schema = string.IsNullOrEmpty(db.UserDefaultSchema) ? db.GlobalDefaultSchema : db.UserDefaultSchema;
+                List<(GISquirrelTableInfo, FeatureClass)> imports = await QueuedTask.Run(() => featureClasses.Select(fc => (NewTableInfo(db, connectionFile, fc, fc.GetName().Split('.').Last(), schema), fc)).ToList());
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     ImportWindow window = new ImportWindow();
@@ -180,15 +181,17 @@ namespace Seldanix.GISquirrel.Pro
             return imported;
         }
 
-        private static GISquirrelTableInfo NewTableInfo(IDatabase db, ConnectionFile connectionFile, FeatureClass fc)
+        /// <summary>
+        /// The feature class a source feature class becomes when imported: a table of the given name in the schema, with the source's geometry type and spatial reference.
+        /// </summary>
+        internal static GISquirrelTableInfo NewTableInfo(IDatabase db, ConnectionFile connectionFile, FeatureClass fc, string name, string schema)
         {
             FeatureClassDefinition definition = fc.GetDefinition();
-            string name = fc.GetName().Split('.').Last();
             return new GISquirrelTableInfo
             {
                 Name = name,
                 DataSourceCatalog = connectionFile.Database,
-                DataSourceSchema = string.IsNullOrEmpty(db.UserDefaultSchema) ? db.GlobalDefaultSchema : db.UserDefaultSchema,
+                DataSourceSchema = schema,
                 DataSource = db.FormatTableName(name, true),
                 IdColumn = Db.Properties.Settings.Default.IdColumnNameDefaultToDb || !definition.HasObjectID() ? db.IdColumnName : db.FormatColumnName(definition.GetObjectIDField(), true),
                 GeometryColumn = db.GeometryColumnName,
