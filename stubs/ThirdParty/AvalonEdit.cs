@@ -16,6 +16,9 @@ namespace ICSharpCode.AvalonEdit
         public static readonly System.Windows.DependencyProperty SyntaxHighlightingProperty = System.Windows.DependencyProperty.Register(nameof(SyntaxHighlighting),
             typeof(Highlighting.IHighlightingDefinition), typeof(TextEditor));
 
+        public static readonly System.Windows.DependencyProperty IsModifiedProperty = System.Windows.DependencyProperty.Register(nameof(IsModified),
+            typeof(bool), typeof(TextEditor), new System.Windows.FrameworkPropertyMetadata(false, System.Windows.FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+
         public static readonly System.Windows.DependencyProperty IsReadOnlyProperty = System.Windows.DependencyProperty.Register(nameof(IsReadOnly),
             typeof(bool), typeof(TextEditor));
 
@@ -34,6 +37,13 @@ namespace ICSharpCode.AvalonEdit
         {
             get => (Highlighting.IHighlightingDefinition)GetValue(SyntaxHighlightingProperty);
             set => SetValue(SyntaxHighlightingProperty, value);
+        }
+
+        /// <summary>Whether the text was changed; nothing edits it here.</summary>
+        public bool IsModified
+        {
+            get => (bool)GetValue(IsModifiedProperty);
+            set => SetValue(IsModifiedProperty, value);
         }
 
         /// <summary>Whether the text can't be edited.</summary>
