@@ -514,6 +514,7 @@ namespace Seldanix.GISquirrel.Pro.Db
                     .Select(f => $", {QuoteIdentifier(f.Column)} {SqlType(f.Field.FieldType, f.Field.Length)}")));
                 NonQuery($"CREATE TABLE {DataSource(tableInfo)} ({QuoteIdentifier(tableInfo.IdColumn!)} {IdColumnSqlType}{columns}, " +
                     $"{QuoteIdentifier(tableInfo.GeometryColumn!)} {GeometrySqlType(tableInfo)})");
+                RegisterGeometryColumn(tableInfo);
                 if (createSpatialIndex)
                 {
                     await CreateSpatialIndex(tableInfo);
@@ -683,6 +684,28 @@ namespace Seldanix.GISquirrel.Pro.Db
         /// The geometry column's type for the feature class's geometry type, SRID, z and m.
         /// </summary>
         protected abstract string GeometrySqlType(GISquirrelTableInfo tableInfo);
+
+        /// <summary>
+        /// Records a created table's geometry column where the database doesn't itself (PostGIS does).
+        /// </summary>
+        protected virtual void RegisterGeometryColumn(GISquirrelTableInfo tableInfo)
+        {
+        }
+
+        /// <summary>
+        /// The OGC geometry type name of an ArcGIS geometry type; lines and polygons are multi-part, as ArcGIS's are.
+        /// </summary>
+        protected static string OgcGeometryType(GeometryType geometryType)
+        {
+            return geometryType switch
+            {
+                GeometryType.Point => "Point",
+                GeometryType.Multipoint => "MultiPoint",
+                GeometryType.Polyline => "MultiLineString",
+                GeometryType.Polygon => "MultiPolygon",
+                _ => "Geometry"
+            };
+        }
 
         /// <summary>
         /// The SQL expression of the feature class's geometry made from a WKB expression (a column or a parameter).

@@ -61,7 +61,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         /// </summary>
         public bool CanUpdateLicence => !File.Exists(LicenceFile) || !File.GetAttributes(LicenceFile).HasFlag(FileAttributes.ReadOnly);
 
-        public bool EvaluationTimeElapsed => !IsLicensed && DateTimeOffset.Now - FirstUse > TimeSpan.FromDays(EvaluationDays);
+        public bool EvaluationTimeElapsed => !IsLicensed && (FirstUse > DateTimeOffset.Now || DateTimeOffset.Now - FirstUse > TimeSpan.FromDays(EvaluationDays));
 
         public string EvaluationTimeExpiredMessage => string.Format(Resources.MessageEvaluationTimeExpired, EvaluationDays);
 

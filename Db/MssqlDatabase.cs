@@ -3,6 +3,7 @@ using System.Data.Common;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
 using Microsoft.Data.SqlClient;
+using Seldanix.GISquirrel.Pro.Db.Properties;
 
 namespace Seldanix.GISquirrel.Pro.Db
 {
@@ -41,18 +42,19 @@ namespace Seldanix.GISquirrel.Pro.Db
         }
 
         /// <summary>
-        /// Geometry columns are marked Geometry; integer columns are marked Identity when unique or an identity (any integer column of a view).
+        /// Geometry columns are marked Geometry; integer columns are marked Identity when unique or an identity
+        /// (any integer column of a view while computed view keys are allowed).
         /// </summary>
         public override List<ColumnInfo> GetColumns(string schema, string table)
         {
             return Query(@"SELECT c.name, CASE WHEN TYPE_NAME(c.user_type_id) = 'geometry' THEN 2
-                    WHEN TYPE_NAME(c.user_type_id) IN ('smallint', 'int', 'bigint') AND (OBJECTPROPERTY(c.object_id, 'IsView') = 1 OR c.is_identity = 1 OR EXISTS
+                    WHEN TYPE_NAME(c.user_type_id) IN ('smallint', 'int', 'bigint') AND ((@p1 = 1 AND OBJECTPROPERTY(c.object_id, 'IsView') = 1) OR c.is_identity = 1 OR EXISTS
                         (SELECT 1 FROM sys.indexes i JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id
                         WHERE i.object_id = c.object_id AND i.is_unique = 1 AND ic.key_ordinal > 0
                         GROUP BY i.index_id HAVING COUNT(*) = 1 AND MAX(ic.column_id) = c.column_id)) THEN 1
                     ELSE 0 END
                 FROM sys.columns c WHERE c.object_id = OBJECT_ID(@p0) ORDER BY c.column_id",
-                r => new ColumnInfo(r.GetString(0), (SpecialColumn)r.GetInt32(1)), QualifyTableName(schema, table, true));
+                r => new ColumnInfo(r.GetString(0), (SpecialColumn)r.GetInt32(1)), QualifyTableName(schema, table, true), Settings.Default.AllowComputedViewKeys);
         }
 
         #endregion Catalog
@@ -124,6 +126,8 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         protected override string IdColumnSqlType => "int IDENTITY PRIMARY KEY";
 
+        private const string OgcGeometryColumnsTableName = "geometry_columns";
+
         /// <summary>
         /// Over the extent of the rows grown by one unit (a geometry index needs a bounding box); none while the table has no geometry.
         /// </summary>
@@ -166,6 +170,26 @@ namespace Seldanix.GISquirrel.Pro.Db
         protected override string GeometrySqlType(GISquirrelTableInfo tableInfo)
         {
             return "geometry";
+        }
+
+        /// <summary>
+        /// While OGC metadata is maintained: the table's row in the OGC Simple Features geometry_columns, which is created in the metadata table's schema when missing.
+        /// Two dimensions, as z and m are stripped on import.
+        /// </summary>
+        protected override void RegisterGeometryColumn(GISquirrelTableInfo tableInfo)
+        {
+            if (!Settings.Default.MaintainOgcMetadata)
+            {
+                return;
+            }
+            string table = QualifyTableName(GlobalDefaultSchema, OgcGeometryColumnsTableName, true);
+            if (!ObjectExists(ObjectTypes.Table, GlobalDefaultSchema, OgcGeometryColumnsTableName))
+            {
+                NonQuery($"CREATE TABLE {table} (f_table_catalog nvarchar(128) NOT NULL, f_table_schema nvarchar(128) NOT NULL, f_table_name nvarchar(128) NOT NULL, " +
+                    "f_geometry_column nvarchar(128) NOT NULL, coord_dimension int NOT NULL, srid int NOT NULL, geometry_type nvarchar(30) NOT NULL)");
+            }
+            NonQuery($"INSERT INTO {table} VALUES (@p0, @p1, @p2, @p3, 2, @p4, @p5)", ConnectionFile.Database, tableInfo.DataSourceSchema, tableInfo.DataSource,
+                tableInfo.GeometryColumn, tableInfo.Srid, OgcGeometryType(tableInfo.GeometryType).ToUpperInvariant());
         }
 
         protected override string GeometryFromWkbSql(GISquirrelTableInfo tableInfo, string wkb)

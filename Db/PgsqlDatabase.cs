@@ -33,17 +33,18 @@ namespace Seldanix.GISquirrel.Pro.Db
         }
 
         /// <summary>
-        /// Geometry columns are marked Geometry; integer columns are marked Identity when unique or an identity (any integer column of a view).
+        /// Geometry columns are marked Geometry; integer columns are marked Identity when unique or an identity
+        /// (any integer column of a view while computed view keys are allowed).
         /// </summary>
         public override List<ColumnInfo> GetColumns(string schema, string table)
         {
             return Query(@"SELECT a.attname, CASE WHEN t.typname = 'geometry' THEN 2
-                    WHEN t.typname IN ('int2', 'int4', 'int8') AND (c.relkind NOT IN ('r', 'p') OR a.attidentity IN ('a', 'd') OR EXISTS
+                    WHEN t.typname IN ('int2', 'int4', 'int8') AND ((@p2 AND c.relkind NOT IN ('r', 'p')) OR a.attidentity IN ('a', 'd') OR EXISTS
                         (SELECT 1 FROM pg_index i WHERE i.indrelid = c.oid AND i.indisunique AND i.indnkeyatts = 1 AND i.indkey[0] = a.attnum)) THEN 1
                     ELSE 0 END
                 FROM pg_attribute a JOIN pg_class c ON c.oid = a.attrelid JOIN pg_namespace n ON n.oid = c.relnamespace JOIN pg_type t ON t.oid = a.atttypid
                 WHERE n.nspname = @p0 AND c.relname = @p1 AND a.attnum > 0 AND NOT a.attisdropped ORDER BY a.attnum",
-                r => new ColumnInfo(r.GetString(0), (SpecialColumn)r.GetInt32(1)), schema, table);
+                r => new ColumnInfo(r.GetString(0), (SpecialColumn)r.GetInt32(1)), schema, table, Settings.Default.AllowComputedViewKeys);
         }
 
         #endregion Catalog
@@ -151,15 +152,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         /// </summary>
         protected override string GeometrySqlType(GISquirrelTableInfo tableInfo)
         {
-            string type = tableInfo.GeometryType switch
-            {
-                GeometryType.Point => "Point",
-                GeometryType.Multipoint => "MultiPoint",
-                GeometryType.Polyline => "MultiLineString",
-                GeometryType.Polygon => "MultiPolygon",
-                _ => "Geometry"
-            };
-            return $"geometry({type}{(tableInfo.HasZ ? "Z" : "")}{(tableInfo.HasM ? "M" : "")}, {tableInfo.Srid})";
+            return $"geometry({OgcGeometryType(tableInfo.GeometryType)}{(tableInfo.HasZ ? "Z" : "")}{(tableInfo.HasM ? "M" : "")}, {tableInfo.Srid})";
         }
 
         protected override string GeometryFromWkbSql(GISquirrelTableInfo tableInfo, string wkb)

@@ -42,7 +42,7 @@ namespace Seldanix.GISquirrel.Pro
                     {
                         if (cf != null && db != null && dbFClass != null)
                         {
-                            Import.ImportLayer(cf, db, dbFClass, fLayer, true, importMethod);
+                            Import.ImportLayer(cf, db, dbFClass, fLayer, addLayerToMap, importMethod);
                         }
                     }, DispatcherPriority.ApplicationIdle);
                 };

@@ -383,6 +383,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 if (SetProperty(ref _selectedLayer, value, nameof(SelectedLayer)))
                 {
+                    _fLayersSelected = _selectedLayer == null ? null : new ObservableCollection<LayerSelection> { _selectedLayer };
                     if (_selectedLayer != null)
                     {
                         Task.Run(async () =>

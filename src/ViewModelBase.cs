@@ -39,11 +39,13 @@ namespace Seldanix.GISquirrel.Pro
                 if (_window != null)
                 {
                     _window.ContentRendered -= OnWindowContentRendered;
+                    _window.Closed -= OnWindowClosed;
                 }
                 _window = value;
                 if (_window != null)
                 {
                     _window.ContentRendered += OnWindowContentRendered;
+                    _window.Closed += OnWindowClosed;
                 }
             }
         }
@@ -82,6 +84,11 @@ namespace Seldanix.GISquirrel.Pro
 
         protected virtual void OnWindowContentRendered(object sender, EventArgs e)
         {
+        }
+
+        private void OnWindowClosed(object sender, EventArgs e)
+        {
+            Window = null;
         }
 
         #endregion Protected Methods

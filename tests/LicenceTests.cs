@@ -27,11 +27,13 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.Equal(1000, licence.EvaluationLimitRecords);
         }
 
-        [Fact]
-        public void FirstUseOlderThanThePeriod_HasElapsed()
+        [Theory]
+        [InlineData(-31)]
+        [InlineData(1)]
+        public void FirstUseOlderThanThePeriodOrInTheFuture_HasElapsed(int days)
         {
             Directory.CreateDirectory(_folder);
-            File.WriteAllText(Path.Combine(_folder, "FirstUse.txt"), DateTimeOffset.Now.AddDays(-31).ToString("o"));
+            File.WriteAllText(Path.Combine(_folder, "FirstUse.txt"), DateTimeOffset.Now.AddDays(days).ToString("o"));
 
             Assert.True(new Licence(_folder).EvaluationTimeElapsed);
         }

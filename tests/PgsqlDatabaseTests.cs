@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Seldanix.GISquirrel.Pro.Tests
 {
+    using Settings = Seldanix.GISquirrel.Pro.Db.Properties.Settings;
+
     /// <summary>
     /// The PostgreSQL data layer against the server of GISQUIRREL_TEST_PG; each test works in a schema of its own.
     /// </summary>
@@ -91,6 +93,25 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.False(_db.IsUpdatable(_schema, "road_count", out message));
             Assert.NotEmpty(message);
             Assert.False(_db.IsUpdatable(_schema, "missing", out message));
+        }
+
+        [Fact]
+        public void ViewIntegerColumns_AreIdCandidates_OnlyWhileComputedViewKeysAreAllowed()
+        {
+            Sql($"CREATE VIEW {_schema}.road_view AS SELECT id, code, geom FROM {_schema}.roads");
+            bool allow = Settings.Default.AllowComputedViewKeys;
+            try
+            {
+                Settings.Default.AllowComputedViewKeys = false;
+                Assert.Equal([SpecialColumn.None, SpecialColumn.None, SpecialColumn.Geometry], _db.GetColumns(_schema, "road_view").Select(c => c.SpecialColumn));
+                Settings.Default.AllowComputedViewKeys = true;
+                Assert.Equal([SpecialColumn.Identity, SpecialColumn.Identity, SpecialColumn.Geometry], _db.GetColumns(_schema, "road_view").Select(c => c.SpecialColumn));
+                Assert.Equal(SpecialColumn.None, _db.GetColumns(_schema, "roads").Single(c => c.ColumnName == "code").SpecialColumn);
+            }
+            finally
+            {
+                Settings.Default.AllowComputedViewKeys = allow;
+            }
         }
 
         [Fact]
