@@ -20,6 +20,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         private string? _username;
         private string? _password;
         private bool _trustServerCertificate;
+        private SslMode _sslMode = SslMode.Prefer;
 
         #endregion Private Fields
 
@@ -47,6 +48,7 @@ namespace Seldanix.GISquirrel.Pro.Db
                 Username = content.Username;
                 Password = content.Password;
                 TrustServerCertificate = content.TrustServerCertificate;
+                SslMode = content.SslMode;
             }
             catch (Exception ex) when (showErrors)
             {
@@ -92,6 +94,11 @@ namespace Seldanix.GISquirrel.Pro.Db
         public bool TrustServerCertificate { get => _trustServerCertificate; set => SetProperty(ref _trustServerCertificate, value); }
 
         /// <summary>
+        /// PostgreSQL's SSL mode.
+        /// </summary>
+        public SslMode SslMode { get => _sslMode; set => SetProperty(ref _sslMode, value); }
+
+        /// <summary>
         /// The ADO.NET connection string (Npgsql for PostgreSQL, SqlClient for SQL Server).
         /// </summary>
         public string ConnectionString
@@ -100,7 +107,8 @@ namespace Seldanix.GISquirrel.Pro.Db
             {
                 if (DatabaseType == DatabaseType.Pgsql)
                 {
-                    return new NpgsqlConnectionStringBuilder { Host = Server, Database = Database, Username = Username, Password = Password }.ConnectionString;
+                    return new NpgsqlConnectionStringBuilder { Host = Server, Database = Database, Username = Username, Password = Password, SslMode = SslMode,
+                        ["Trust Server Certificate"] = TrustServerCertificate }.ConnectionString;
                 }
                 SqlConnectionStringBuilder builder = new()
                 {
@@ -129,7 +137,7 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         public void WriteConnectionFile()
         {
-            System.IO.File.WriteAllText(File!, JsonSerializer.Serialize(new Content(DatabaseType, Server, Database, AuthenticationType, Username, Password, TrustServerCertificate)));
+            System.IO.File.WriteAllText(File!, JsonSerializer.Serialize(new Content(DatabaseType, Server, Database, AuthenticationType, Username, Password, TrustServerCertificate, SslMode)));
         }
 
         #endregion Public Methods
@@ -152,7 +160,8 @@ namespace Seldanix.GISquirrel.Pro.Db
 
         #region Private Types
 
-        private record Content(DatabaseType DatabaseType, string? Server, string? Database, AuthenticationType AuthenticationType, string? Username, string? Password, bool TrustServerCertificate);
+        private record Content(DatabaseType DatabaseType, string? Server, string? Database, AuthenticationType AuthenticationType, string? Username, string? Password, bool TrustServerCertificate,
+            SslMode SslMode = SslMode.Prefer);
 
         #endregion Private Types
     }

@@ -379,7 +379,7 @@ namespace Seldanix.GISquirrel.Pro
                 },
                 param =>
                 {
-                    return _connectionFile?.HasErrors == false;
+                    return _connectionFile?.HasErrors == false && !HasErrors;
                 });
             }
         }

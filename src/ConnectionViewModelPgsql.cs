@@ -91,6 +91,31 @@ namespace Seldanix.GISquirrel.Pro
             }
         }
 
+        /// <summary>
+        /// Npgsql's SSL modes.
+        /// </summary>
+        public SslMode[] SslModes => Enum.GetValues<SslMode>();
+
+        public SslMode SslMode
+        {
+            get => _connectionFile.SslMode;
+            set
+            {
+                _connectionFile.SslMode = value;
+                OnPropertyChanged(nameof(SslMode));
+            }
+        }
+
+        public bool TrustServerCertificate
+        {
+            get => _connectionFile.TrustServerCertificate;
+            set
+            {
+                _connectionFile.TrustServerCertificate = value;
+                OnPropertyChanged(nameof(TrustServerCertificate));
+            }
+        }
+
         public string? Username
         {
             get => _connectionFile.Username;

@@ -22,6 +22,12 @@ namespace Seldanix.GISquirrel.Pro
 
         #endregion
 
+        #region Properties
+
+        public override bool IsContainer => true;
+
+        #endregion
+
         #region Methods
 
         /// <summary>

@@ -13,7 +13,8 @@ namespace Seldanix.GISquirrel.Pro.Tests
             string path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.asq");
             try
             {
-                new ConnectionFile { File = path, DatabaseType = DatabaseType.Pgsql, Server = "db.example:5433", Database = "gis", Username = "ann", Password = "s;cret" }
+                new ConnectionFile { File = path, DatabaseType = DatabaseType.Pgsql, Server = "db.example:5433", Database = "gis", Username = "ann", Password = "s;cret",
+                    SslMode = SslMode.Require }
                     .WriteConnectionFile();
                 ConnectionFile read = new(path, false);
 
@@ -21,7 +22,7 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 Assert.Equal(DatabaseType.Pgsql, read.DatabaseType);
                 Assert.Equal(path, read.FeatureClassConnectionString);
                 NpgsqlConnectionStringBuilder pg = new(read.ConnectionString);
-                Assert.Equal(("db.example:5433", "gis", "ann", "s;cret"), (pg.Host, pg.Database, pg.Username, pg.Password));
+                Assert.Equal(("db.example:5433", "gis", "ann", "s;cret", SslMode.Require), (pg.Host, pg.Database, pg.Username, pg.Password, pg.SslMode));
 
                 read.DatabaseType = DatabaseType.Mssql;
                 read.AuthenticationType = AuthenticationType.SqlServer;

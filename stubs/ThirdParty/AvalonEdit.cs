@@ -17,7 +17,7 @@ namespace ICSharpCode.AvalonEdit
             typeof(Highlighting.IHighlightingDefinition), typeof(TextEditor));
 
         public static readonly System.Windows.DependencyProperty IsModifiedProperty = System.Windows.DependencyProperty.Register(nameof(IsModified),
-            typeof(bool), typeof(TextEditor), new System.Windows.FrameworkPropertyMetadata(false, System.Windows.FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            typeof(bool), typeof(TextEditor));
 
         public static readonly System.Windows.DependencyProperty IsReadOnlyProperty = System.Windows.DependencyProperty.Register(nameof(IsReadOnly),
             typeof(bool), typeof(TextEditor));
