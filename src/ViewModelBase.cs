@@ -86,11 +86,15 @@ namespace Seldanix.GISquirrel.Pro
         {
         }
 
+        #endregion Protected Methods
+
+        #region Private Methods
+
         private void OnWindowClosed(object sender, EventArgs e)
         {
             Window = null;
         }
 
-        #endregion Protected Methods
+        #endregion Private Methods
     }
 }
