@@ -1303,7 +1303,7 @@ namespace Seldanix.GISquirrel.Pro
                                     }
                                 }
                             }
-                        });
+                        }).Wait();
                     }
                 }
             }
