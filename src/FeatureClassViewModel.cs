@@ -1205,6 +1205,7 @@ namespace Seldanix.GISquirrel.Pro
                 }
                 try
                 {
+                    string idColumn = _tableInfo.IdColumn, geometryColumn = _tableInfo.GeometryColumn;
                     _tableInfo.IdColumn = null;
                     _tableInfo.GeometryColumn = null;
                     _dbColumns = _db.GetColumns(_tableInfo.DataSourceSchema, _tableInfo.DataSource);
@@ -1218,7 +1219,7 @@ namespace Seldanix.GISquirrel.Pro
                         case WindowType.EditFeatureClass:
                             if (string.IsNullOrEmpty(_tableInfo.IdColumn) && _idColumns.Count > 0)
                             {
-                                IdColumn = _idColumns[0];
+                                IdColumn = _idColumns.Contains(idColumn) ? idColumn : _idColumns[0];
                             }
                             switch (_geomColumns?.Count)
                             {
@@ -1232,7 +1233,7 @@ namespace Seldanix.GISquirrel.Pro
                                 default:
                                     if (string.IsNullOrEmpty(_tableInfo.GeometryColumn))
                                     {
-                                        GeometryColumn = _geomColumns.First<string>();
+                                        GeometryColumn = _geomColumns.Contains(geometryColumn) ? geometryColumn : _geomColumns.First<string>();
                                     }
                                     break;
                             }
