@@ -99,7 +99,7 @@ namespace Seldanix.GISquirrel.Pro
             }
             catch { }
             SpatialReference spatRef = null;
-            QueuedTask.Run(() => spatRef = CIMGeomertyHelper.ToCoreSpatialReference((ArcGIS.Core.Internal.CIM.SpatialReference)new UnknownCoordinateSystem()));
+            QueuedTask.Run(() => spatRef = CIMGeomertyHelper.ToCoreSpatialReference((ArcGIS.Core.Internal.CIM.SpatialReference)new UnknownCoordinateSystem())).Wait();
 
             return spatRef;
         }
