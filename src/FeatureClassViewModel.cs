@@ -644,6 +644,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 List<string> methods = new List<string>();
                 methods.Add("All features");
+                _importMethod = Db.ImportMethod.All;
                 if (_fLayersSelected != null)
                 {
                     if (_fLayersSelected.Sum((gfl) => gfl.Layer.SelectionCount) > 0)
