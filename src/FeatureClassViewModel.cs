@@ -643,13 +643,13 @@ namespace Seldanix.GISquirrel.Pro
             get
             {
                 List<string> methods = new List<string>();
-                methods.Add("All features");
+                methods.Add(Resources.ImportMethodAllFeatures);
                 _importMethod = Db.ImportMethod.All;
                 if (_fLayersSelected != null)
                 {
                     if (_fLayersSelected.Sum((gfl) => gfl.Layer.SelectionCount) > 0)
                     {
-                        methods.Add("Selected features");
+                        methods.Add(Resources.ImportMethodSelectedFeatures);
                         _importMethod = Db.ImportMethod.Selected;
                     }
                 }
