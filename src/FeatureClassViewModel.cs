@@ -508,9 +508,9 @@ namespace Seldanix.GISquirrel.Pro
                             }
                         }
                     }
-                    if (_tableInfo != null && SelectedSpatialReference != null && _tableInfo.Srid != SelectedSpatialReference.Wkid)
+                    if (_tableInfo != null)
                     {
-                        _tableInfo.Srid = SelectedSpatialReference.Wkid;
+                        _tableInfo.Srid = value.Wkid;
                         _spatialReference = value;
                     }
                     OnPropertyChanged(nameof(SpatialReference));
