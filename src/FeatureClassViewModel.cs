@@ -1147,9 +1147,12 @@ namespace Seldanix.GISquirrel.Pro
             if (db != null && db.CheckMetadataTable(promptMetadataTable))
             {
                 _db = db;
+                _tableInfo.DataSourceCatalog = _connectionFile.Database;
                 _tableInfo.DataSourceSchema = null;
                 _dbSchemas = null;
                 _existingFeatureClasses = null;
+                _checkedGeometryTypes.Clear();
+                _checkedSrids.Clear();
                 OnPropertyChanged(nameof(Database));
                 OnPropertyChanged(nameof(DbSchemas));
                 OnPropertyChanged(nameof(DataSourceSchema));
