@@ -1159,7 +1159,7 @@ namespace Seldanix.GISquirrel.Pro
                 OnPropertyChanged(nameof(DataSource));
                 OnPropertyChanged(nameof(DbTables));
 
-                this.DataSourceSchema = _db.UserDefaultSchema;
+                this.DataSourceSchema = string.IsNullOrEmpty(_db.UserDefaultSchema) ? _db.GlobalDefaultSchema : _db.UserDefaultSchema;
                 this.DataSource = GetDataSource(this.DataSource);
                 this.IdColumn = this.FindIdColumnName(null);
                 this.GeometryColumn = _db.GeometryColumnName;
