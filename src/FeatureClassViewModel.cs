@@ -633,7 +633,7 @@ namespace Seldanix.GISquirrel.Pro
                 QueuedTask.Run(() =>
                 {
                     return spatialReference = CimGeometryHelper.ToCoreSpatialReference(new CimUnknownCoordinateSystem());
-                });
+                }).Wait();
             }
             return spatialReference;
         }
