@@ -474,10 +474,10 @@ namespace Seldanix.GISquirrel.Pro
                     }
                     else
                     {
-                        _ = QueuedTask.Run(() =>
+                        QueuedTask.Run(() =>
                         {
                             _spatialReference = CimGeometryHelper.ToCoreSpatialReference(new CimUnknownCoordinateSystem());
-                        });
+                        }).Wait();
                     }
                 }
                 return _spatialReference;
