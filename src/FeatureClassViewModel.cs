@@ -1191,7 +1191,7 @@ namespace Seldanix.GISquirrel.Pro
                         RestoreCursor();
                     }
                 }
-                if (_existingFeatureClasses?.ContainsKey(name) == true)
+                if (_existingFeatureClasses?.Keys.Contains(name, StringComparer.OrdinalIgnoreCase) == true)
                 {
                     return true;
                 }
