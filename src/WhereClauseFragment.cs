@@ -89,7 +89,7 @@ namespace Seldanix.GISquirrel.Pro
                             }
                             else
                             {
-                                tcs.SetResult($"LIKE {v} || {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}");
+                                tcs.SetResult($"LIKE {v} || '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}'");
                             }
                         }
                     });
@@ -113,7 +113,7 @@ namespace Seldanix.GISquirrel.Pro
                             }
                             else
                             {
-                                tcs.SetResult($"NOT LIKE {v} || {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}");
+                                tcs.SetResult($"NOT LIKE {v} || '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}'");
                             }
                         }
                     });
@@ -136,7 +136,7 @@ namespace Seldanix.GISquirrel.Pro
                             }
                             else
                             {
-                                tcs.SetResult($"LIKE {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)} || {v}");
+                                tcs.SetResult($"LIKE '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}' || {v}");
                             }
                         }
                     });
@@ -159,7 +159,7 @@ namespace Seldanix.GISquirrel.Pro
                             }
                             else
                             {
-                                tcs.SetResult($"NOT LIKE {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)} || {v}");
+                                tcs.SetResult($"NOT LIKE '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}' || {v}");
                             }
                         }
                     });
@@ -231,8 +231,8 @@ namespace Seldanix.GISquirrel.Pro
                             else
                             {
                                 tcs.SetResult(
-                                    $"LIKE {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)} || {v} ||" +
-                                    $"{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}");
+                                    $"LIKE '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}' || {v} ||" +
+                                    $" '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}'");
                             }
                         }
                     });
@@ -258,8 +258,8 @@ namespace Seldanix.GISquirrel.Pro
                             else
                             {
                                 tcs.SetResult(
-                                    $"NOT LIKE {syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)} || {v} ||" +
-                                    $"{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}");
+                                    $"NOT LIKE '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}' || {v} ||" +
+                                    $" '{syx.GetSpecialCharacter(SQLSpecialCharacter.WildcardManyMatch)}'");
                             }
                         }
                     });

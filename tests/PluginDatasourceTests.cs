@@ -44,7 +44,7 @@ namespace Seldanix.GISquirrel.Pro.Tests
         }
 
         [Fact]
-        public void Search_ByObjectIdsWhereClauseAndExtent_ReturnsRowsWithGeometries()
+        public async Task Search_ByObjectIdsWhereClauseAndExtent_ReturnsRowsWithGeometries()
         {
             using PluginDatastore datastore = Open($"{_connectionFile.File}|{_schema}_roads");
             Table table = datastore.OpenTable($"{_schema}_roads");
@@ -54,6 +54,14 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.Equal([(2L, "b", "LINESTRING (20 20, 30 30)")],
                 Rows(table, new SpatialQueryFilter { FilterGeometry = EnvelopeBuilderEx.CreateEnvelope(25, 25, 40, 40) }));
             Assert.Equal(2, Rows(table, new QueryFilter()).Count);
+
+            // the where clause window's LIKE operators comparing with a field: each name begins with, ends with and contains itself
+            Field name = table.GetDefinition().GetFields().First(f => f.Name == "name");
+            foreach (SqlOperator like in new WhereClauseFragment(null, null, null, null).ComparisonOperators.Where(o => o.Predicate == SQLPredicate.Like))
+            {
+                string expression = await like.Expression(name, table.GetDatastore().GetSQLSyntax(), "name", false);
+                Assert.Equal(2, Rows(table, new QueryFilter { WhereClause = $"name {expression}" }).Count);
+            }
         }
 
         private static PluginDatastore Open(string path)
