@@ -455,7 +455,7 @@ namespace Seldanix.GISquirrel.Pro
                 AddError(Resources.ErrorTargetList, nameof(TargetColumn));
             }
 
-            if (ComparisonOperator == null || string.IsNullOrEmpty(await ComparisonOperator.Expression(TargetColumn, _syntax, WhereClauseValueText, _expressionCompareValues)))
+            if (ComparisonOperator == null || _syntax == null || string.IsNullOrEmpty(await ComparisonOperator.Expression(TargetColumn, _syntax, WhereClauseValueText, _expressionCompareValues)))
             {
                 AddError(Resources.ErrorComparisonOperator, nameof(ComparisonOperator));
             }
@@ -547,6 +547,10 @@ namespace Seldanix.GISquirrel.Pro
                     else
                     {
                         ReadColumnNames();
+                        Task.Run(async () =>
+                        {
+                            await BuildComparisonExpression();
+                        });
                     }
                 }
             }
@@ -666,7 +670,7 @@ namespace Seldanix.GISquirrel.Pro
                     });
 
                     // make sure the manual value gets trimmed (etc), fired from the other direction too
-                    Dispatcher.CurrentDispatcher.BeginInvoke((Action)(() => { OnPropertyChanged(nameof(WhereClauseValueText)); }), DispatcherPriority.Background);
+                    Application.Current.Dispatcher.BeginInvoke((Action)(() => { OnPropertyChanged(nameof(WhereClauseValueText)); }), DispatcherPriority.Background);
                 }
             }
         }
@@ -734,11 +738,16 @@ namespace Seldanix.GISquirrel.Pro
                         Task.Run(async () =>
                         {
                             await ReadColumnValues();
+                            await BuildComparisonExpression();
                         });
                     }
                     else
                     {
                         ReadColumnNames();
+                        Task.Run(async () =>
+                        {
+                            await BuildComparisonExpression();
+                        });
                     }
                 }
             }
