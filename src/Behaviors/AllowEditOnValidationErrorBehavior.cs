@@ -44,7 +44,8 @@ namespace Seldanix.GISquirrel.Pro.Behaviors
         private void OnBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
             // Is editing allow while in validation error state?
-            if (!AllowEditOnValidationError)
+            var cell = e.Column.GetCellContent(e.Row);
+            if (!AllowEditOnValidationError && (Validation.GetHasError(e.Row) || (cell != null && Validation.GetHasError(cell))))
                 e.Cancel = true;
         }
     }
