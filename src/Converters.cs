@@ -333,7 +333,13 @@ namespace Seldanix.GISquirrel.Pro
                     var layers = Layers.FindAll(MatchLayerName);
                     if (suffix_num != -1)
                     {
-                        return new List<FeatureLayer> { layers[suffix_num] };
+                        if (suffix_num > 0 && suffix_num < layers.Count)
+                        {
+                            return new List<FeatureLayer> { layers[suffix_num] };
+                        }
+                        // no such duplicate: the suffix belongs to the layer's own name
+                        _layerName = layerName;
+                        return Layers.FindAll(MatchLayerName);
                     }
                     return layers;
                 }
