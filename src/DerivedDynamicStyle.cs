@@ -87,6 +87,21 @@ namespace Seldanix.GISquirrel.Pro
 
             foreach (Style BasedOnStyle in Styles)
             {
+                // the style it is based on first, so that its own setters and triggers come after
+                if (BasedOnStyle.BasedOn != null)
+                {
+                    var inherited = MergeStyles(new List<Style> { BasedOnStyle.BasedOn });
+                    foreach (var Setter in inherited.Setters)
+                    {
+                        result.Setters.Add(Setter);
+                    }
+
+                    foreach (var Trigger in inherited.Triggers)
+                    {
+                        result.Triggers.Add(Trigger);
+                    }
+                }
+
                 foreach (var Setter in BasedOnStyle.Setters)
                 {
                     result.Setters.Add(Setter);
