@@ -25,14 +25,15 @@ namespace Seldanix.GISquirrel.Pro
         {
             if (value is string path && !string.IsNullOrEmpty(path))
             {
+                int maxLength = MaxLength;
                 if (parameter != null && int.TryParse(parameter.ToString(), out int paramMaxLength))
                 {
-                    MaxLength = paramMaxLength;
+                    maxLength = paramMaxLength;
                 }
 
-                if (path.Length > MaxLength)
+                if (path.Length > maxLength)
                 {
-                    int length = MaxLength / 2 - 2;
+                    int length = maxLength / 2 - 2;
                     return path.Substring(0, length) + " ... " + path.Substring(path.Length - length, length);
                 }
             }
