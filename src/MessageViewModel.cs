@@ -39,7 +39,9 @@ internal class MessageViewModel : ViewModelBase {
 		get => _messageHeader;
 		set {
 			if (SetProperty(ref _messageHeader, value, nameof(MessageHeader))) {
+				_displayName = null;
 				OnPropertyChanged(nameof(DisplayName));
+				OnPropertyChanged(nameof(WindowTitle));
 			}
 		}
 	}
