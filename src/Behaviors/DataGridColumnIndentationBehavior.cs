@@ -48,6 +48,8 @@ namespace Seldanix.GISquirrel.Pro.Behaviors
     protected override void OnAttached()
     {
       base.OnAttached();
+      if (AssociatedObject != null && ColumnIndex > -1 && ColumnIndex < AssociatedObject.Columns.Count)
+        AssociatedObject.Columns[ColumnIndex].Width = new DataGridLength(BaseWidth + IndentationLevel * Indent);
     }
 
     protected override void OnDetaching()
