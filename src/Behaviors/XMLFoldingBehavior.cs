@@ -9,6 +9,8 @@ namespace Seldanix.GISquirrel.Pro.Behaviors
 {
     internal class XMLFoldingBehavior : Behavior<TextEditor>
     {
+        private FoldingManager _foldingManager;
+
         protected override void OnAttached()
         {
             base.OnAttached();
@@ -16,8 +18,7 @@ namespace Seldanix.GISquirrel.Pro.Behaviors
             {
                 if (AssociatedObject.Document != null)
                     OnDocumentChanged(AssociatedObject, new EventArgs());
-                else
-                    AssociatedObject.DocumentChanged += OnDocumentChanged;
+                AssociatedObject.DocumentChanged += OnDocumentChanged;
             }
         }
 
@@ -32,9 +33,12 @@ namespace Seldanix.GISquirrel.Pro.Behaviors
         {
             if (AssociatedObject?.Document != null)
             {
-                var foldingManager = FoldingManager.Install(AssociatedObject.TextArea);
+                // a folding manager serves one document: the previous one goes
+                if (_foldingManager != null)
+                    FoldingManager.Uninstall(_foldingManager);
+                _foldingManager = FoldingManager.Install(AssociatedObject.TextArea);
                 var xmlFoldingStrategy = new XmlFoldingStrategy();
-                xmlFoldingStrategy.UpdateFoldings(foldingManager, AssociatedObject.Document);
+                xmlFoldingStrategy.UpdateFoldings(_foldingManager, AssociatedObject.Document);
             }
         }
     }

@@ -106,6 +106,11 @@ namespace ICSharpCode.AvalonEdit.Folding
 
         /// <summary>Returns a folding manager for <paramref name="textArea"/>.</summary>
         public static FoldingManager Install(TextArea textArea) => new FoldingManager(textArea);
+
+        /// <summary>Removes the folding support that <see cref="Install"/> added.</summary>
+        public static void Uninstall(FoldingManager manager)
+        {
+        }
     }
 
     /// <summary>Folds XML elements; here it computes nothing, as nothing draws folds.</summary>
