@@ -150,7 +150,7 @@ namespace Seldanix.GISquirrel.Pro
                                 List<FieldDef> fieldDefs = new List<FieldDef> { };
                                 try
                                 {
-                                    string fGdbFullPath = Path.Combine(fGdbPath, fGdbName).Replace('\\', '/');
+                                    string fGdbFullPath = Path.Combine(fGdbPath, 0 != string.Compare(Path.GetExtension(fGdbName), @".gdb", StringComparison.InvariantCultureIgnoreCase) ? Path.ChangeExtension(fGdbName, @"gdb") : fGdbName).Replace('\\', '/');
                                     {
                                         bool hasM = false, hasZ = false;
                                         string fClassName = null;

@@ -68,6 +68,13 @@ namespace Seldanix.GISquirrel.Pro.Tests
         }
 
         [Fact]
+        public async Task CloneFeatureClass_ToFileGdbWithoutExtension_ReturnsThePathCreated()
+        {
+            FeatureLayer layer = LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(Roads()), new Map());
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "edit.gdb", "Roads"), await FileGdbUtilityClass.CloneFeatureClass(layer, Path.GetTempPath(), "edit"));
+        }
+
+        [Fact]
         public async Task Errors_Reported_AndDeleteTableDropsDomains()
         {
             FeatureClass roads = Roads();
