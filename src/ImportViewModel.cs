@@ -395,11 +395,19 @@ namespace Seldanix.GISquirrel.Pro
                         return true;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _stopped = true;
+                    ProgressText = $"{ProgressText}\n\n{Resources.ImportProgressCompletedWithErrors}\n{ex.Message}";
                 }
                 finally
                 {
+                    Importing = false;
+                    if (commit && previousConnectionState == ConnectionState.Closed)
+                    {
+                        db.CloseConnection();
+                    }
+
                     ProgressText = ProgressText + "\n\n" + (_stopped ? Resources.ImportProgressAborted : Resources.ImportProgressCompleted);
                 }
             }

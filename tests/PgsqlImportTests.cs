@@ -68,6 +68,18 @@ namespace Seldanix.GISquirrel.Pro.Tests
         }
 
         [Fact]
+        public async Task ImportLayer_UnreachableDatabase_ReportedAndEnded()
+        {
+            ConnectionFile unreachable = Connection();
+            unreachable.Server = "127.0.0.1:1";
+            IDatabase down = DbFactory.CreateDb(unreachable)!;
+            ImportViewModel viewModel = new(down, _info, false);
+            Assert.False(await viewModel.ImportLayer(unreachable, down, ImportMethod.All, _info, Roads(), null!, false));
+            Assert.False(viewModel.Importing);
+            Assert.EndsWith(Db.Properties.Resources.ImportProgressAborted, viewModel.ProgressText);
+        }
+
+        [Fact]
         public async Task CloneFeatureClass_ToFileGdbWithoutExtension_ReturnsThePathCreated()
         {
             FeatureLayer layer = LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(Roads()), new Map());
