@@ -343,6 +343,16 @@ namespace Seldanix.GISquirrel.Pro
                                     }
                                     else
                                     {
+                                        if (autoIncPK)
+                                        {
+                                            db.AutoIncrementPk(tableInfo, false);
+                                        }
+
+                                        if (commit)
+                                        {
+                                            db.RollbackTransaction();
+                                        }
+
                                         addLayerToMap = false;
                                         _stopped = true;
                                     }
@@ -467,7 +477,7 @@ namespace Seldanix.GISquirrel.Pro
                     }
                 }
 
-                return true;
+                return cursorCondition?.Invoke() ?? true;
             }
 
             return false;
