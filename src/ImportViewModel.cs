@@ -146,8 +146,9 @@ namespace Seldanix.GISquirrel.Pro
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        ex.ShowErrorMessage();
                     }
                 }, (param) => !Importing && (ErrorList?.Any() ?? false));
             }
