@@ -49,16 +49,16 @@ namespace Seldanix.GISquirrel.Pro
                     {
                         QueuedTask.Run(() =>
                         {
-                            Name = _dataset.GetName();
-                            Path = _dataset.GetPath();
-                            if (_dataset is FeatureClass featureClass && featureClass.GetDefinition() != null)
+                            Name = value.GetName();
+                            Path = value.GetPath();
+                            if (value is FeatureClass featureClass && featureClass.GetDefinition() != null)
                             {
                                 Fields = featureClass.GetDefinition().GetFields().ToList();
                                 ShapeType = featureClass.GetDefinition().GetShapeType();
                             }
                             else
                             {
-                                if (_dataset?.GetDefinition() is TableDefinition definition)
+                                if (value?.GetDefinition() is TableDefinition definition)
                                     Fields = definition.GetFields().ToList();
                             }
                         });
