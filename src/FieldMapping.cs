@@ -137,6 +137,14 @@ namespace Seldanix.GISquirrel.Pro
                         if (oldItem is FieldMapping itemRemoved)
                         {
                             itemRemoved.PropertyChanged -= OnParentCollectionItemPropertyChanged;
+                            if (Equals(itemRemoved))
+                            {
+                                _parentCollection.CollectionChanged -= OnParentCollectionChanged;
+                                foreach (FieldMapping item in _parentCollection)
+                                {
+                                    item.PropertyChanged -= OnParentCollectionItemPropertyChanged;
+                                }
+                            }
 
                             if (itemRemoved.TargetField != null && _targetFieldsExclude.Contains(itemRemoved.TargetField))
                             {
