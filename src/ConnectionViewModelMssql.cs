@@ -414,6 +414,7 @@ namespace Seldanix.GISquirrel.Pro
                 }
             }
             catch (Exception) { }
+            InitializeConnectionFile();
         }
 
         private void InitializeConnectionFile()

@@ -4,7 +4,7 @@ using Xunit;
 namespace Seldanix.GISquirrel.Pro.Tests
 {
     /// <summary>
-    /// The PostgreSQL connection window's host and port, kept together as the connection file's server.
+    /// The connection windows: PostgreSQL's host and port, kept together as the connection file's server; a new SQL Server connection.
     /// </summary>
     public sealed class ProjectItemTests
     {
@@ -20,6 +20,24 @@ namespace Seldanix.GISquirrel.Pro.Tests
             viewModel.Host = "localhost";
             viewModel.Port = "6000";
             Assert.Equal("localhost:6000", file.Server);
+        }
+
+        [Fact]
+        public void ConnectionViewModelMssql_NoLastUsedFile_StartsNewConnection()
+        {
+            string lastUsed = Db.Properties.Settings.Default.LastUsedConnectionFile;
+            Db.Properties.Settings.Default.LastUsedConnectionFile = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.asq");
+            try
+            {
+                ConnectionViewModelMssql viewModel = new();
+                viewModel.SqlServerAuthentication = true;
+                viewModel.Username = "ann";
+                Assert.Equal((true, "ann"), (viewModel.SqlServerAuthentication, viewModel.Username));
+            }
+            finally
+            {
+                Db.Properties.Settings.Default.LastUsedConnectionFile = lastUsed;
+            }
         }
     }
 }
