@@ -371,7 +371,7 @@ namespace Seldanix.GISquirrel.Pro
                             CloseWindowEvent?.Invoke(_connectionFile);
                         }
                     }
-                    catch (SqlException exc)
+                    catch (Exception exc)
                     {
                         MapHelpers.ShowErrorMessage(exc);
                     }
