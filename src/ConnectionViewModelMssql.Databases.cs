@@ -43,6 +43,7 @@ namespace Seldanix.GISquirrel.Pro
                 WindowCursor = Cursors.Arrow;
                 MapHelpers.ShowMessageBox("SQL Server responded with an error:\n" + exc.Message, null, MessageBoxButton.OK, MessageBoxImage.Error);
                 _databases = new List<String>();
+                OnPropertyChanged(nameof(Databases));
             }
             finally
             {

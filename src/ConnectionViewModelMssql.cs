@@ -301,12 +301,17 @@ namespace Seldanix.GISquirrel.Pro
             }
             set
             {
+                _browsedFile = false;
                 try
                 {
                     _connectionFile.File = String.IsNullOrEmpty(value) ? value : Path.GetFullPath(value);
                     OnPropertyChanged(nameof(ConnectionFile));
                 }
-                catch { }
+                catch
+                {
+                    _connectionFile.File = null;
+                    OnPropertyChanged(nameof(ConnectionFile));
+                }
             }
         }
 
@@ -350,7 +355,7 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     try
                     {
-                        DbConnection conn = new SqlConnection(_connectionFile.ConnectionString);
+                        using DbConnection conn = new SqlConnection(_connectionFile.ConnectionString);
                         conn.Open();
                         conn.Close();
                         _connectionFile.DatabaseType = DatabaseType.Mssql;

@@ -151,6 +151,7 @@ namespace Seldanix.GISquirrel.Pro
             get => _connectionFile.File;
             set
             {
+                _browsedFile = false;
                 _connectionFile.File = string.IsNullOrEmpty(value) ? value : Path.GetFullPath(value);
                 OnPropertyChanged(nameof(ConnectionFile));
             }
