@@ -68,8 +68,9 @@ namespace Seldanix.GISquirrel.Pro
                             );
                     });
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    MapHelpers.ShowErrorMessage(ex);
                 }
                 finally
                 {
@@ -288,7 +289,12 @@ namespace Seldanix.GISquirrel.Pro
                                         db.OpenConnection();
                                         connectionString = cf.ConnectionString;
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        db = null;
+                                        connectionString = string.Empty;
+                                        msg.Add(String.Format(Db.Properties.Resources.ErrorMessageLayerNotEditable, fLayer.Name, ex.Message));
+                                    }
                                 }
                                 if(db != null)
                                 {
@@ -314,6 +320,7 @@ namespace Seldanix.GISquirrel.Pro
                         }
                     }
                 }
+                db?.CloseConnection();
             }
             return Tuple.Create(layers, msg);
         }

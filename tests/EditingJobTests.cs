@@ -41,6 +41,12 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Map map = new();
             MapView.Active = new MapView(map);
             FeatureLayer layer = (await Db.GISquirrelHelpers.AddLayerToActiveMap(_tableInfo, _connectionFile))!;
+            // The Start editing window's lookup of editable layers gives its connection back: a second lookup opens no new one
+            Npgsql.NpgsqlConnection.ClearAllPools();
+            await GISquirrelHelpers.GetEditableGISquirrelLayers();
+            List<int> backends = Rows("SELECT pid FROM pg_stat_activity WHERE backend_type = 'client backend'", r => r.GetInt32(0));
+            Assert.Equal([layer], (await GISquirrelHelpers.GetEditableGISquirrelLayers()).Item1);
+            Assert.Empty(Rows("SELECT pid FROM pg_stat_activity WHERE backend_type = 'client backend'", r => r.GetInt32(0)).Except(backends));
             EditDetails details = EditDetails.Instance;
             string[] expected = ["1:a!:-:LINESTRING(0 0,5 5) 3:c:-:LINESTRING(1 1,2 2) 4:SaveFeaturesBulk:-:LINESTRING(7 7,8 8)",
                 "1:a!!:-:LINESTRING(0 0,5 5) 4:SaveFeaturesBulk:-:LINESTRING(7 7,8 8) 5:SaveFeatures:-:LINESTRING(7 7,8 8)"];
