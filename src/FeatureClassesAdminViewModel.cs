@@ -244,9 +244,9 @@ namespace Seldanix.GISquirrel.Pro
                                     }
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
-                                throw;
+                                MapHelpers.ShowErrorMessage(e);
                             }
 
                             await LoadFeatureClassesAsync();
@@ -653,7 +653,7 @@ namespace Seldanix.GISquirrel.Pro
 
         private void SelectionCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            _selectedFeatureClasses = _selection.Cast<GISquirrelTableInfo>().ToList();
+            SelectedFeatureClasses = _selection.Cast<GISquirrelTableInfo>().ToList();
         }
 
         #endregion

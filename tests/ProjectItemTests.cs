@@ -4,7 +4,8 @@ using Xunit;
 namespace Seldanix.GISquirrel.Pro.Tests
 {
     /// <summary>
-    /// The connection windows: PostgreSQL's host and port, kept together as the connection file's server; a new SQL Server connection.
+    /// The connection windows: PostgreSQL's host and port, kept together as the connection file's server; a new SQL Server connection; the
+    /// administration window's selection.
     /// </summary>
     public sealed class ProjectItemTests
     {
@@ -38,6 +39,17 @@ namespace Seldanix.GISquirrel.Pro.Tests
             {
                 Db.Properties.Settings.Default.LastUsedConnectionFile = lastUsed;
             }
+        }
+
+        [Fact]
+        public void FeatureClassesAdmin_SelectionChanged_NotifiesTheSelectionAndEditingGroup()
+        {
+            FeatureClassesAdminViewModel viewModel = new() { Selection = [] };
+            List<string?> changed = [];
+            viewModel.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            viewModel.Selection.Add(new GISquirrelTableInfo { Name = "roads", EditingGroup = "streets" });
+            Assert.Equal("streets", viewModel.SelectedEditingGroup);
+            Assert.Equal(["SelectedFeatureClasses", "SelectedEditingGroup", "AddToMapCommand", "AddEditingGroupToMapCommand"], changed);
         }
     }
 }
