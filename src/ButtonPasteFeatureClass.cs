@@ -115,6 +115,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 if (Clipboard.GetData("System.String") is string text)
                 {
+                    ClipboardItems = null;
                     try
                     {
                         Item? item = ItemFactory.Instance.Create(text);
