@@ -42,6 +42,10 @@ namespace Seldanix.GISquirrel.Pro
                         await item.AddToMap(MapView.Active.Map);
                     }
                 }
+                catch (Exception ex)
+                {
+                    MapHelpers.ShowErrorMessage(ex);
+                }
                 finally
                 {
                     MapHelpers.HideProgressDialog();
