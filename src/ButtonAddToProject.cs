@@ -34,7 +34,7 @@ namespace Seldanix.GISquirrel.Pro
         /// <summary>
         /// Occurs when this button is clicked.
         /// </summary>
-        protected override void OnClick()
+        protected override async void OnClick()
         {
             IEnumerable<GISquirrelProjectItem>? items = ArcGIS.Desktop.Core.Project.GetCatalogPane(true)?.SelectedItems?.OfType<GISquirrelProjectItem>();
             if (!(items?.Count() > 0))
@@ -46,7 +46,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 try
                 {
-                    QueuedTask.Run(() =>
+                    await QueuedTask.Run(() =>
                     {
                         foreach (GISquirrelProjectItem item in items)
                         {
