@@ -166,15 +166,18 @@ namespace Seldanix.GISquirrel.Pro
                     ImportWindow window = new ImportWindow();
                     ImportViewModel viewModel = new ImportViewModel(db, imports[0].Item1, false);
                     viewModel.CloseWindowEvent += stopped => window.Close();
+                    int done = 0;
                     window.Loaded += async (s, e) =>
                     {
                         foreach ((GISquirrelTableInfo tableInfo, FeatureClass fc) in imports.TakeWhile(i => window.IsLoaded))
                         {
                             imported &= await viewModel.ImportLayer(connectionFile, db, ImportMethod.All, tableInfo, fc, null!, false);
+                            done++;
                         }
                     };
                     window.DataContext = viewModel;
                     window.ShowDialog();
+                    imported &= done == imports.Count;
                     viewModel.Dispose();
                 });
             }
