@@ -85,7 +85,7 @@ namespace Seldanix.GISquirrel.Pro
                             if (db.UpdateFeatureClass(info, original))
                             {
                                 this.Name = info.Name;
-                                this.Path = $@"{this.Path}|{info.Name}";
+                                this.Path = $@"{this.Path.Split('|')[0]}|{info.Name}";
                                 this.ProjectItem.Refresh();
                                 return true;
                             }
@@ -200,7 +200,7 @@ namespace Seldanix.GISquirrel.Pro
                         if (await QueuedTask.Run<bool>(async () =>
                         {
                             TableInfoTableEqualityComparer comparer = new TableInfoTableEqualityComparer(StringComparison.OrdinalIgnoreCase);
-                            foreach (FeatureLayer fl in Project.Current.GetItems<MapProjectItem>().SelectMany(m => m.GetMap()?.GetLayersAsFlattenedList().OfType<FeatureLayer>()))
+                            foreach (FeatureLayer fl in Project.Current.GetItems<MapProjectItem>().SelectMany(m => m.GetMap()?.GetLayersAsFlattenedList().OfType<FeatureLayer>() ?? Enumerable.Empty<FeatureLayer>()))
                             {
                                 var info = await Db.GISquirrelHelpers.GetTableInfo(fl, db);
                                 if (comparer.Equals(tableInfo, info))
@@ -243,7 +243,7 @@ namespace Seldanix.GISquirrel.Pro
                                         { this.ProjectItem?.Refresh(); }
                                     }
                                 }
-                                catch (Exception) { throw; }
+                                catch (Exception ex) { ex.ShowErrorMessage(); }
                             };
                             newViewModel.CloseFeatureClassEditWindow += handler;
 
