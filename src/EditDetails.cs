@@ -111,6 +111,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             _sourceEditLayers.Clear();
             _editSourceLayers.Clear();
+            SourceDbFeatureClasses.Clear();
             if (layers?.Any() ?? false)
             {
                 Database = null;
@@ -295,7 +296,7 @@ namespace Seldanix.GISquirrel.Pro
 
             if (OriginalSourceFeatures.TryGetValue(sourceLayer, out Dictionary<long, long> origOids))
             {
-                OriginalSourceFeatures[sourceLayer] = origOids?.Union(editOids).ToDictionary(kv => kv.Key, kv => kv.Value) ?? editOids;
+                OriginalSourceFeatures[sourceLayer] = origOids?.Where(kv => !editOids.ContainsKey(kv.Key)).Union(editOids).ToDictionary(kv => kv.Key, kv => kv.Value) ?? editOids;
             }
             else
             {
@@ -457,15 +458,13 @@ namespace Seldanix.GISquirrel.Pro
                             _deletedFeatures.Add(item.Key.URI, [.. olist]);
                         }
                     }
-                    else
+
+                    if (_createdFeatures.TryGetValue(item.Key.URI, out HashSet<long> createdOids))
                     {
-                        if (_createdFeatures.TryGetValue(item.Key.URI, out HashSet<long> oids))
+                        // remove oids
+                        foreach (long oid in item.Value.Except(olist))
                         {
-                            // remove oids
-                            foreach (long oid in item.Value.Except(olist))
-                            {
-                                _ = oids.Remove(oid);
-                            }
+                            _ = createdOids.Remove(oid);
                         }
                     }
                 }

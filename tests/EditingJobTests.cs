@@ -53,6 +53,8 @@ namespace Seldanix.GISquirrel.Pro.Tests
             foreach (string? save in new[] { "SaveFeaturesBulk", "SaveFeatures", null })
             {
                 await details.Initialize();
+                // set a second time without a reset: the layer's table info is noted anew
+                Assert.True(await details.SetSourceLayers([layer]));
                 Assert.True(await details.SetSourceLayers([layer]));
                 // LockEditFeatures locks the rows and notes the layer's columns; then its AllFeaturesLocked (MessageBoxResult) fails to load without WPF
                 try
@@ -66,6 +68,8 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 // CreateEditLayers as it goes on Windows: AddEditLayersToMap's new Uri(path.Replace('/', '\\')) throws on Linux
                 Geodatabase gdb = SchemaBuilder.CreateGeodatabase(new FileGeodatabaseConnectionPath(new Uri(Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.gdb"))));
                 string name = (await GeodatabaseUtilityClass.CloneFeatureClass(layer, gdb, ["locked_by"], null))!;
+                // a feature added again for the layer takes its new edit copy
+                details.AddFeatures(layer, new() { [1] = 99 });
                 details.AddFeatures(layer, await GeodatabaseUtilityClass.ExportAllFeaturesToFgdb(layer, gdb, name, true, true));
                 details.AddEditLayer(layer, LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(gdb.OpenDataset<FeatureClass>(name)), map));
                 details.StartTracking();
@@ -102,6 +106,34 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 await details.Initialize();
                 Assert.Equal([layer], map.GetLayersAsFlattenedList());
             }
+        }
+
+        /// <summary>
+        /// One edit operation that deletes an original feature and a feature created in the session: the original is to be deleted, the created one no longer saved.
+        /// </summary>
+        [Fact]
+        public async Task EditCompleted_DeletesOriginalAndCreatedFeature_CreatedOneDropped()
+        {
+            Map map = new();
+            MapView.Active = new MapView(map);
+            FeatureLayer layer = (await Db.GISquirrelHelpers.AddLayerToActiveMap(_tableInfo, _connectionFile))!;
+            FeatureLayer editLayer = LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(layer.GetFeatureClass()), map);
+            EditDetails details = EditDetails.Instance;
+            await details.Initialize();
+            details.AddFeatures(layer, new() { [1] = 1, [2] = 2 });
+            details.AddEditLayer(layer, editLayer);
+            details.StartTracking();
+
+            object Set(params long[] oids) => Activator.CreateInstance(typeof(SelectionSet), BindingFlags.NonPublic | BindingFlags.Instance, null,
+                [new Dictionary<MapMember, List<long>> { [editLayer] = [.. oids] }], null)!;
+            Task Edit(object creates, object deletes) => (Task)typeof(EditDetails).GetMethod("OnEditComplete", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(details,
+                [Activator.CreateInstance(typeof(ArcGIS.Desktop.Editing.Events.EditCompletedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, [creates, Set(), deletes], null)])!;
+            await Edit(Set(3), Set());
+            await Edit(Set(), Set(2, 3));
+            Assert.Equal([2L], details.DeletedFeatures[editLayer.URI]);
+            Assert.Empty(details.CreatedFeatures[editLayer.URI]);
+            details.StopTracking();
+            await details.Initialize();
         }
 
         private static Task<T> Step<T>(string name, params object[] args)
