@@ -511,7 +511,7 @@ namespace Seldanix.GISquirrel.Pro
 
             if (!(_editSourceLayers?.TryGetValue(fle, out sfle) ?? false) || sfle == null)
             {
-                return _editSourceLayers?.Where(kv => kv.Value == fle).Select(kv => kv.Key).FirstOrDefault();
+                return _sourceEditLayers?.Where(kv => kv.Value == fle).Select(kv => kv.Key).FirstOrDefault();
             }
 
             return sfle;
