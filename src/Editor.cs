@@ -823,7 +823,7 @@ namespace Seldanix.GISquirrel.Pro
             {
                 try
                 {
-                    if (fLayer.SelectionCount > 0)
+                    if (hideSelected && fLayer.SelectionCount > 0)
                     {
                         return await QueuedTask.Run(async () =>
                         {
@@ -1097,8 +1097,13 @@ namespace Seldanix.GISquirrel.Pro
                     await EditDetails.Instance.Database.RebuildSpatialIndexAfterEditing(kv.Key, kv.Value, showMsg);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (string.IsNullOrEmpty(result))
+                {
+                    result = ex.Message;
+                }
+
                 EditDetails.Instance.Database.RollbackTransaction();
             }
             finally
@@ -1270,8 +1275,13 @@ namespace Seldanix.GISquirrel.Pro
                     await EditDetails.Instance.Database.RebuildSpatialIndexAfterEditing(kv.Key, kv.Value, showMsg);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (string.IsNullOrEmpty(result))
+                {
+                    result = ex.Message;
+                }
+
                 EditDetails.Instance.Database.RollbackTransaction();
             }
             finally

@@ -71,6 +71,10 @@ namespace Seldanix.GISquirrel.Pro.Tests
                 // a feature added again for the layer takes its new edit copy
                 details.AddFeatures(layer, new() { [1] = 99 });
                 details.AddFeatures(layer, await GeodatabaseUtilityClass.ExportAllFeaturesToFgdb(layer, gdb, name, true, true));
+                // all records copied: all originals are hidden, the selected ones and the others
+                layer.SetSelection((Selection)Activator.CreateInstance(typeof(Selection), BindingFlags.NonPublic | BindingFlags.Instance, null, [layer.GetFeatureClass(), new long[] { 1 }], null)!);
+                Assert.True(await Step<bool>("HideOriginalFeatures", layer, false));
+                Assert.Equal("1 > 2", layer.DefinitionQueries.Last().WhereClause);
                 details.AddEditLayer(layer, LayerFactory.Instance.CreateLayer<FeatureLayer>(new FeatureLayerCreationParams(gdb.OpenDataset<FeatureClass>(name)), map));
                 details.StartTracking();
 
@@ -93,6 +97,11 @@ namespace Seldanix.GISquirrel.Pro.Tests
 
                 if (save != null)
                 {
+                    // a connection that can't be opened fails the save with the server's message
+                    IDatabase database = details.Database;
+                    details.Database = DbFactory.CreateDb(Connection("gisq_nobody"))!;
+                    Assert.Contains("gisq_nobody", await Step<string>(save, false));
+                    details.Database = database;
                     Assert.Equal("", await Step<string>(save, false));
                     Assert.Equal(expected[save == "SaveFeatures" ? 1 : 0], Rows());
                 }
@@ -137,7 +146,7 @@ namespace Seldanix.GISquirrel.Pro.Tests
         }
 
         private static Task<T> Step<T>(string name, params object[] args)
-            => (Task<T>)typeof(Editor).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
+            => (Task<T>)typeof(Editor).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static, [.. args.Select(a => a.GetType())])!.Invoke(null, args)!;
 
         private static Polyline Line(double x0, double y0, double x1, double y1)
         {
