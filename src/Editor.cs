@@ -132,7 +132,13 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     if (EditDetails.Instance.HasChanges)
                     {
-                        save = MapHelpers.ShowMessageBox(Db.Properties.Resources.PromptSaveEdits, null, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes;
+                        var answer = MapHelpers.ShowMessageBox(Db.Properties.Resources.PromptSaveEdits, null, MessageBoxButton.YesNoCancel, MessageBoxImage.Question, MessageBoxResult.Yes);
+                        if (answer == MessageBoxResult.Cancel)
+                        {
+                            return errorMessages;
+                        }
+
+                        save = answer == MessageBoxResult.Yes;
                     } 
                     else
                     {
