@@ -284,8 +284,16 @@ namespace Seldanix.GISquirrel.Pro
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (initializeDatachanges)
+                {
+                    MapHelpers.ShowErrorMessage(ex);
+                }
+                else
+                {
+                    errorMessages.Add(ex.Message);
+                }
             }
 
             return errorMessages;
