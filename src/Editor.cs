@@ -180,6 +180,11 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     EditDetails.Instance.StopTracking();
 
+                    while (_rowCreatedEventTokens.Count > 0)
+                    {
+                        ArcGIS.Desktop.Editing.Events.RowCreatedEvent.Unsubscribe(_rowCreatedEventTokens.Dequeue());
+                    }
+
                     await QueuedTask.Run(async () =>
                     {
                         foreach (var layer in EditDetails.Instance.SourceLayers)

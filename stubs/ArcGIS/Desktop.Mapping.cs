@@ -414,6 +414,8 @@ namespace ArcGIS.Desktop.Editing.Events
     public static class RowCreatedEvent
     {
         public static SubscriptionToken Subscribe(Action<RowChangedEventArgs> action, Table table, bool keepSubscriberAlive = false) => new();
+
+        public static bool Unsubscribe(SubscriptionToken token) => token != null;
     }
 
     /// <summary>Arguments of <see cref="EditCompletedEvent"/>.</summary>
