@@ -686,9 +686,9 @@ namespace Seldanix.GISquirrel.Pro
                                 return false;
                             }
                         }
-
-                        return await AddEditLayersToMap(sourceLayersEditLayerUris);
                     }
+
+                    return await AddEditLayersToMap(sourceLayersEditLayerUris);
                 }
                 catch (Exception e)
                 {
