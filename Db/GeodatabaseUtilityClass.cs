@@ -14,7 +14,8 @@ namespace Seldanix.GISquirrel.Pro.Db
         #region Public Methods
 
         /// <summary>
-        /// Creates an empty feature class like the layer's, without the excluded fields (case-insensitive), its fields taking the domains of their names.
+        /// Creates an empty feature class like the layer's, without the excluded fields (case-insensitive) and those the geodatabase maintains
+        /// (not editable: length, area, global id), its fields taking the domains of their names.
         /// </summary>
         /// <returns>The new feature class's name: the layer's feature class name made unique; null if it couldn't be created.</returns>
         public static Task<string?> CloneFeatureClass(FeatureLayer layer, Geodatabase gdb, HashSet<string> excludedFields, Dictionary<string, DomainDescription>? domains)
@@ -26,7 +27,7 @@ namespace Seldanix.GISquirrel.Pro.Db
                     using FeatureClass featureClass = layer.GetFeatureClass();
                     using FeatureClassDefinition definition = featureClass.GetDefinition();
                     List<FieldDescription> fields = [];
-                    foreach (Field field in definition.GetFields().Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry)
+                    foreach (Field field in definition.GetFields().Where(f => f.FieldType is not (FieldType.OID or FieldType.Geometry) && f.IsEditable
                         && !excludedFields.Contains(f.Name, StringComparer.OrdinalIgnoreCase)))
                     {
                         FieldDescription description = new(field);
@@ -101,7 +102,7 @@ namespace Seldanix.GISquirrel.Pro.Db
         }
 
         /// <summary>
-        /// Copies the features of the cursor, the values of the fields of the same name and the shapes, as asked.
+        /// Copies the features of the cursor, the values of the editable fields of the same name and the shapes, as asked.
         /// </summary>
         private static Dictionary<long, long> Export(RowCursor cursor, Geodatabase gdb, string featureClassName, bool copyAttributes, bool copyShapes)
         {
@@ -109,7 +110,7 @@ namespace Seldanix.GISquirrel.Pro.Db
             using FeatureClassDefinition definition = target.GetDefinition();
             int shapeIndex = definition.FindField(definition.GetShapeField());
             List<(int Target, int Source)> fields = copyAttributes
-                ? definition.GetFields().Select((f, i) => (Field: f, Target: i)).Where(f => f.Field.FieldType is not (FieldType.OID or FieldType.Geometry))
+                ? definition.GetFields().Select((f, i) => (Field: f, Target: i)).Where(f => f.Field.FieldType is not (FieldType.OID or FieldType.Geometry) && f.Field.IsEditable)
                     .Select(f => (f.Target, Source: cursor.FindField(f.Field.Name))).Where(f => f.Source >= 0).ToList()
                 : [];
             Dictionary<long, long> ids = [];

@@ -53,7 +53,8 @@ namespace Seldanix.GISquirrel.Pro.Tests
             Assert.Equal("Roads", await GeodatabaseUtilityClass.CloneFeatureClass(layer, edit, ["name"], domains));
             Assert.Equal("Roads_1", await GeodatabaseUtilityClass.CloneFeatureClass(layer, edit, [], null));
             FeatureClass clone = edit.OpenDataset<FeatureClass>("Roads");
-            Assert.Equal(["OBJECTID", "Kind", "Width", "SHAPE"], clone.GetDefinition().GetFields().Select(f => f.Name));
+            // The source's length field isn't cloned nor copied: the geodatabase maintains its own
+            Assert.Equal(["OBJECTID", "Kind", "Width", "SHAPE", "Shape_Length"], clone.GetDefinition().GetFields().Select(f => f.Name));
             Assert.Equal("Main", ((CodedValueDomain)clone.GetDefinition().GetFields()[1].GetDomain()).GetCodedValuePairs()[1]);
 
             Assert.Equal(new Dictionary<long, long> { [1] = 1, [3] = 2 }, await GeodatabaseUtilityClass.ExportAllFeaturesToFgdb(layer, edit, "Roads", true, true));

@@ -215,6 +215,7 @@ namespace ArcGIS.Core.Data
                 {
                     values[oidIndex] = oid;
                 }
+                Maintain(values);
                 _rows[oid] = (object[])values.Clone();
             }
             ArcGIS.Desktop.Editing.Events.EditCompletedEvent.Raise(this, oid, 0);
@@ -269,9 +270,29 @@ namespace ArcGIS.Core.Data
 
         internal void Write(long oid, object[] values)
         {
+            Maintain(values);
             lock (_rows)
             {
                 _rows[oid] = (object[])values.Clone();
+            }
+        }
+
+        /// <summary>Sets the length and area fields the geodatabase maintains from the shape.</summary>
+        private void Maintain(object[] values)
+        {
+            if (_definition is FeatureClassDefinition definition)
+            {
+                var shape = values[definition.FindField(definition.GetShapeField())];
+                var length = definition.FindField(definition.GetLengthField());
+                var area = definition.FindField(definition.GetAreaField());
+                if (length >= 0)
+                {
+                    values[length] = (shape as Multipart)?.Length;
+                }
+                if (area >= 0)
+                {
+                    values[area] = (shape as Polygon)?.Area;
+                }
             }
         }
 
@@ -345,20 +366,22 @@ namespace ArcGIS.Core.Data
 
         public string GetShapeField() => GetFields().First(f => f.FieldType == FieldType.Geometry).Name;
 
-        /// <summary>Always null: the stand-in keeps no shape length field.</summary>
-        public string GetLengthField() => null;
+        /// <summary>The length field the geodatabase maintains (lines and polygons), or null.</summary>
+        public string GetLengthField() => GetFields().FirstOrDefault(f => !f.IsEditable && f.Name == SchemaBuilder.LengthField)?.Name;
 
-        /// <summary>Always null: the stand-in keeps no shape area field.</summary>
-        public string GetAreaField() => null;
+        /// <summary>The area field the geodatabase maintains (polygons), or null.</summary>
+        public string GetAreaField() => GetFields().FirstOrDefault(f => !f.IsEditable && f.Name == SchemaBuilder.AreaField)?.Name;
     }
 
     /// <summary>A column of a table.</summary>
     public sealed class Field
     {
         private readonly Domain _domain;
+        private readonly bool _editable;
 
-        internal Field(FieldDescription description, Domain domain)
+        internal Field(FieldDescription description, Domain domain, bool editable = true)
         {
+            _editable = editable;
             Name = description.Name;
             AliasName = description.AliasName ?? description.Name;
             FieldType = description.FieldType;
@@ -383,7 +406,7 @@ namespace ArcGIS.Core.Data
 
         public bool IsNullable { get; }
 
-        public bool IsEditable => FieldType is not (FieldType.OID or FieldType.GlobalID);
+        public bool IsEditable => _editable && FieldType is not (FieldType.OID or FieldType.GlobalID);
 
         public Domain GetDomain() => _domain;
     }
@@ -444,16 +467,18 @@ namespace ArcGIS.Core.Data
 
         internal object[] Values { get; }
 
+        /// <summary>Only an editable field's value can be set.</summary>
         public object this[int index]
         {
             get => Values[index];
-            set => Values[index] = value;
+            set => Values[index] = _definition.GetFields()[index].IsEditable ? value
+                : throw new InvalidOperationException($"Field '{_definition.GetFields()[index].Name}' is not editable.");
         }
 
         public object this[string fieldName]
         {
             get => Values[_definition.FindField(fieldName)];
-            set => Values[_definition.FindField(fieldName)] = value;
+            set => this[_definition.FindField(fieldName)] = value;
         }
 
         public void Dispose()
@@ -657,7 +682,7 @@ namespace ArcGIS.Core.Data.DDL
         public IReadOnlyList<FieldDescription> FieldDescriptions { get; }
     }
 
-    /// <summary>Describes a feature class to create (a SHAPE field is added when none is given).</summary>
+    /// <summary>Describes a feature class to create (a SHAPE field is added when none is given, and the length and area fields of lines and polygons).</summary>
     public sealed class FeatureClassDescription : TableDescription
     {
         public FeatureClassDescription(string name, IEnumerable<FieldDescription> fieldDescriptions, ShapeDescription shapeDescription)
@@ -711,6 +736,9 @@ namespace ArcGIS.Core.Data.DDL
     /// <summary>Creates geodatabases, and tables and domains in them; <see cref="Build"/> applies all or nothing.</summary>
     public sealed class SchemaBuilder
     {
+        internal const string LengthField = "Shape_Length";
+        internal const string AreaField = "Shape_Area";
+
         private readonly Geodatabase _geodatabase;
         private readonly List<DomainDescription> _domains = new();
         private readonly List<TableDescription> _tables = new();
@@ -748,6 +776,8 @@ namespace ArcGIS.Core.Data.DDL
                 _errors.AddRange(_tables.SelectMany(t => t.FieldDescriptions)
                     .Where(f => f.DomainName != null && !domainNames.Contains(f.DomainName))
                     .Select(f => $"Domain '{f.DomainName}' of field '{f.Name}' does not exist."));
+                _errors.AddRange(_tables.SelectMany(t => t.FieldDescriptions.Select(f => f.Name).Concat(SystemFields(t))
+                    .GroupBy(n => n, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).Select(g => $"Field '{g.Key}' of table '{t.Name}' is not unique.")));
                 if (_errors.Count == 0)
                 {
                     foreach (var d in _domains)
@@ -782,7 +812,16 @@ namespace ArcGIS.Core.Data.DDL
             {
                 fields.Add(new Field(new FieldDescription("SHAPE", FieldType.Geometry), null));
             }
+            fields.AddRange(SystemFields(description).Select(n => new Field(new FieldDescription(n, FieldType.Double), null, false)));
             return new FeatureClass(_geodatabase, new FeatureClassDefinition(description.Name, fields, fc.ShapeDescription));
         }
+
+        /// <summary>The fields a geodatabase adds and maintains: the length of lines and polygons, the area of polygons.</summary>
+        private static string[] SystemFields(TableDescription description) => (description as FeatureClassDescription)?.ShapeDescription.GeometryType switch
+        {
+            GeometryType.Polyline => [LengthField],
+            GeometryType.Polygon => [LengthField, AreaField],
+            _ => []
+        };
     }
 }
