@@ -595,7 +595,10 @@ namespace Seldanix.GISquirrel.Pro.Db
                         domains[row.Field] = description;
                     }
                 }
-                builder.Build();
+                if (!builder.Build())
+                {
+                    throw new InvalidOperationException(string.Format(Resources.ErrorMessageCreateDomains, tableInfo.Name));
+                }
                 return domains;
             });
         }
