@@ -403,7 +403,7 @@ namespace Seldanix.GISquirrel.Pro
                             _ = await Db.GISquirrelHelpers.AddLayerToActiveMap(tableInfo, connectionFile);
                         }
 
-                        return true;
+                        return !_stopped;
                     }
                 }
                 catch (Exception ex)
