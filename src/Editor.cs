@@ -202,7 +202,7 @@ namespace Seldanix.GISquirrel.Pro
                             layer.ClearDisplayCache();
                         }
 
-                        await MapView.Active.RedrawAsync(true);
+                        await (MapView.Active?.RedrawAsync(true) ?? Task.CompletedTask);
                     });
 
                     try
@@ -242,7 +242,7 @@ namespace Seldanix.GISquirrel.Pro
                         FrameworkApplication.State.Deactivate(@"seldanix_GISquirrel_Condition_State_IsEditing");
                     }));
 
-                    await MapView.Active.RedrawAsync(true);
+                    await (MapView.Active?.RedrawAsync(true) ?? Task.CompletedTask);
                 }
                 else
                 {
@@ -253,7 +253,7 @@ namespace Seldanix.GISquirrel.Pro
                             layer.ClearDisplayCache();
                         }
 
-                        await MapView.Active.RedrawAsync(false);
+                        await (MapView.Active?.RedrawAsync(false) ?? Task.CompletedTask);
                     });
 
                     var parts = errorMessage.Split('\t');
