@@ -85,23 +85,8 @@ namespace Seldanix.GISquirrel.Pro
         {
             Style result = new Style();
 
-            foreach (Style BasedOnStyle in Styles)
+            foreach (Style BasedOnStyle in Styles.SelectMany(InheritanceChain))
             {
-                // the style it is based on first, so that its own setters and triggers come after
-                if (BasedOnStyle.BasedOn != null)
-                {
-                    var inherited = MergeStyles(new List<Style> { BasedOnStyle.BasedOn });
-                    foreach (var Setter in inherited.Setters)
-                    {
-                        result.Setters.Add(Setter);
-                    }
-
-                    foreach (var Trigger in inherited.Triggers)
-                    {
-                        result.Triggers.Add(Trigger);
-                    }
-                }
-
                 foreach (var Setter in BasedOnStyle.Setters)
                 {
                     result.Setters.Add(Setter);
@@ -114,6 +99,14 @@ namespace Seldanix.GISquirrel.Pro
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The style and the styles it is based on, the base first, so that the style's own setters and triggers come after theirs.
+        /// </summary>
+        private static IEnumerable<Style> InheritanceChain(Style style)
+        {
+            return style.BasedOn == null ? new[] { style } : InheritanceChain(style.BasedOn).Append(style);
         }
         #endregion // Private Methods
     }
