@@ -410,15 +410,14 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     _stopped = true;
                     ProgressText = $"{ProgressText}\n\n{Resources.ImportProgressCompletedWithErrors}\n{ex.Message}";
-                }
-                finally
-                {
                     Importing = false;
                     if (commit && previousConnectionState == ConnectionState.Closed)
                     {
                         db.CloseConnection();
                     }
-
+                }
+                finally
+                {
                     ProgressText = ProgressText + "\n\n" + (_stopped ? Resources.ImportProgressAborted : Resources.ImportProgressCompleted);
                 }
             }
