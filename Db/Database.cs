@@ -540,9 +540,9 @@ namespace Seldanix.GISquirrel.Pro.Db
                 {
                     if (!ObjectExists(ObjectTypes.Table, GlobalDefaultSchema, DomainTableName))
                     {
-                        string name = SqlType(FieldType.String, 128);
-                        NonQuery($"CREATE TABLE {DomainTable} (table_schema {name} NOT NULL, table_name {name} NOT NULL, field_name {name} NOT NULL, " +
-                            $"domain_name {name} NOT NULL, domain_type {name} NOT NULL, field_type {name} NOT NULL, code {SqlType(FieldType.String, 0)}, name {SqlType(FieldType.String, 0)})");
+                        string nameType = SqlType(FieldType.String, 128);
+                        NonQuery($"CREATE TABLE {DomainTable} (table_schema {nameType} NOT NULL, table_name {nameType} NOT NULL, field_name {nameType} NOT NULL, " +
+                            $"domain_name {nameType} NOT NULL, domain_type {nameType} NOT NULL, field_type {nameType} NOT NULL, code {SqlType(FieldType.String, 0)}, name {SqlType(FieldType.String, 0)})");
                     }
                     NonQuery(DeleteDomainsSql, tableInfo.DataSourceSchema, tableInfo.DataSource);
                     foreach (object?[] row in rows)
