@@ -283,15 +283,15 @@ namespace ArcGIS.Core.Data
             if (_definition is FeatureClassDefinition definition)
             {
                 var shape = values[definition.FindField(definition.GetShapeField())];
-                var length = definition.FindField(definition.GetLengthField());
-                var area = definition.FindField(definition.GetAreaField());
-                if (length >= 0)
+                var lengthIndex = definition.FindField(definition.GetLengthField());
+                var areaIndex = definition.FindField(definition.GetAreaField());
+                if (lengthIndex >= 0)
                 {
-                    values[length] = (shape as Multipart)?.Length;
+                    values[lengthIndex] = (shape as Multipart)?.Length;
                 }
-                if (area >= 0)
+                if (areaIndex >= 0)
                 {
-                    values[area] = (shape as Polygon)?.Area;
+                    values[areaIndex] = (shape as Polygon)?.Area;
                 }
             }
         }
