@@ -54,7 +54,7 @@ namespace ArcGIS.Core.Data.PluginDatastore
             var table = fields.Exists(f => f.FieldType == FieldType.Geometry)
                 ? new FeatureClass(this, new FeatureClassDefinition(name, fields, new ShapeDescription(plugin.GetShapeType(), plugin.GetExtent()?.SpatialReference)))
                 : new Table(this, new TableDefinition(name, fields));
-            var oid = fields.FindIndex(f => f.FieldType == FieldType.OID);
+            var oidIndex = fields.FindIndex(f => f.FieldType == FieldType.OID);
             table.PluginSearch = filter =>
             {
                 var cursor = filter is SpatialQueryFilter spatial ? plugin.Search(spatial) : plugin.Search(filter ?? new QueryFilter());
@@ -62,7 +62,7 @@ namespace ArcGIS.Core.Data.PluginDatastore
                 while (cursor.MoveNext())
                 {
                     var values = cursor.GetCurrentRow().Values.ToArray();
-                    rows.Add(table.NewRow(Convert.ToInt64(values[oid]), values));
+                    rows.Add(table.NewRow(Convert.ToInt64(values[oidIndex]), values));
                 }
                 return new RowCursor(table.GetDefinition(), rows);
             };
