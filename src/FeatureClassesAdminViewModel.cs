@@ -27,7 +27,7 @@ namespace Seldanix.GISquirrel.Pro
         private IDatabase _db;
         private ObservableCollection<object> _selection;
         private List<GISquirrelTableInfo> _selectedFeatureClasses;
-        private HashSet<string> _gisqlMapLayers;
+        private HashSet<string> _gisquirrelMapLayers;
         private bool _editsMade;
 
         #endregion
@@ -44,7 +44,7 @@ namespace Seldanix.GISquirrel.Pro
         public FeatureClassesAdminViewModel(ConnectionFile connFile = null)
         {
             _displayName = "GISquirrel database feature class administration";
-            _gisqlMapLayers = new HashSet<string>();
+            _gisquirrelMapLayers = new HashSet<string>();
             FeatureClasses = new ObservableCollection<GISquirrelTableInfo>();
 
             if(!TryOpenDatabase(connFile?.File))
@@ -618,7 +618,7 @@ namespace Seldanix.GISquirrel.Pro
 
                 await QueuedTask.Run(async () =>
                 {
-                    _gisqlMapLayers.Clear();
+                    _gisquirrelMapLayers.Clear();
                     
                     foreach(var mapItem in Project.Current.GetItems<MapProjectItem>())
                     {
@@ -628,7 +628,7 @@ namespace Seldanix.GISquirrel.Pro
                         {
                             if(await Db.GISquirrelHelpers.IsGISquirrelLayer(fl))
                             {
-                                _gisqlMapLayers.Add(fl.GetFeatureClass().GetName());
+                                _gisquirrelMapLayers.Add(fl.GetFeatureClass().GetName());
                             }
                         }
                     }
@@ -636,7 +636,7 @@ namespace Seldanix.GISquirrel.Pro
             }
             else
             {
-                _gisqlMapLayers = new HashSet<string>();
+                _gisquirrelMapLayers = new HashSet<string>();
             }
         }
 
@@ -644,7 +644,7 @@ namespace Seldanix.GISquirrel.Pro
         {
             await PopulateMapLayerList();
 
-            return tableInfo != null && _gisqlMapLayers?.Contains(tableInfo.Name) == true;
+            return tableInfo != null && _gisquirrelMapLayers?.Contains(tableInfo.Name) == true;
         }
 
         #endregion
