@@ -275,7 +275,7 @@ namespace Seldanix.GISquirrel.Pro
                         MetadataEditorWindow editorWindow = new MetadataEditorWindow();
                         MetadataEditorViewModel editorViewModel = new MetadataEditorViewModel(info, false);
                         editorWindow.DataContext = editorViewModel;
-                        MetadataEditorViewModel.WindowCloseWindowEventEventHandler handler = null;
+                        MetadataEditorViewModel.CloseWindowEventHandler handler = null;
                         handler = (GISquirrelTableInfo tableInfo) =>
                         {
                             editorViewModel.CloseWindowEvent -= handler;

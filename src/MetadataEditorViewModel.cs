@@ -86,8 +86,8 @@ internal class MetadataEditorViewModel : ViewModelBase {
 	}
 	#endregion
 
-	internal delegate void WindowCloseWindowEventEventHandler(GISquirrelTableInfo tableInfo);
-	internal WindowCloseWindowEventEventHandler CloseWindowEvent;
+	internal delegate void CloseWindowEventHandler(GISquirrelTableInfo tableInfo);
+	internal CloseWindowEventHandler CloseWindowEvent;
 
 	#region IViewModel
 	public override string DisplayName {
