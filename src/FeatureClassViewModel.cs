@@ -921,12 +921,12 @@ namespace Seldanix.GISquirrel.Pro
                         var viewModel = new SqlScriptViewModel(_db, _tableInfo);
                         window.DataContext = viewModel;
 
-                        void handler(GISquirrelTableInfo fcm)
+                        void handler(GISquirrelTableInfo tableInfo)
                         {
                             viewModel.CloseWindowEvent -= handler;
                             window.Close();
                             window = null;
-                            if (fcm != null)
+                            if (tableInfo != null)
                             {
                                 if (viewModel.IsNewView)
                                 {
