@@ -60,7 +60,7 @@ internal class OptionsViewModel : ViewModelBase {
 
 	#region Data
 	private string _displayName = Resources.WindowTitleOptions;
-	private bool _maintainOgcMetadata = (Settings.Default).MaintainOgcMetadata;
+	private bool _maintainOgcMetadata = Settings.Default.MaintainOgcMetadata;
 	private bool _allowComputedViewKeys = Settings.Default.AllowComputedViewKeys;
 	private bool _idColumnNameDefaultToDb = Settings.Default.IdColumnNameDefaultToDb;
 	private bool _preserveIdentifierCase = Settings.Default.PreserveIdentifierCase;
