@@ -52,7 +52,7 @@ namespace Seldanix.GISquirrel.Pro
                 }
 
                 OnPropertyChanged("TargetFields");
-                OnPropertyChanged("inputFields");
+                OnPropertyChanged("InputFields");
             }
         }
 
