@@ -57,9 +57,9 @@ namespace Seldanix.GISquirrel.Pro
         /// <param name="importDatasets">The datasets imported, or null if cancelled.</param>
         /// <param name="connFile">The database imported into.</param>
         /// <param name="db">The database imported into.</param>
-        public delegate void CloseWindowEventEventHandler(List<ImportDataset> importDatasets, ConnectionFile? connFile, IDatabase? db);
+        public delegate void CloseWindowEventHandler(List<ImportDataset> importDatasets, ConnectionFile? connFile, IDatabase? db);
 
-        public event CloseWindowEventEventHandler CloseWindowEvent;
+        public event CloseWindowEventHandler CloseWindowEvent;
 
         #endregion Public Events
 

@@ -24,7 +24,7 @@ namespace Seldanix.GISquirrel.Pro
             BulkImportViewModel viewModel = new(null);
             window.DataContext = viewModel;
 
-            BulkImportViewModel.CloseWindowEventEventHandler? closeHandler = null;
+            BulkImportViewModel.CloseWindowEventHandler? closeHandler = null;
             closeHandler = (List<BulkImportViewModel.ImportDataset> importDatasets, ConnectionFile? connFile, IDatabase? db) =>
             {
                 viewModel.CloseWindowEvent -= closeHandler;
