@@ -147,11 +147,10 @@ namespace Seldanix.GISquirrel.Pro
                 }
 
                 // If not save the edits are just discarded
-                var save2 = save;
                 var bulkUpdate = (Db.Properties.Settings.Default.UseBulkUpdate && EditDetails.Instance.Database.CanBulkUpdate);
 
                 var errorMessage = default(string);
-                if (save2.HasValue && save2.Value)
+                if (save.HasValue && save.Value)
                 {
                     if (bulkUpdate)
                     {
@@ -191,7 +190,7 @@ namespace Seldanix.GISquirrel.Pro
                         {
                             UnhideOriginalFeatures(layer);
 
-                            if ((save2.HasValue && !save2.Value) || !bulkUpdate)
+                            if ((save.HasValue && !save.Value) || !bulkUpdate)
                             {
                                 if (EditDetails.Instance.EditLayerLockable[layer])
                                 {
