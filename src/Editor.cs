@@ -793,14 +793,14 @@ namespace Seldanix.GISquirrel.Pro
                     QueuedTask.Run(() =>
                     {
                         fields = e.Row.GetFields();
-                        if (e.Row is Feature ff)
+                        if (e.Row is Feature feature)
                         {
-                            var geom = ff.GetShape();
-                            var geom2 = geom != null ? MapHelpers.DensifyCurves(geom) : null;
+                            var geom = feature.GetShape();
+                            var densified = geom != null ? MapHelpers.DensifyCurves(geom) : null;
 
-                            if (geom2 != null)
+                            if (densified != null)
                             {
-                                ff.SetShape(geom2);
+                                feature.SetShape(densified);
                             }
                         }
                     });
