@@ -893,10 +893,10 @@ namespace Seldanix.GISquirrel.Pro
             {
                 try
                 {
-                    var whereClause0 = await MapHelpers.BuildWhereClause(fLayer, keyField, new string[] { }, false, false);
-                    var whereClause1 = await MapHelpers.BuildWhereClause(fLayer, keyField, keyValues, false, true);
+                    var isNullClause = await MapHelpers.BuildWhereClause(fLayer, keyField, new string[] { }, false, false);
+                    var notInClause = await MapHelpers.BuildWhereClause(fLayer, keyField, keyValues, false, true);
 
-                    var whereClause = string.Format("{0} OR {1}", whereClause0, whereClause1);
+                    var whereClause = string.Format("{0} OR {1}", isNullClause, notInClause);
                     if (!string.IsNullOrEmpty(whereClause))
                     {
                         await QueuedTask.Run(() =>
