@@ -124,7 +124,7 @@ namespace Seldanix.GISquirrel.Pro
         internal static async Task<List<string>> StopEditing(bool? save = null)
         {
             var errorMessages = new List<string>();
-            var initializeDatachanges = !save.HasValue;
+            var showMessages = !save.HasValue;
 
             try
             {
@@ -154,11 +154,11 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     if (bulkUpdate)
                     {
-                        errorMessage = await SaveFeaturesBulk(initializeDatachanges);
+                        errorMessage = await SaveFeaturesBulk(showMessages);
                     }
                     else
                     {
-                        errorMessage = await SaveFeatures(initializeDatachanges);
+                        errorMessage = await SaveFeatures(showMessages);
                     }
                 }
                 else
@@ -276,7 +276,7 @@ namespace Seldanix.GISquirrel.Pro
 
                     if (!string.IsNullOrEmpty(errorMessage))
                     {
-                        if (initializeDatachanges)
+                        if (showMessages)
                         {
                             var layerPhrase = string.IsNullOrEmpty(errorLayerName) ? string.Empty : string.Format(Db.Properties.Resources.ErrorMessageStopEditingSaveFailedLayerPhrase, errorLayerName);
                             MapHelpers.ShowMessageBox(string.Format(Db.Properties.Resources.ErrorMessageStopEditingSaveFailed, layerPhrase, errorMessage), Db.Properties.Resources.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -290,7 +290,7 @@ namespace Seldanix.GISquirrel.Pro
             }
             catch (Exception ex)
             {
-                if (initializeDatachanges)
+                if (showMessages)
                 {
                     MapHelpers.ShowErrorMessage(ex);
                 }
