@@ -714,13 +714,13 @@ namespace Seldanix.GISquirrel.Pro
                         suffix = "_editing";
                     }
 
-                    var modified = suffix.TrimStart('_');
-                    if (modified.Length > 1)
+                    var groupLayerName = suffix.TrimStart('_');
+                    if (groupLayerName.Length > 1)
                     {
-                        modified = char.ToUpper(modified[0]) + modified[1..];
+                        groupLayerName = char.ToUpper(groupLayerName[0]) + groupLayerName[1..];
                     }
 
-                    EditDetails.Instance.EditingGroupLayer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, modified);
+                    EditDetails.Instance.EditingGroupLayer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, groupLayerName);
 
                     foreach (var kv in sourceLayersEditLayerUris)
                     {
