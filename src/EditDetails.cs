@@ -492,11 +492,11 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     foreach (FeatureLayer editLayer in EditLayers)
                     {
-                        if (((Layer)editLayer).Parent is GroupLayer group)
+                        if (editLayer.Parent is GroupLayer group)
                         {
                             _ = group.RemoveLayer(editLayer);
                         }
-                        else if (((Layer)editLayer).Parent is Map map)
+                        else if (editLayer.Parent is Map map)
                         {
                             _ = map.RemoveLayer(editLayer);
                         }
