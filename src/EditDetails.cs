@@ -397,7 +397,7 @@ namespace Seldanix.GISquirrel.Pro
                     break;
                 }
             }
-            return Task.FromResult(Task.CompletedTask);
+            return Task.CompletedTask;
         }
 
         private Task OnEditComplete(EditCompletedEventArgs e)
