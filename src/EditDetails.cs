@@ -505,28 +505,28 @@ namespace Seldanix.GISquirrel.Pro
             }
         }
         internal bool IsEditing { get => _isEditing; private set => SetProperty(ref _isEditing, value); }
-        internal FeatureLayer SourceLayer(FeatureLayer fle)
+        internal FeatureLayer SourceLayer(FeatureLayer editLayer)
         {
-            FeatureLayer sfle = null;
+            FeatureLayer sourceLayer = null;
 
-            if (!(_editSourceLayers?.TryGetValue(fle, out sfle) ?? false) || sfle == null)
+            if (!(_editSourceLayers?.TryGetValue(editLayer, out sourceLayer) ?? false) || sourceLayer == null)
             {
-                return _sourceEditLayers?.Where(kv => kv.Value == fle).Select(kv => kv.Key).FirstOrDefault();
+                return _sourceEditLayers?.Where(kv => kv.Value == editLayer).Select(kv => kv.Key).FirstOrDefault();
             }
 
-            return sfle;
+            return sourceLayer;
         }
 
-        internal FeatureLayer EditLayer(FeatureLayer fls)
+        internal FeatureLayer EditLayer(FeatureLayer sourceLayer)
         {
-            FeatureLayer efl = null;
+            FeatureLayer editLayer = null;
 
-            if (!(_sourceEditLayers?.TryGetValue(fls, out efl) ?? false) || efl == null)
+            if (!(_sourceEditLayers?.TryGetValue(sourceLayer, out editLayer) ?? false) || editLayer == null)
             {
-                return _editSourceLayers?.Where(kv => kv.Value == fls).Select(kv => kv.Key).FirstOrDefault();
+                return _editSourceLayers?.Where(kv => kv.Value == sourceLayer).Select(kv => kv.Key).FirstOrDefault();
             }
 
-            return efl;
+            return editLayer;
         }
 
 
