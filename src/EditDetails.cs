@@ -47,26 +47,26 @@ namespace Seldanix.GISquirrel.Pro
         // false when the layer does not have a shape area field (supplied by user)
         private readonly Dictionary<FeatureLayer, bool> _editLayerHasShapeAreaField = [];
 
-        // Source Gpkg info
+        // Source database table info
         internal Dictionary<FeatureLayer, GISquirrelTableInfo> SourceDbFeatureClasses { get; } = [];
 
         #endregion Map/Layer Settings
 
         #region Change Tracking
 
-        // for the Gpkg layer, record the original oid of each feature that gets edited
+        // for the source layer, record the original oid of each feature that gets edited
         private readonly Dictionary<FeatureLayer, Dictionary<long, long>> _originalSourceFeatures = [];
 
         // for the edit layer uri, record the original oid of each feature that gets edited
         private readonly Dictionary<string, Dictionary<long, long>> _originalEditFeatures = [];
 
-        // for the Gpkg database layer, created features that have been saved to the database
+        // for the edit layer uri, created features not yet saved to the database
         private readonly Dictionary<string, HashSet<long>> _createdFeatures = [];
 
-        // for the Gpkg database layer, modified features that have been saved to the database
+        // for the edit layer uri, modified features not yet saved to the database
         private readonly Dictionary<string, HashSet<long>> _modifiedFeatures = [];
 
-        // for the Gpkg database layer, deleted features that have been saved to the database
+        // for the edit layer uri, deleted features not yet saved to the database
         private readonly Dictionary<string, HashSet<long>> _deletedFeatures = [];
 
         #endregion Change Tracking
