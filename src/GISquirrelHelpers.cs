@@ -14,12 +14,12 @@ using System.Threading.Tasks;
 namespace Seldanix.GISquirrel.Pro
 {
     /// <summary>
-    /// Helper Functions and Extension methods to work with GISSquirrel items and map layers
+    /// Helper Functions and Extension methods to work with GISquirrel items and map layers
     /// </summary>
     internal static class GISquirrelHelpers
     {
         /// <summary>
-        /// get the GISSquirrel item connection file
+        /// get the GISquirrel item connection file
         /// </summary>
         /// <param name="item">A GISquirrel sub item</param>
         /// <returns>ConnectionFile</returns>
