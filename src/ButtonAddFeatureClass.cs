@@ -16,22 +16,22 @@ namespace Seldanix.GISquirrel.Pro
 
         protected override void OnClick()
         {
-            GISquirrelProjectItem? gisqgpi;
+            GISquirrelProjectItem? projectItem;
             //gives access to the current catalog pane
             if (Project.GetCatalogPane()?.SelectedItems.OfType<GISquirrelProjectItem>().Count() == 1)
             {
-                gisqgpi = Project.GetCatalogPane()?.SelectedItems.OfType<GISquirrelProjectItem>().First();
-                if (gisqgpi is not null)
+                projectItem = Project.GetCatalogPane()?.SelectedItems.OfType<GISquirrelProjectItem>().First();
+                if (projectItem is not null)
                 {
-                    gisqgpi.AddFeatureClass();
+                    projectItem.AddFeatureClass();
                     return;
                 }
             }
             //If the catalog pane has nothing selected, we handle the right clicked context menu items in the active catalog window
             if (Project.GetActiveCatalogWindow()?.SelectedItems.OfType<GISquirrelProjectItem>().Count() == 1)
             {
-                gisqgpi = Project.GetActiveCatalogWindow()?.SelectedItems.OfType<GISquirrelProjectItem>().First();
-                gisqgpi?.AddFeatureClass();
+                projectItem = Project.GetActiveCatalogWindow()?.SelectedItems.OfType<GISquirrelProjectItem>().First();
+                projectItem?.AddFeatureClass();
             }
         }
     }

@@ -37,9 +37,9 @@ namespace Seldanix.GISquirrel.Pro
                 {
                     _ = QueuedTask.Run(() =>
                     {
-                        foreach (GISquirrelProjectItem gisqgpi in items)
+                        foreach (GISquirrelProjectItem projectItem in items)
                         {
-                            Project.Current.RemoveItem(gisqgpi);
+                            Project.Current.RemoveItem(projectItem);
                         }
                     });
                 }

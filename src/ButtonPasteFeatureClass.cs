@@ -44,10 +44,10 @@ namespace Seldanix.GISquirrel.Pro
 
         protected override async void OnClick()
         {
-            GISquirrelProjectItem? gisqgpi = Project.GetCatalogPane()?.SelectedItems.OfType<GISquirrelProjectItem>().FirstOrDefault();
-            gisqgpi ??= Project.GetActiveCatalogWindow()?.SelectedItems.OfType<GISquirrelProjectItem>().FirstOrDefault();
+            GISquirrelProjectItem? projectItem = Project.GetCatalogPane()?.SelectedItems.OfType<GISquirrelProjectItem>().FirstOrDefault();
+            projectItem ??= Project.GetActiveCatalogWindow()?.SelectedItems.OfType<GISquirrelProjectItem>().FirstOrDefault();
             //gives access to the current catalog pane
-            if (gisqgpi is not null)
+            if (projectItem is not null)
             {
                 switch (ClipboardItems?.Count)
                 {
@@ -60,7 +60,7 @@ namespace Seldanix.GISquirrel.Pro
                             {
                                 if (ItemFactory.Instance.GetDataset(ClipboardItems[0]) is FeatureClass fc)
                                 {
-                                    _ = await gisqgpi.ImportFeatureClasses([fc]);
+                                    _ = await projectItem.ImportFeatureClasses([fc]);
                                 }
                             });
                             break;
@@ -81,7 +81,7 @@ namespace Seldanix.GISquirrel.Pro
                                     }
                                     if (fcs.Count > 0)
                                     {
-                                        _ = await gisqgpi.ImportFeatureClasses(fcs);
+                                        _ = await projectItem.ImportFeatureClasses(fcs);
                                     }
                                 });
                             }
