@@ -19,7 +19,7 @@ namespace Seldanix.GISquirrel.Pro
             OptionsViewModel viewModel = new OptionsViewModel();
 
             OptionsViewModel.CloseWindowHandler? closeWindowHandler = null;
-            closeWindowHandler = (il) => {
+            closeWindowHandler = (save) => {
                 viewModel.CloseWindow -= closeWindowHandler;
                 window.Close();
                 window = null;
