@@ -38,10 +38,10 @@ namespace Seldanix.GISquirrel.Pro
                 try
                 {
                     string converted_value = null;
-                    var databae_types = value as IEnumerable<DatabaseType>;
-                    if (databae_types != null)
+                    var database_types = value as IEnumerable<DatabaseType>;
+                    if (database_types != null)
                     {
-                        return databae_types.Where(dt => (ConnectionFile.DatabaseTypeFullnames.TryGetValue(dt,
+                        return database_types.Where(dt => (ConnectionFile.DatabaseTypeFullnames.TryGetValue(dt,
                                 out converted_value))).Select(dt => (converted_value)).ToArray();
                     }
                     if (value is DatabaseType)
@@ -61,18 +61,18 @@ namespace Seldanix.GISquirrel.Pro
             {
                 try
                 {
-                    var databae_type_strings = value as IEnumerable<string>;
-                    if (databae_type_strings != null)
+                    var database_type_strings = value as IEnumerable<string>;
+                    if (database_type_strings != null)
                     {
                         DatabaseType dbt = (DatabaseType)(-1);
-                        return databae_type_strings.Where(dts => (ConnectionFile.DatabaseTypeFullnamesReverseLookup.
+                        return database_type_strings.Where(dts => (ConnectionFile.DatabaseTypeFullnamesReverseLookup.
                                 TryGetValue(dts ?? String.Empty, out dbt))).Select(dts => (dbt)).ToArray();
                     }
-                    var datbae_type_string = value as string;
-                    if (datbae_type_string != null)
+                    var database_type_string = value as string;
+                    if (database_type_string != null)
                     {
                         DatabaseType dbt;
-                        return ConnectionFile.DatabaseTypeFullnamesReverseLookup.TryGetValue(datbae_type_string,
+                        return ConnectionFile.DatabaseTypeFullnamesReverseLookup.TryGetValue(database_type_string,
                             out dbt) ? dbt : (DatabaseType) (-1);
                     }
                 }
