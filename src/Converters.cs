@@ -600,8 +600,8 @@ namespace Seldanix.GISquirrel.Pro
                     return _layers.Select(fl => fl.Name).ToList();
                 }
             }
-            FeatureLayer fl1 = value as FeatureLayer;
-            return fl1 == null ? value : fl1.Name;
+            FeatureLayer layer = value as FeatureLayer;
+            return layer == null ? value : layer.Name;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -613,10 +613,10 @@ namespace Seldanix.GISquirrel.Pro
 
             if (typeof(System.Collections.IEnumerable).Equals(targetType))
             {
-                var l = value as IEnumerable<string>;
-                if (l != null)
+                var names = value as IEnumerable<string>;
+                if (names != null)
                 {
-                    return l.Join(_layers, v => v, l => l.Name,
+                    return names.Join(_layers, v => v, l => l.Name,
                         (string v, FeatureLayer l) => l).ToList();
                 }
             }
