@@ -661,9 +661,9 @@ namespace Seldanix.GISquirrel.Pro
                     gtl.OrderBy(gt => gt).Select(gt => gt.GeometryTypeToLocalizedString()).ToList() :
                     gtl.OrderBy(gt => gt).Select(gt => gt.GeometryTypeToLocalizedString());
             }
-            if (value is GeometryType gt1)
+            if (value is GeometryType geometryType)
             {
-                return gt1.GeometryTypeToLocalizedString();
+                return geometryType.GeometryTypeToLocalizedString();
             }
             return value;
         }
