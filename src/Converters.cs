@@ -436,8 +436,7 @@ namespace Seldanix.GISquirrel.Pro
             var layer_db_feat_class = AsyncHelpers.RunSync(() => Db.GISquirrelHelpers.GetTableInfo(layer,
                 null));
 
-            var n = EditingGroupName(layer_db_feat_class);
-            return n.Equals(_layerName);
+            return EditingGroupName(layer_db_feat_class).Equals(_layerName);
         }
 
         private static string NextLayerNameSuffix(string layerName, List<string> layerList)
