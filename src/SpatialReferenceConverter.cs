@@ -37,10 +37,9 @@ namespace Seldanix.GISquirrel.Pro
                 }
                 return srString;
             }
-            else if (value is int)
+            else if (value is int srid)
             {
-                int val = (int)value;
-                return ComposeSpatialRefString(GetSpatialReferenceSystem(val));
+                return ComposeSpatialRefString(GetSpatialReferenceSystem(srid));
             }
             else
             {
