@@ -98,7 +98,7 @@ namespace Seldanix.GISquirrel.Pro
             }
             catch { }
             SpatialReference spatRef = null;
-            QueuedTask.Run(() => spatRef = CIMGeomertyHelper.ToCoreSpatialReference((ArcGIS.Core.Internal.CIM.SpatialReference)new UnknownCoordinateSystem())).Wait();
+            QueuedTask.Run(() => spatRef = CIMGeomertyHelper.ToCoreSpatialReference(new UnknownCoordinateSystem())).Wait();
 
             return spatRef;
         }
