@@ -77,13 +77,13 @@ namespace Seldanix.GISquirrel.Pro
         public override PluginCursorTemplate Search(QueryFilter queryFilter)
         {
             SpatialReference? spatialReference = tableInfo.Srid > 0 ? SpatialReferenceBuilder.CreateSpatialReference(tableInfo.Srid) : null;
-            int shape = _columns.FindIndex(c => c.Name == tableInfo.GeometryColumn);
+            int shapeIndex = _columns.FindIndex(c => c.Name == tableInfo.GeometryColumn);
             return new GISquirrelPluginCursor(db.ReadRows(tableInfo, queryFilter.WhereClause, queryFilter.ObjectIDs, (queryFilter as SpatialQueryFilter)?.FilterGeometry?.Extent)
                 .Select(values =>
                 {
-                    if (shape >= 0 && values[shape] is byte[] wkb)
+                    if (shapeIndex >= 0 && values[shapeIndex] is byte[] wkb)
                     {
-                        values[shape] = GeometryEngine.Instance.ImportFromWKB(WkbImportFlags.WkbImportDefaults, wkb, spatialReference);
+                        values[shapeIndex] = GeometryEngine.Instance.ImportFromWKB(WkbImportFlags.WkbImportDefaults, wkb, spatialReference);
                     }
                     return new PluginRow(values);
                 }));
