@@ -47,14 +47,14 @@ namespace Seldanix.GISquirrel.Pro
 
                 if (await EditDetails.Instance.SetSourceLayers(layers))
                 {
-                    var lockSuccesful = await LockEditFeatures(editSelectedRecords);                        
+                    var lockSuccessful = await LockEditFeatures(editSelectedRecords);                        
 
-                    if (lockSuccesful)
+                    if (lockSuccessful)
                     {
-                        lockSuccesful = await CreateEditLayers(true, editSelectedRecords);
+                        lockSuccessful = await CreateEditLayers(true, editSelectedRecords);
                     }
 
-                    if (lockSuccesful)
+                    if (lockSuccessful)
                     {
                         EditDetails.Instance.StartTracking();
 
